@@ -1,0 +1,380 @@
+using Dali.Localization;
+using Knx.Ets.Common.Types;
+using Knx.Ets.Sdk.AddIns.AddInViews;
+using Knx.Ets.Sdk.Dialogs;
+using Knx.Ets.Sdk.Network;
+using Knx.Ets.Sdk.Project;
+using Knx.Ets.Sdk.Utils;
+using System;
+
+namespace Dali.DcaApp
+{
+    /// <summary>
+    /// This class can be used to access DALI devices that are connected via BCU. 
+    /// It simplifies the access to device properties, with the given information of a DALI ECG.
+    /// </summary>
+    public class HawkDeviceConnection : DeviceConnection
+    {
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeVariableLength = (Knx.Ets.Common.Types.Enumerations.PropType)0x10;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric01 = (Knx.Ets.Common.Types.Enumerations.PropType)0x11;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric02 = (Knx.Ets.Common.Types.Enumerations.PropType)0x12;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric03 = (Knx.Ets.Common.Types.Enumerations.PropType)0x13;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric04 = (Knx.Ets.Common.Types.Enumerations.PropType)0x14;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric05 = (Knx.Ets.Common.Types.Enumerations.PropType)0x15;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric06 = (Knx.Ets.Common.Types.Enumerations.PropType)0x16;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric08 = (Knx.Ets.Common.Types.Enumerations.PropType)0x18;
+        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric10 = (Knx.Ets.Common.Types.Enumerations.PropType)0x1A;
+
+        /// <summary>
+        /// Constructor of a HawkDeviceConnection.
+        /// </summary>
+        /// <param name="theDevice">The ets project device that has to be addressed</param>
+        /// <param name="theIndex">Index of DALI ECG in selected Device</param>
+        /// <param name="isConnectionLess">determines if KNX communication should be uses as connectionless</param>
+        public HawkDeviceConnection(Device theDevice, int theIndex, bool isConnectionLess = false)
+                : base(theDevice, theIndex, isConnectionLess)
+        {
+
+        }
+
+        private DeviceManagement mDeviceManagement;
+
+        /// <summary>
+        /// Connect to the device with underlying device characteristics
+        /// </summary>
+        public override void Connect()
+        {
+            try
+            {
+                if (mDeviceManagement == null)
+                {
+                    var hasConnection = false;
+                    IsConnected = false;
+                    if (Device.HasIndividualAddress)
+                    {
+                        var projectRoot = Device.ParentProject.Root;
+
+                        if (projectRoot.IsConnectionAvailable(Device))
+                        {
+                            mDeviceManagement = projectRoot.CreateDeviceManagement(Device, IsConnectionLess);
+
+                            if(mDeviceManagement != null)
+                            {
+                                hasConnection = true;
+                            }
+                        }
+                    }
+                    if (!hasConnection)
+                    {
+                        DcaException.Kind reason = Device.HasIndividualAddress ? DcaException.Kind.NoKnxConnection : DcaException.Kind.NoDeviceAddress;
+                        throw new DcaException(reason);
+                    }
+                }
+
+                if (!IsConnected)
+                {
+                    try
+                    {
+                        mDeviceManagement.Connect();
+                        ushort bufferSize = (ushort)Math.Min(Device.ReadMaxApduLength, mDeviceManagement.MaxApduLength);
+                        if (bufferSize > 0 )
+                        {
+                            mDeviceManagement.MaxUsedApduLength = (int)bufferSize;
+                        }
+
+                        IsConnected = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!(ex is NotSupportedException || ex is UnauthorizedAccessException))
+                        {
+                            throw;
+                        }
+                        var retryCount = 1;
+
+                        if (ex is NotSupportedException)
+                        {
+                            mDeviceManagement.Disconnect();
+                            mDeviceManagement = Device.ParentProject.Root.CreateDeviceManagement(Device, false);
+                            IsConnectionLess = false;
+                        }
+                        while (retryCount >= 0)
+                        {
+                            if (ex is UnauthorizedAccessException)
+                            {
+                                UIAction.DoInvoke(() =>
+                                {
+                                    mDeviceManagement.TryChangeAuthorization(resolveBcuKey.Invoke(), 0x00);
+                                });
+                            }
+
+                            try
+                            {
+                                mDeviceManagement.Connect();
+                                ushort bufferSize2 = (ushort)Math.Min(Device.ReadMaxApduLength, mDeviceManagement.MaxApduLength);
+                                if (bufferSize2 > 0)
+                                {
+                                    mDeviceManagement.MaxUsedApduLength = (int)bufferSize2;
+                                }
+                            }
+                            catch (UnauthorizedAccessException)
+                            {
+                                --retryCount;
+                                continue;
+                            }
+                            IsConnected = true;
+                            break;
+                        }
+
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (mDeviceManagement != null)
+                {
+                    mDeviceManagement.Dispose();
+                    mDeviceManagement = null;
+                }
+                this.IsConnected = false;
+                throw new DcaException((ex as DcaException != null) ? (ex as DcaException).Reason : DcaException.Kind.NoDeviceAddress, XmlLangDictionary.Get("ERR_CONNECTION_FAILED", "Device connection failed!\nPlease check physical address of device"), ex);
+            }
+        }
+
+        private Func<UInt32> resolveBcuKey = () =>
+        {
+            var dialog = new BcuKeyDialog();
+            var result = dialog.ShowDialog();
+            if ((result.HasValue) && result.Value)
+            {
+                return dialog.BcuKey;
+            }
+            return 0xFFFFFFFF;
+        };
+
+        /// <summary>
+        /// Disconnect connection from device with underlying DALI information
+        /// </summary>
+        public override void Disconnect()
+        {
+            mDeviceManagement.Disconnect();
+            this.IsConnected = false;
+        }
+
+
+        private static Knx.Ets.Common.Types.Enumerations.PropType DataType(DeviceConnection.PropertyType type)
+        {
+            switch (type)
+            {
+                case DeviceConnection.PropertyType.PropertyHawkFirmware: return PropTypeGeneric02;
+                case DeviceConnection.PropertyType.PropertyFirmware: return PropTypeGeneric03;
+                case DeviceConnection.PropertyType.PropertyTypeComissionSync: return PropTypeGeneric02;
+                case DeviceConnection.PropertyType.PropertyTypeEVG_Prop: return PropTypeGeneric04;
+                case DeviceConnection.PropertyType.PropertyTypeEVG_Static: return PropTypeGeneric08;
+                case DeviceConnection.PropertyType.PropertyTypeEVG_Status: return PropTypeGeneric05;
+                case DeviceConnection.PropertyType.PropertyTypeGroup_Dyn: return PropTypeGeneric06;
+                case DeviceConnection.PropertyType.PropertyTypeGroup_Status: return PropTypeGeneric08;
+                case DeviceConnection.PropertyType.PropertyTypeGroup_Failure: return PropTypeGeneric06;
+                case DeviceConnection.PropertyType.PropertyTypeScene_Assign: return PropTypeGeneric01;
+                case DeviceConnection.PropertyType.PropertyTypeScene_GroupValue: return PropTypeGeneric08;
+                case DeviceConnection.PropertyType.PropertyTypeScene_KnxMap: return PropTypeGeneric01;
+                case DeviceConnection.PropertyType.PropertyTypeCommand: return PropTypeGeneric03;
+                case DeviceConnection.PropertyType.PropertyTypeColourC_Event: return PropTypeGeneric10;
+                case DeviceConnection.PropertyType.PropertyTypeColourC_Assign: return PropTypeGeneric10;
+                case DeviceConnection.PropertyType.PropertyTypeExtCommand: return PropTypeGeneric08;
+            }
+
+            return PropTypeVariableLength;
+        }
+
+        /// <summary>
+        /// Function to read the dca application firmware info of the device
+        /// </summary>
+        /// <returns>dca application firmware info</returns>
+        public override byte[] ReadFirmwareProperty()
+        {
+            return ReadProperty(0x00, PropertyType.PropertyHawkFirmware, 1, 1);
+
+        }
+
+
+        /// <summary>
+        /// Function to read the table size of the given property.
+        /// </summary>
+        /// <param name="theProperty">Type of the property</param>
+        /// <returns>The table size that was read from the device</returns>
+        public override int ReadPropertyTableSize(DeviceConnection.PropertyType theProperty)
+        {
+            if (!IsConnected)
+            {
+                Connect();
+
+                if ((mDeviceManagement == null) || (!IsConnected))
+                {
+                    throw new Exception("Read Property: Device Management: Connection failed.");
+                }
+            }
+            var dataType = PropTypeGeneric02;
+            var bytesToRead = dataType.GetByteCountForReadAccess();
+            var result = mDeviceManagement.ReadProperty(ChannelObjId, (byte)theProperty, dataType, 0x00, 1, bytesToRead);
+            if(result != null && result.Length == 2)
+            {
+                return (0x0000 | ((result[0] << 8) & 0xFF00) | (result[1] & 0x00FF));
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Function to read a property with given information at the first index.
+        /// </summary>
+        /// <param name="type">Type of the property</param>
+        /// <param name="count">Count of elements to be read</param>
+        /// <returns>The array of bytes that was read by the device</returns>
+        public override byte[] ReadProperty(DeviceConnection.PropertyType type, ushort count)
+        {
+            return ReadProperty(ChannelObjId, type, 1, count);
+        }
+
+        /// <summary>
+        /// Function to read a property with given information at the given index.
+        /// </summary>
+        /// <param name="type">Type of the property</param>
+        /// <param name="index">Index of object instance</param>
+        /// <param name="count">Count of elements to be read</param>
+        /// <returns>The array of bytes that was read by the device</returns>
+        public override byte[] ReadProperty(DeviceConnection.PropertyType type, ushort index, ushort count)
+        {
+            return ReadProperty(ChannelObjId, type, index, count);
+
+        }
+
+        /// <summary>
+        /// Function to read a property of with the specific object ObjIndex at the given index.
+        /// </summary>
+        /// <param name="ObjIndex">Index of the device </param>
+        /// <param name="type">Type of the property</param>
+        /// <param name="index">Index of object instance</param>
+        /// <param name="count">Count of elements to be read</param>
+        /// <returns>The array of bytes that was read by the device</returns>
+        public byte[] ReadProperty(byte ObjIndex, DeviceConnection.PropertyType type, ushort index, ushort count)
+        {
+            if (!IsConnected)
+            {
+                Connect();
+
+                if ((mDeviceManagement == null) || (!IsConnected))
+                {
+                    throw new Exception("Read Property: Device Management: Connection failed.");
+                }
+            }
+            var dataType = DataType(type);
+            var bytes = dataType.GetByteCountForReadAccess();
+            return mDeviceManagement.ReadProperty(ObjIndex, (byte)type, dataType, index, count, bytes);
+        }
+
+        /// <summary>
+        /// Function to write the table size of the given property to the device.
+        /// </summary>
+        /// <param name="type">Type of property to write</param>
+        /// <param name="size">Table size to write onto the device</param>
+        /// <returns>Written successfully? yes/no</returns>
+        public override bool WritePropertyTableSize(DeviceConnection.PropertyType type, int size)
+        {
+            if(!IsConnected)
+            {
+                Connect();
+
+                if ((mDeviceManagement == null) || (!IsConnected))
+                {
+                    throw new Exception("Write Property: Device Management: Connection failed.");
+                }
+            }
+            byte[] bytes = new byte[2];
+            bytes[0] = (byte)((size & 0xFF00) >> 8);
+            bytes[1] = (byte)(size & 0xFF);
+            mDeviceManagement.WriteProperty(ChannelObjId, (byte)type, PropTypeGeneric02, 0x00, 1, bytes, null, default(WriteOptions));
+            return true;
+        }
+
+        /// <summary>
+        /// Function to write a property with the given data array, to the device with a default count and a default index.
+        /// </summary>
+        /// <param name="type">Type of property to write</param>
+        /// <param name="bytes">Data to write onto the device</param>
+        /// <param name="count">Count of elements to be written</param>
+        /// <returns>Written successfully? yes/no</returns>
+        public override bool WriteProperty(DeviceConnection.PropertyType type, byte[] bytes, ushort count)
+        {
+            return WriteProperty(ChannelObjId, type, bytes, count);
+        }
+
+        /// <summary>
+        /// Function to write a property with the given data array, to the device with the given count and the given index.
+        /// </summary>
+        /// <param name="type">Type of property to write</param>
+        /// <param name="bytes">Data to write onto the device</param>
+        /// <param name="index">Index to specify the array element to be written</param>
+        /// <param name="count">Count of elements to be written</param>
+        /// <returns>Written successfully? yes/no</returns>
+        public override bool WriteProperty(DeviceConnection.PropertyType type, byte[] bytes, ushort index, ushort count)
+        {
+            return WriteProperty(ChannelObjId, type, bytes, index, count);
+        }
+
+        /// <summary>
+        /// Function to write a property with the given data array, to the device with a default count and a default index.
+        /// </summary>
+        /// <param name="ObjIndex">ObjIndex to write</param>
+        /// <param name="type">Type of property to write</param>
+        /// <param name="bytes">Data to write onto the device</param>
+        /// <param name="count">Count of elements to be written</param>
+        /// <returns>Written successfully? yes/no</returns>
+        public bool WriteProperty(byte ObjIndex, DeviceConnection.PropertyType type, byte[] bytes, ushort count)
+        {
+            return WriteProperty(ObjIndex, type, bytes, 1, count);
+        }
+
+        /// <summary>
+        /// Function to write a property with the given data array, to the device with the given parameters: 
+        /// </summary>
+        /// <param name="ObjId">ObjIndex to write</param>
+        /// <param name="type">Type of property to write</param>
+        /// <param name="bytes">Data to write onto the device</param>
+        /// <param name="index">Index to specify the array element to be written</param>
+        /// <param name="count">Count of elements to be written</param>
+        /// <returns>Written successfully? yes/no</returns>
+        public override bool WriteProperty(byte ObjId, DeviceConnection.PropertyType type, byte[] bytes, ushort index, ushort count)
+        {
+            if (!IsConnected)
+            {
+                Connect();
+
+                if ((mDeviceManagement == null) || (!IsConnected))
+                {
+                    throw new Exception("Write Property: Device Management: Connection failed.");
+                }
+            }
+            mDeviceManagement.WriteProperty(ObjId, (byte)type, DataType(type), index, count, bytes, null, WriteOptions.LinkSegmentation | WriteOptions.WaitForTpAck);
+            return true;
+        }
+
+        /// <summary>
+        /// Overridden function to close the device connection.
+        /// </summary>
+        public override void Dispose()
+        {
+            if (IsConnected)
+            {
+                Disconnect();
+            }
+
+            if (mDeviceManagement != null)
+            {
+                mDeviceManagement.Dispose();
+                mDeviceManagement = null;
+            }
+
+            base.Dispose();
+        }
+    }
+}
