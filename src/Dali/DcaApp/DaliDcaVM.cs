@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows;
 
 using WpfColorPicker.Base;
-using WpfColorPicker.Dialog;
 
 using Knx.Ets.Sdk;
 using Knx.Ets.Sdk.Project;

@@ -5,7 +5,6 @@ using System.Xml;
 using Knx.Ets.Sdk.Project;
 using Dali;
 using Dali.Localization;
-using ETSParameters = Knx.Ets.Sdk.AddIns.ParameterBase;
 
 namespace Dali.DcaApp
 {

@@ -591,13 +591,13 @@ namespace Dali.DcaApp
                             {
                                 if (!ecg.IsAssigned || ecg.ShortAddress != ecg.DeviceEcg.Index || ecg.DeviceEcg.GroupIndex > Group.GROUP_SINGLE)
                                 {
-                                    ecg.StateFlag = (ecg.Type < 0 || ecg.GroupIndex > Group.GROUP_SINGLE) ? ECG.CommissioningFlag.Unknown : ECG.CommissioningFlag.Unassigned;
+                                    ecg.StateFlag = (ecg.Type < 0 || ecg.GroupIndex > Group.GROUP_SINGLE) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                                 }
                             }
-                            else if (ecg.StateFlag == ECG.CommissioningFlag.Unknown)
+                            else if (ecg.StateFlag == ECG.CommissioningFlag.NotPresent)
                             {
                                 if (ecg.Type >= 0)
-                                    ecg.StateFlag = (ecg.IsAssigned) ? ECG.CommissioningFlag.NotAssigned : ECG.CommissioningFlag.Unassigned;
+                                    ecg.StateFlag = (ecg.IsAssigned) ? ECG.CommissioningFlag.NotAssigned : ECG.CommissioningFlag.NotAssigned;
                             }
                             else if (ecg.StateFlag != ECG.CommissioningFlag.NotAssigned && ecg.Type < 0)
                             {
@@ -725,7 +725,7 @@ namespace Dali.DcaApp
 
         public bool SendCommand(ETSParameters.CommandExtProp theCommand, DeviceConnection theConnection)
         {
-            if (theCommand.CmdFunc != ETSParameters.DeviceExtCommandFunction.None && theConnection != null)
+            if (theCommand.CmdFunc != ETSParameters.DeviceExtCommand.None && theConnection != null)
             {
                 var data = Utils.ToByteArray(theCommand);
                 if (theConnection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeExtCommand, data, 1))
@@ -1625,7 +1625,7 @@ namespace Dali.DcaApp
                         (Group.IsAssigned(devecg.GroupIndex) && Group.IsUnassigned(grp)) ||
                         (Group.IsAssigned(devecg.GroupIndex) && devecg.GroupIndex != grp))
                     {
-                        ecg.StateFlag = (grp == Group.GROUP_MISSING) ? ECG.CommissioningFlag.Unknown : ECG.CommissioningFlag.Unassigned;
+                        ecg.StateFlag = (grp == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                         if (ok && theProgressIndicator.ShowMessageBox(string.Format(XmlLangDictionary.Get("MSG_VERIFY_GROUP", "Device ECG ({0}): Verification error on group index. Expected {1}, received {2}. Abort?"), devecg.Index, devecg.GroupIndex, grp), XmlLangDictionary.Get("DIALOG_CAPTION_VERIFY", "Verify"), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Yes) ok = false;
                     }
                     else if (devecg.IsAssigned && devecg.ShortAddress != adr)
@@ -1643,12 +1643,12 @@ namespace Dali.DcaApp
                     }
                     else
                     {
-                        ecg.StateFlag = Group.IsAssigned(grp) || grp == Group.GROUP_SINGLE ? ECG.CommissioningFlag.Assigned : ECG.CommissioningFlag.Unassigned;
+                        ecg.StateFlag = Group.IsAssigned(grp) || grp == Group.GROUP_SINGLE ? ECG.CommissioningFlag.Assigned : ECG.CommissioningFlag.NotAssigned;
                     }
                 }
                 else if (DevECG.IsValid(adr) && devecg.GroupIndex != grp)
                 {
-                    mECGItems[adr].StateFlag = (grp == Group.GROUP_MISSING) ? ECG.CommissioningFlag.Unknown : ECG.CommissioningFlag.Unassigned;
+                    mECGItems[adr].StateFlag = (grp == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                     if (ok && theProgressIndicator.ShowMessageBox(string.Format(XmlLangDictionary.Get("MSG_VERIFY_GROUP", "Device ECG ({0}): Verification error on group index. Expected {1}, received {2}. Abort?"), devecg.Index, devecg.GroupIndex, grp), XmlLangDictionary.Get("DIALOG_CAPTION_VERIFY", "Verify"), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Yes) ok = false;
                 }
             }
@@ -1812,20 +1812,20 @@ namespace Dali.DcaApp
                             if (!itr.IsAssigned || itr.Index != itr.DeviceEcg.ShortAddress)
                             {
                                 itr.DeviceEcg = null;
-                                itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.Unknown : ECG.CommissioningFlag.Unassigned;
+                                itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                             }
                         }
                         else if (itr.StateFlag == ECG.CommissioningFlag.PlanAssign)
                         {
                             if (!itr.IsAssigned)
                             {
-                                itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.Unknown : ECG.CommissioningFlag.Unassigned;
+                                itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                             }
                         }
                         else if (itr.StateFlag == ECG.CommissioningFlag.PlanUnassign && itr.IsAssigned)
                         {
                             itr.DeviceEcg = null;
-                            itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.Unknown : ECG.CommissioningFlag.Unassigned;
+                            itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                         }
 
                         if (itr.IsAssigned)
@@ -1833,7 +1833,7 @@ namespace Dali.DcaApp
                             if (itr.Index != itr.DeviceEcg.ShortAddress || itr.DeviceEcg.GroupIndex > Group.GROUP_UNASSIGNED)
                             {
                                 itr.DeviceEcg = null;
-                                itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.Unknown : ECG.CommissioningFlag.Unassigned;
+                                itr.StateFlag = (itr.Type < 0 || itr.GroupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                             }
                         }
                     }

@@ -87,14 +87,13 @@ namespace Dali.DcaApp
                 {
                     switch (Convert.ToUInt32(lParameter.Value))
                     {
-                        case (uint)ETSParameters.EtsColorType.Ct: return ColorValueType.ColorTemperature;
-                        case (uint)ETSParameters.EtsColorType.XY: return ColorValueType.ColorXY;
-                        case (uint)ETSParameters.EtsColorType.Rgbwww: return ColorValueType.ColorRGBW;
-                        case (uint)ETSParameters.EtsColorType.Rgb: return ColorValueType.ColorRGB;
-                        case (uint)ETSParameters.EtsColorType.Hsv: return ColorValueType.ColorHSV;
-                        case (uint)ETSParameters.EtsColorType.Hsvw: return ColorValueType.ColorHSVW;
-                        case (uint)ETSParameters.EtsColorType.Unsupported:
-                        case (uint)ETSParameters.EtsColorType.None:
+                        case (uint)ETSParameters.EtsColorType.ColorTemperature: return ColorValueType.ColorTemperature;
+                        case (uint)ETSParameters.EtsColorType.ColorXY: return ColorValueType.ColorXY;
+                        case (uint)ETSParameters.EtsColorType.ColorRGBW: return ColorValueType.ColorRGBW;
+                        case (uint)ETSParameters.EtsColorType.ColorRGB: return ColorValueType.ColorRGB;
+                        case (uint)ETSParameters.EtsColorType.ColorHSV: return ColorValueType.ColorHSV;
+                        case (uint)ETSParameters.EtsColorType.ColorHSVW: return ColorValueType.ColorHSVW;
+                        case (uint)ETSParameters.EtsColorType.NoColor:
                         default:
                             return ColorValueType.NoColor;
                     }
@@ -114,7 +113,7 @@ namespace Dali.DcaApp
             }
             private set
             {
-                if (value != mEtsColorSetting && value <= ETSParameters.EtsColorType.Hsvw)
+                if (value != mEtsColorSetting && value <= ETSParameters.EtsColorType.ColorHSVW)
                 {
                     mEtsColorSetting = value;
                     NotifyPropertyChanged("EtsColorSetting");
@@ -563,7 +562,7 @@ namespace Dali.DcaApp
                     }
                     if (theName.Equals(ETSParameters.NORM_PARAM_CCT))
                     {
-                        EtsColorSetting = theParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(theParameter.Value) : ETSParameters.EtsColorType.None;
+                        EtsColorSetting = theParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(theParameter.Value) : ETSParameters.EtsColorType.NoColor;
                     }
                 }
             }
@@ -845,7 +844,7 @@ namespace Dali.DcaApp
                 ParameterInstanceRef lParameter = e.Parameter;
                 if (Utils.ExtractParamName(lParameter).Equals(ETSParameters.NORM_PARAM_CCT))
                 {
-                    EtsColorSetting = lParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(lParameter.Value) : ETSParameters.EtsColorType.None;
+                    EtsColorSetting = lParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(lParameter.Value) : ETSParameters.EtsColorType.NoColor;
                 }
                 return true;
             }

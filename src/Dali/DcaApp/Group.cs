@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using WpfColorPicker.Base;
-using WpfColorPicker.Base.ColorSpaces;
+using static WpfColorPicker.Base.ColorSpaces;
 
 namespace Dali.DcaApp
 {
@@ -485,7 +485,7 @@ namespace Dali.DcaApp
             {
                 ecg.UnlinkGroup();
             }
-            Utils.SortedInsert<ECG>(mEcgList, ecg);
+            Utils.SortedInsert(mEcgList, ecg);
             ecg.Group = this;
 
             if (mEcgList.Count == 1)

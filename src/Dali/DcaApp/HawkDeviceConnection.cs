@@ -66,7 +66,7 @@ namespace Dali.DcaApp
                     }
                     if (!hasConnection)
                     {
-                        DcaException.Kind reason = Device.HasIndividualAddress ? DcaException.Kind.NoKnxConnection : DcaException.Kind.NoDeviceAddress;
+                        DcaException.Kind reason = Device.HasIndividualAddress ? DcaException.Kind.MissingInterface : DcaException.Kind.MissingIndividualId;
                         throw new DcaException(reason);
                     }
                 }
@@ -137,7 +137,7 @@ namespace Dali.DcaApp
                     mDeviceManagement = null;
                 }
                 this.IsConnected = false;
-                throw new DcaException((ex as DcaException != null) ? (ex as DcaException).Reason : DcaException.Kind.NoDeviceAddress, XmlLangDictionary.Get("ERR_CONNECTION_FAILED", "Device connection failed!\nPlease check physical address of device"), ex);
+                throw new DcaException((ex as DcaException != null) ? (ex as DcaException).Reason : DcaException.Kind.MissingIndividualId, XmlLangDictionary.Get("ERR_CONNECTION_FAILED", "Device connection failed!\nPlease check physical address of device"), ex);
             }
         }
 

@@ -1,5 +1,4 @@
 using Knx.Ets.Sdk.Project;
-using Knx.Ets.Sdk.Localization;
 
 namespace Dali.DcaApp
 {

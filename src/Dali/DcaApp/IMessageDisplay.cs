@@ -14,7 +14,7 @@ namespace Dali.DcaApp
     public interface IProgressIndicator : IMessageDisplay
     {
         void LogMessage(string theMessage);
-        void ShowProgress(int theValue, string theMessage);
+        void ShowProgress(int theValue, string theMessage = null);
         void ResetProgressIndicator();
     }
 }

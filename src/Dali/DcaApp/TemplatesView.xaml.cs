@@ -24,7 +24,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml;
 using WpfColorPicker;
-using ETSParameters;
+using static Dali.DcaApp.ETSParameters;
 using Microsoft.Win32;
 using Dali.Localization;
 using Dali.DcaApp.Templates;
@@ -691,7 +691,7 @@ namespace Dali.DcaApp
             if (mgr != null)
             {
                 TplCmd tplCmd = dgTemplates.SelectedItem as TplCmd;
-                if ((tplCmd != null) && (tplCmd.CmdFunc != TplFunc.Undefined))
+                if ((tplCmd != null) && (tplCmd.CmdFunc != TplFunc.None))
                 {
                     if (mgr.ActiveChannel.ValidateTplFunc4Group(tplCmd, null))
                     {
@@ -763,7 +763,7 @@ namespace Dali.DcaApp
             {
                 TplCmd tplCmd = dgTemplates.SelectedItem as TplCmd;
                 // Unlike the group test, this one also requires HasMembers.
-                e.CanExecute = (tplCmd != null) && (tplCmd.CmdFunc != TplFunc.Undefined) && (tplCmd.CmdFunc != TplFunc.CallScene) && mgr.ActiveChannel.ActiveTemplate.HasMembers;
+                e.CanExecute = (tplCmd != null) && (tplCmd.CmdFunc != TplFunc.None) && (tplCmd.CmdFunc != TplFunc.CallScene) && mgr.ActiveChannel.ActiveTemplate.HasMembers;
             }
             e.Handled = true;
         }
@@ -777,7 +777,7 @@ namespace Dali.DcaApp
             if (mgr != null)
             {
                 TplCmd tplCmd = dgTemplates.SelectedItem as TplCmd;
-                if ((tplCmd != null) && (tplCmd.CmdFunc != TplFunc.Undefined))
+                if ((tplCmd != null) && (tplCmd.CmdFunc != TplFunc.None))
                 {
                     // e.Parameter must convert to an Int16 that is a valid index into Groups; that
                     // group is handed to ValidateTplFunc4Group.
@@ -843,7 +843,7 @@ namespace Dali.DcaApp
             if (mgr != null)
             {
                 TplCmd tplCmd = dgTemplates.SelectedItem as TplCmd;
-                e.CanExecute = (tplCmd != null) && (tplCmd.CmdFunc != TplFunc.Undefined) && (tplCmd.CmdFunc != TplFunc.CallScene);
+                e.CanExecute = (tplCmd != null) && (tplCmd.CmdFunc != TplFunc.None) && (tplCmd.CmdFunc != TplFunc.CallScene);
             }
             e.Handled = true;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using System.Windows;
@@ -55,6 +56,11 @@ namespace Dali.DcaApp
           }
         }
       }
+    }
+
+    protected void NotifyPropertyChanged<T>(Expression<Func<T>> theProperty)
+    {
+      NotifyPropertyChanged(((MemberExpression)theProperty.Body).Member.Name);
     }
 
     public virtual void Dispose()

@@ -5,32 +5,6 @@ using System.Windows.Media;
 
 namespace WpfColorPicker.Base
 {
-  [Flags]
-  public enum ColorValueType
-  {
-    None = 0,
-    /// <summary>
-    /// color xy
-    /// </summary>
-    ColorXY = 1 << 0,
-    /// <summary>
-    /// Temperature
-    /// </summary>
-    ColorTemperature = 1 << 1,
-    /// <summary>
-    /// red, green, blue
-    /// </summary>
-    ColorRGB = 1 << 2,
-    /// <summary>
-    /// red, green, blue, white
-    /// </summary>
-    ColorRGBW = 1 << 3,
-    ColorHSV = 1 << 4,
-    ColorHSVW = 1 << 5,
-    ColorXYZ = 1 << 6,
-    NoColor = 0
-  }
-
   public class ColorValue : ICloneable
   {
     public const ColorValueType ALL_COLOR_TYPES = ColorValueType.ColorXY | ColorValueType.ColorTemperature |

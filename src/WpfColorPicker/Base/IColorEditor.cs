@@ -5,6 +5,7 @@ namespace WpfColorPicker.Base
 {
     public enum Panel
     {
+        Unknown = -1,
         ColorTemperaturePanel = 0,
         ColorRGBWPanel = 1,
         ColorXYPanel = 2

@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using WpfColorPicker.Base;
-using WpfColorPicker.Base.ColorSpaces;
+using static WpfColorPicker.Base.ColorSpaces;
 #endregion
 
 namespace WpfColorPicker.Controls

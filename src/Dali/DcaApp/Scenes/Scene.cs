@@ -44,7 +44,7 @@ namespace Dali.DcaApp.Scenes
 		public Scene(DeviceWrapper theDevice, Int32 index)
 			: base(index)
 		{
-			Items = new ObservableCollectionEx<SceneItem>();
+			Items = new AsyncObservableCollection<SceneItem>();
 
 			mDevice = theDevice;
 			KnxSceneNumber = index + 1;

@@ -206,7 +206,6 @@ namespace Dali.DcaApp
 
 namespace Dali.DcaApp.Scenes
 {
-    using Knx.Ets.Sdk.Localization;
     using Knx.Ets.Sdk.Project;
 
     public class SceneItem : ViewModelBase, IColorControl, IPersistent

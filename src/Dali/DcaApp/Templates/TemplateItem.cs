@@ -2,12 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using Knx.Ets.Sdk.Project;
-using Knx.Ets.Sdk.Localization;
-using Knx.Ets.Sdk.Interop;
-using Knx.Ets.Sdk.Interop.Infra;
-using Knx.Ets.Sdk.Interop.Common;
 using Dali.DcaApp.Converters;
-using Dali.DcaApp.Properties;
 using Dali.DcaApp.Scenes;
 using WpfColorPicker.Base;
 

@@ -9,13 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Xml;
-using Dali.Controls;
-using Dali.DaliBus;
-using Dali.DaliBus.DataTypes;
-using Dali.DcaApp.BuildingPart;
-using Dali.DcaApp.ChangePowerOnLevelView;
-using Dali.DcaApp.GradualView;
-using Dali.DcaApp.ViewParts;
 using Dali.Localization;
 using WpfColorPicker.Base;
 
@@ -26,7 +19,7 @@ namespace Dali.DcaApp.Templates {
             mDevice = theDevice;
             mDescription = String.Empty;
             Index = TheIndex;
-            Commands = new ObservableCollectionEx<TplCmd>();
+            Commands = new AsyncObservableCollection<TplCmd>();
             Commands.CollectionChanged += new NotifyCollectionChangedEventHandler(Notify_CollectionChanged);
             Members = new ObservableCollection<ControllerItem>();
             Members.CollectionChanged += new NotifyCollectionChangedEventHandler(Notify_CollectionChanged);

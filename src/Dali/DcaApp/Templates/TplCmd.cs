@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Xml;
 using WpfColorPicker.Base;
-using WpfColorPicker.Base.ColorSpaces;
+using static WpfColorPicker.Base.ColorSpaces;
 
 namespace Dali.DcaApp.Templates
 {
