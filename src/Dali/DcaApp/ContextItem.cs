@@ -117,6 +117,8 @@ namespace Dali.DcaApp
             }
             set
             {
+                var addinData = Project.AddinData[ProjectNotesId] ?? Project.AddinData.Add(ProjectNotesId);
+                addinData.Data = System.Text.Encoding.UTF8.GetBytes(value ?? string.Empty);
             }
         }
         public void ShowAppHelp()

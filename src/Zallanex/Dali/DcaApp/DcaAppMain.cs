@@ -129,6 +129,10 @@ namespace Zallanex.Dali.DcaApp
         private void SetTitle(System.Xml.XmlDocument userConfiguration)
         {
             var node = userConfiguration.SelectSingleNode($"//{AppId}/AppTitle");
+            if (node != null)
+            {
+                Title = node.InnerText;
+            }
         }
 
         /// <summary>
@@ -268,6 +272,8 @@ namespace Zallanex.Dali.DcaApp
                         {
                             DataContext = daliDcaVM
                         };
+                        mDcaContext.View.IsVisibleChanged += DcaPanel_IsVisibleChanged;
+                        mDcaContext.View.Unloaded += DcaPanel_Unloaded;
                         daliDcaVM.ActiveDevice.Initialize(daliDcaVM);
                         return mDcaContext.View;
 
