@@ -500,8 +500,8 @@ namespace Dali.DcaApp
 			NotifyPropertyChanged("GroupIndex");
 			NotifyPropertyChanged("Type");
 			NotifyPropertyChanged("SubType");
-			NotifyPropertyChanged("TypeString");
-			NotifyPropertyChanged("SubTypeString");
+			NotifyPropertyChanged("TypeText");
+			NotifyPropertyChanged("SubTypeText");
 			NotifyPropertyChanged("State");
 			NotifyPropertyChanged("MinValue");
 			NotifyPropertyChanged("ColorPropVisibility");

@@ -1570,7 +1570,7 @@ namespace Dali.DcaApp
                 offset += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeGroup_Status);
             }
 
-            gr_status = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeGroup_Dyn, Group.MAX_GROUP_COUNT);
+            gr_status = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeGroup_Dyn, (ushort)(Group.MAX_GROUP_COUNT + DevECG.MAX_ECG_COUNT));
             if (gr_status.Length != DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeGroup_Dyn)) return;
             offset = 0;
             for (int i = 0; i < Group.MAX_GROUP_COUNT; i++)

@@ -1030,7 +1030,7 @@ namespace Dali.DcaApp
                     }
                     catch (Exception ex)
                     {
-                        (sender as IProgressIndicator).ShowMessageBox(ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                        mgr.Context.View.ShowMessageBox(ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
             }
@@ -1060,7 +1060,7 @@ namespace Dali.DcaApp
             }
             catch (Exception ex)
             {
-                (sender as IProgressIndicator).ShowMessageBox(ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                mgr.Context.View.ShowMessageBox(ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             e.Handled = true;
