@@ -245,7 +245,7 @@ namespace Dali.DcaApp
             bool? success = saveDialog.ShowDialog();
             if (success.HasValue && success.Value && !String.IsNullOrEmpty(saveDialog.FileName))
             {
-                ProgressTask task = new ProgressTask(this.DataContext as DaliDcaVM);
+                ProgressTask task = new ProgressTask((IProgressIndicator)(this.DataContext as ChannelManager).Context.View.DataContext);
                 // Runs off the UI thread. The rows come from the grid passed as the argument, so
                 // whichever list is shown when the command runs is exported.
                 task.DoWork += delegate (object worker, DoWorkEventArgs param)
@@ -304,10 +304,10 @@ namespace Dali.DcaApp
 
         private void CmdDescImport_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            // Nothing happens unless the data context is a DaliDcaVM and the user confirms the
+            // Nothing happens unless the data context is a ChannelManager and the user confirms the
             // overwrite.
-            DaliDcaVM mgr = this.DataContext as DaliDcaVM;
-            if ((mgr != null) && (MessageBox.Show(Window.GetWindow(mgr.ActiveDevice.Context.View), XmlLangDictionary.Get("MSGBOX_DESC_IMPORT", "Current descriptions will be overwritten!\nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK))
+            ChannelManager mgr = this.DataContext as ChannelManager;
+            if ((mgr != null) && (MessageBox.Show(Window.GetWindow(mgr.Context.View), XmlLangDictionary.Get("MSGBOX_DESC_IMPORT", "Current descriptions will be overwritten!\nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK))
             {
                 OpenFileDialog openDialog = new OpenFileDialog();
                 openDialog.Title = XmlLangDictionary.Get("DIALOG_IMPORT_TITLE", "Import");
@@ -317,7 +317,7 @@ namespace Dali.DcaApp
                 if (success.HasValue && success.Value && !String.IsNullOrEmpty(openDialog.FileName))
                 {
 
-                    ProgressTask task = new ProgressTask(this.DataContext as DaliDcaVM);
+                    ProgressTask task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
                     task.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
                         bool asXml = ".xml".Equals(Path.GetExtension(openDialog.FileName), StringComparison.CurrentCultureIgnoreCase);
