@@ -178,6 +178,8 @@ namespace Dali.DcaApp
         {
           comboKnxScene.Items.Add(scene);
         }
+        // The KNX scene binding was read while the list was still empty; read it again now.
+        comboKnxScene.GetBindingExpression(ComboBox.SelectedItemProperty)?.UpdateTarget();
       }
 
       // The same press and move handlers serve grid and tree; the sender decides in
