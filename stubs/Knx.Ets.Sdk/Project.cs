@@ -47,35 +47,23 @@ namespace Knx.Ets.Sdk.Project
         }
     }
 
-    /// <summary>Named byte blocks that an add-in keeps in the project.</summary>
+    /// <summary>Named byte blocks that the add-ins keep in the project.</summary>
     public class AddinDataCollection
     {
-        private readonly Dictionary<string, AddinData> mItems = new Dictionary<string, AddinData>();
+        private readonly Dictionary<string, DeviceBinaryData> mItems = new Dictionary<string, DeviceBinaryData>();
 
         /// <summary>The item of that name, null when missing.</summary>
-        public AddinData this[string name]
+        public DeviceBinaryData this[string name]
         {
             get { return mItems.TryGetValue(name, out var item) ? item : null; }
         }
 
-        public AddinData Add(string name)
+        public DeviceBinaryData Add(string name)
         {
-            var item = new AddinData(name);
+            var item = new DeviceBinaryData(name);
             mItems[name] = item;
             return item;
         }
-    }
-
-    public class AddinData
-    {
-        public AddinData(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
-        public byte[] Data { get; set; }
     }
 
     public class Product
