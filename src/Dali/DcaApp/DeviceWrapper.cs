@@ -257,7 +257,7 @@ namespace Dali.DcaApp
 
             NotifyPropertyChanged("TplCmdCount");
             if ((mTplCmdCount >= MAX_TPL_COMMANDS) != tplcountExceededOld)
-                NotifyPropertyChanged("TemplateCountExceeded");
+                NotifyPropertyChanged("TemplateCountExceeds");
         }
 
         public bool CanRestore

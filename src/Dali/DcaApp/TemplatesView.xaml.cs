@@ -714,21 +714,19 @@ namespace Dali.DcaApp
                                     {
                                         using (DeviceConnection conn = taskMgr.GetConnection(true))
                                         {
-                                            // get all TPL members
-                                            mgr.ActiveChannel.ActiveTemplate.GetMemberBytes();
-
                                             // The command's function becomes the extended
                                             // function, its colour value is converted with
                                             // Utils.ColorToProperty, and its TplIndex is cast to a
-                                            // byte; Target is 0 and MembersHi 0.
-                                            taskMgr.ActiveChannel.SendCommand(new CommandExtProp()
+                                            // byte; Target is 0 and MembersHi 0. With Target 0 the
+                                            // template's members are written before the command.
+                                            taskMgr.ActiveChannel.WriteTemplateTestCommand(conn, worker as IProgressIndicator, new CommandExtProp()
                                             {
                                                 CmdFunc = (DeviceExtCommand)cmd.CmdFunc,
                                                 Target = 0,
                                                 ColorVal = Utils.ColorToProperty(cmd.CmdValue, false),
                                                 Index = (byte)cmd.TplIndex,
                                                 MembersHi = 0
-                                            }, conn);
+                                            });
                                         }
                                     }
                                     catch (Exception ex)
@@ -1021,13 +1019,11 @@ namespace Dali.DcaApp
                 TplCmd cmd = box.DataContext as TplCmd;
                 if (cmd != null)
                 {
-                    // The selection handler is detached while the index is set so that showing the
+                    // The selection handler is detached while the value is set so that showing the
                     // stored value does not write it back to the command; it is re-attached
                     // afterwards.
                     box.SelectionChanged -= this.FadeIn_SelectionChanged;
-                    // TplUtils.CEnum2Index maps the stored CFadeTime to a list position in the
-                    // combo box.
-                    box.SelectedIndex = TplUtils.CEnum2Index(cmd.CmdFadeTime.CFadeTime);
+                    box.SelectedValue = cmd.CmdFadeTime.CFadeTime;
                     box.SelectionChanged += this.FadeIn_SelectionChanged;
                 }
             }
@@ -1046,7 +1042,7 @@ namespace Dali.DcaApp
                 if (cmd != null)
                 {
                     box.SelectionChanged -= this.FadeIn_SelectionChanged;
-                    box.SelectedIndex = TplUtils.VEnum2Index(cmd.CmdFadeTime.VFadeTime);
+                    box.SelectedValue = cmd.CmdFadeTime.VFadeTime;
 
                     // While the list is open, the drag handlers are removed so a click in the list
                     // does not start a row move.
@@ -1064,7 +1060,8 @@ namespace Dali.DcaApp
         private void ComboBox_LostFocus(object sender, RoutedEventArgs e)
         {
             DataGridCell cell = WpfUtils.FindAncestor<DataGridCell>(sender as ComboBox);
-            if (cell != null)
+            // An open drop-down takes the focus to its items; that is no reason to end the edit.
+            if (cell != null && !(sender as ComboBox).IsDropDownOpen)
             {
                 cell.IsEditing = false;
             }

@@ -287,10 +287,11 @@ namespace Dali.DcaApp.Templates
 			{
 				UInt16 x = (UInt16)(TheValues[1] << 8 | TheValues[0]);
 				UInt16 y = (UInt16)(TheValues[3] << 8 | TheValues[2]);
-				mValue.CurrentValue = new XY()
+				mValue.CurrentValue = new YXY()
 				{
 					X = x / 65535.0f,
-					Y = y / 65535.0f,
+					Y2 = y / 65535.0f,
+					Y1 = 1,
 				};
 				mValue.CurrentType = ColorValueType.ColorXY;
 			}
@@ -328,9 +329,9 @@ namespace Dali.DcaApp.Templates
 			{
 				mValue.CurrentValue = new HSB()
 				{
-					H = TheValues[0] / 360.0f,
-					S = TheValues[1] / 100.0f,
-					B = TheValues[2] / 100.0f,
+					H = TheValues[0] / 255.0f,
+					S = TheValues[1] / 255.0f,
+					B = TheValues[2] / 255.0f,
 					W = 0,
 				};
 				mValue.CurrentType = ColorValueType.ColorHSV;
@@ -339,9 +340,9 @@ namespace Dali.DcaApp.Templates
 			{
 				mValue.CurrentValue = new HSB()
 				{
-					H = TheValues[0] / 360.0f,
-					S = TheValues[1] / 100.0f,
-					B = TheValues[2] / 100.0f,
+					H = TheValues[0] / 255.0f,
+					S = TheValues[1] / 255.0f,
+					B = TheValues[2] / 255.0f,
 					W = TheValues[3]
 				};
 				mValue.CurrentType = ColorValueType.ColorHSVW;
