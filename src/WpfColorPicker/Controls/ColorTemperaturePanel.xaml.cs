@@ -46,7 +46,7 @@ namespace WpfColorPicker.Controls
             textInfo.Text = Translator.DoTranslate("CPICK_CTEMP_PANELTEXT", "The background colour of temperature value slider\nis an RGB estimation and does not reflect the real lighting.");
             var image = new BitmapImage();
             image.BeginInit();
-            image.UriSource = new Uri("../Resources/ctemp_380x20.png", UriKind.Relative);
+            image.UriSource = new Uri("pack://application:,,,/Dali.DcaApp;component/WpfColorPicker/Resources/ctemp_380x20.png", UriKind.Absolute);
             image.EndInit();
             imgGradient.Source = image;
             imgGradient.Stretch = System.Windows.Media.Stretch.Fill;
