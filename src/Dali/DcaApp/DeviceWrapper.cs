@@ -1490,7 +1490,7 @@ namespace Dali.DcaApp
                                 var devECG = mDevItems[etsEcg.ShortAddress];
                                 if (devECG.ShortAddress != etsEcg.Index)
                                 {
-                                    Trace.WriteLine(string.Format(XmlLangDictionary.Get("ERR_WRONG_ADR", "Commissioning Error: Wrong ECG short address, expected {0} found {1}"), devECG.ShortAddress, etsEcg.ShortAddress));
+                                    Trace.WriteLine(string.Format(XmlLangDictionary.Get("ERR_WRONG_ADR", "Commissioning Error: Wrong ECG short address, expected {0} found {1}"), devECG.ShortAddress, etsEcg.Index));
                                     if (devECG.ShortAddress == DevECG.UNASSIGNED_ADDR && etsEcg.StateFlag == ECG.CommissioningFlag.PlanUnassign)
                                     {
                                         etsEcg.DeviceEcg = null;
