@@ -600,6 +600,7 @@ namespace Dali.DcaApp
             ChannelManager mgr = (this.DataContext as ChannelManager);
             var tplItem = (dgTemplates.SelectedItem as TplCmd).Clone();
             mgr.ActiveChannel.ActiveTemplate.Commands.Add(tplItem);
+            mgr.ActiveChannel.UpdateTplCmdCount(1, false);
 
             e.Handled = true;
         }
@@ -991,6 +992,7 @@ namespace Dali.DcaApp
             {
                 if (MessageBox.Show(Window.GetWindow(mgr.Context.View), XmlLangDictionary.Get("MSGBOX_TPLCMD_EMPTY", "All template actions will be deleted.\nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
                 {
+                    mgr.ActiveChannel.UpdateTplCmdCount(-mgr.ActiveChannel.ActiveTemplate.Commands.Count, false);
                     mgr.ActiveChannel.ActiveTemplate.Commands.Clear();
                 }
             }
