@@ -158,8 +158,8 @@ namespace EtsHost
         }
 
         /// <summary>
-        /// Writes the firmware (object 0, PID 0x19: version 1.4.0) and, per channel, the 64 entries of the
-        /// ECG tables 0xCB (4 bytes), 0xCC (8 bytes: long address, minimum level, colour temperatures in
+        /// Writes the firmware (object 0, PID 0x19: version 1.4.0) and, per channel, the group status tables
+        /// and the 64 entries of the ECG tables 0xCB (4 bytes), 0xCC (8 bytes: long address, minimum level, colour temperatures in
         /// Kelvin, little-endian) and 0xCD (5 bytes: mode, alarm, DALI value, KNX value, dimming curve).
         /// An empty entry has group and ECG index 0xFF and no long address.
         /// </summary>
@@ -197,6 +197,18 @@ namespace EtsHost
                 lDeviceManagement.WriteProperty(lObject, 0xCB, PropType.Generic04, 1, EcgSlots, lProp, null, default);
                 lDeviceManagement.WriteProperty(lObject, 0xCC, PropType.Generic08, 1, EcgSlots, lStatic, null, default);
                 lDeviceManagement.WriteProperty(lObject, 0xCD, PropType.Generic05, 1, EcgSlots, lStatus, null, default);
+
+                // Status: the group tables 0xD0 (8 bytes), 0xCE (6 bytes, groups then ECGs: operating hours
+                // and switch count, little-endian) and 0xD1 (6 bytes: ECG, converter and failure counts).
+                var lGroupDyn = new byte[(GroupCount + EcgSlots) * 6];
+                lGroupDyn[0] = 120;
+                lGroupDyn[4] = 42;
+                var lGroupFailure = new byte[GroupCount * 6];
+                lGroupFailure[0] = 2;
+                lGroupFailure[2] = 1;
+                lDeviceManagement.WriteProperty(lObject, 0xD0, PropType.Generic08, 1, GroupCount, new byte[GroupCount * 8], null, default);
+                lDeviceManagement.WriteProperty(lObject, 0xCE, PropType.Generic06, 1, GroupCount + EcgSlots, lGroupDyn, null, default);
+                lDeviceManagement.WriteProperty(lObject, 0xD1, PropType.Generic06, 1, GroupCount, lGroupFailure, null, default);
             }
             lDeviceManagement.Dispose();
         }
