@@ -60,15 +60,11 @@ namespace Knx.Ets.Sdk.Network
 
         private readonly Device mDevice;
 
+        /// <summary>The in-memory device answers with or without a connection, so both kinds behave alike.</summary>
         public DeviceManagement(Device device, bool connectionLess)
         {
             mDevice = device;
-            IsConnectionLess = connectionLess;
         }
-
-        public bool IsConnectionLess { get; }
-
-        public bool IsConnected { get; private set; }
 
         public int MaxApduLength { get; } = 254;
 
@@ -76,17 +72,14 @@ namespace Knx.Ets.Sdk.Network
 
         public void Connect()
         {
-            IsConnected = true;
         }
 
         public void Disconnect()
         {
-            IsConnected = false;
         }
 
         public void Dispose()
         {
-            IsConnected = false;
         }
 
         /// <summary>The stand-in device has no access protection: any key is taken.</summary>
