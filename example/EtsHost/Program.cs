@@ -37,10 +37,13 @@ namespace EtsHost
                 return;
             }
 
+            // The panel sizes itself to its parent: a plain container inside the window, not the window itself.
+            var lHostPanel = new System.Windows.Controls.Grid();
+            lHostPanel.Children.Add(lPanel);
             var lWindow = new Window
             {
                 Title = "ETS host example - " + lDevice.Name,
-                Content = lPanel,
+                Content = lHostPanel,
                 Width = 1280,
                 Height = 800
             };
