@@ -67,6 +67,7 @@ namespace Dali.DcaApp
 
             // Treeview ECG Groups
             this.treeViewGroups.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            this.treeViewGroups.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
             this.treeViewGroups.PreviewMouseMove += Ctrl_PreviewMouseMove;
             this.treeViewGroups.DragEnter += TreeViewGroups_DragEnter;
             this.treeViewGroups.DragOver += TreeViewGroups_DragOver;
