@@ -632,6 +632,12 @@ namespace Dali.DcaApp
       // otherwise the entries are configured below.
       if (!e.Handled)
       {
+        // The menu's commands go to the element with keyboard focus: give it to the grid when
+        // nothing inside it has it (an empty grid), so that they reach this view's bindings.
+        if (!dgScenes.IsKeyboardFocusWithin)
+        {
+          dgScenes.Focus();
+        }
         int rowIndex = WpfUtils.GetDataGridRowIndex(dgScenes);
         SceneItem item = dgScenes.SelectedItem as SceneItem;
         // Needs a non-negative row index and a selected SceneItem. Apply settings is enabled for

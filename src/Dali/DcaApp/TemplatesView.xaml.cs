@@ -346,6 +346,13 @@ namespace Dali.DcaApp
                 }));
             }
 
+            // The menu's commands go to the element with keyboard focus: give it to the grid when
+            // nothing inside it has it (an empty grid), so that they reach this view's bindings.
+            if (!this.dgTemplates.IsKeyboardFocusWithin)
+            {
+                this.dgTemplates.Focus();
+            }
+
             // cancel edits to update context menu functionality
             this.dgTemplates.CancelEdit();
             // Leaving the event unhandled lets the context menu open as usual.
@@ -1263,7 +1270,7 @@ namespace Dali.DcaApp
         }
 
         /// <summary>
-        /// Commits the description text to its source when the box loses focus.
+        /// Commits the description text to its source when the box loses keyboard focus.
         /// </summary>
         private void Description_LostFocus(object sender, RoutedEventArgs e)
         {

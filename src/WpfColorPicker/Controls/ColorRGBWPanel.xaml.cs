@@ -223,7 +223,7 @@ namespace WpfColorPicker.Controls
             double rateX = 360.0 / width;
 
             var bitmap = imgGradient.Source as WriteableBitmap;
-            if (bitmap == null)
+            if (bitmap == null || bitmap.PixelWidth != width || bitmap.PixelHeight != height)
             {
                 bitmap = new WriteableBitmap(width, height, 96.0, 96.0, PixelFormats.Bgr32, null);
                 imgGradient.Source = bitmap;
@@ -307,7 +307,7 @@ namespace WpfColorPicker.Controls
             double rateY = 100.0 / height;
 
             var bitmap = imgSaturLight.Source as WriteableBitmap;
-            if (bitmap == null)
+            if (bitmap == null || bitmap.PixelWidth != width || bitmap.PixelHeight != height)
             {
                 bitmap = new WriteableBitmap(width, height, 96.0, 96.0, PixelFormats.Bgr32, null);
                 imgSaturLight.Source = bitmap;
