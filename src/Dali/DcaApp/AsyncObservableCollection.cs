@@ -12,17 +12,12 @@ namespace Dali.DcaApp
     {
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs theArgs)
         {
-            Raise(() => base.OnCollectionChanged(theArgs));
+            UIAction.DoInvoke(() => base.OnCollectionChanged(theArgs));
         }
 
         protected override void OnPropertyChanged(PropertyChangedEventArgs theArgs)
         {
-            Raise(() => base.OnPropertyChanged(theArgs));
-        }
-
-        private void Raise(System.Action theRaise)
-        {
-            UIAction.DoInvoke(theRaise);
+            UIAction.DoInvoke(() => base.OnPropertyChanged(theArgs));
         }
     }
 }
