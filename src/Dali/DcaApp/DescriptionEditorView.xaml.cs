@@ -2,8 +2,8 @@
  * Lets the user edit, clear, import and export the descriptions of a channel's groups or ECGs in a
  * data grid. FillEditableItems copies the chosen list from the ChannelManager in the data context
  * into one ObservableCollection that stays bound to the grid, and records which list is shown in
- * VisibleDescription. Export and import run on a ProgressTask with the grid as argument and pick
- * XML or plain text by file extension. The view stays disabled until the completion handler
+ * VisibleDescription. Export and import run on a ProgressTask with the grid's rows as argument and
+ * pick XML or plain text by file extension. The view stays disabled until the completion handler
  * re-enables it. The enum's Description text names the XML root element, so a file only imports
  * into the same kind of list.
  */
@@ -246,12 +246,13 @@ namespace Dali.DcaApp
             if (success.HasValue && success.Value && !String.IsNullOrEmpty(saveDialog.FileName))
             {
                 ProgressTask task = new ProgressTask((IProgressIndicator)(this.DataContext as ChannelManager).Context.View.DataContext);
-                // Runs off the UI thread. The rows come from the grid passed as the argument, so
-                // whichever list is shown when the command runs is exported.
+                // Runs off the UI thread. The rows come from the grid's ItemsSource, read on the UI
+                // thread and passed as the argument, so whichever list is shown when the command
+                // runs is exported.
                 task.DoWork += delegate (object worker, DoWorkEventArgs param)
                 {
                     bool asXml = ".xml".Equals(Path.GetExtension(saveDialog.FileName), StringComparison.CurrentCultureIgnoreCase);
-                    Collection<ControllerItem> list = (param.Argument as DataGrid).ItemsSource as Collection<ControllerItem>;
+                    Collection<ControllerItem> list = param.Argument as Collection<ControllerItem>;
                     if (asXml)
                     {
                         XmlDocument xml = new XmlDocument();
@@ -296,7 +297,7 @@ namespace Dali.DcaApp
                 task.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(BackgroundWork_Completed);
                 // The view stays disabled until BackgroundWork_Completed, which blocks further
                 // edits and commands while the file is written.
-                task.RunWorkerAsync(dataGrid1);
+                task.RunWorkerAsync(dataGrid1.ItemsSource);
                 this.IsEnabled = false;
             }
             e.Handled = true;
@@ -321,7 +322,7 @@ namespace Dali.DcaApp
                     task.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
                         bool asXml = ".xml".Equals(Path.GetExtension(openDialog.FileName), StringComparison.CurrentCultureIgnoreCase);
-                        Collection<ControllerItem> list = (param.Argument as DataGrid).ItemsSource as Collection<ControllerItem>;
+                        Collection<ControllerItem> list = param.Argument as Collection<ControllerItem>;
                         if (asXml)
                         {
                             XmlDocument xml = new XmlDocument();
@@ -395,7 +396,7 @@ namespace Dali.DcaApp
                         }
                     };
                     task.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    task.RunWorkerAsync(dataGrid1);
+                    task.RunWorkerAsync(dataGrid1.ItemsSource);
                     this.IsEnabled = false;
                 }
             }

@@ -139,7 +139,10 @@ namespace Dali.DcaApp
         this.toolBar.DragEnter     += new DragEventHandler(ToolBar_DragEnter);
         this.mainFooter.DragEnter  += new DragEventHandler(Footer_DragEnter);
 
-        (this.Parent as FrameworkElement).SizeChanged += new SizeChangedEventHandler(MainDialog_SizeChanged);
+        if (this.Parent != null)
+        {
+          (this.Parent as FrameworkElement).SizeChanged += new SizeChangedEventHandler(MainDialog_SizeChanged);
+        }
         this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(MainDialog_IsVisibleChanged);
 
         // The loader starts after the size and visibility handlers are attached; it finishes

@@ -183,18 +183,28 @@ namespace Dali.DcaApp
       }
 
       // The same press and move handlers serve grid and tree; the sender decides in
-      // Ctrl_PreviewMouseMove which drag routine starts.
+      // Ctrl_PreviewMouseMove which drag routine starts. Each handler is removed before it is
+      // added, so a repeated Loaded event leaves exactly one subscription.
+      dgScenes.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
       dgScenes.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+      dgScenes.PreviewMouseMove -= Ctrl_PreviewMouseMove;
       dgScenes.PreviewMouseMove += Ctrl_PreviewMouseMove;
+      dgScenes.DragOver -= DataGrid_DragOver;
       dgScenes.DragOver += DataGrid_DragOver;
+      dgScenes.Drop -= DataGrid_Drop;
       dgScenes.Drop += DataGrid_Drop;
       // Enables or disables the context-menu entries for the clicked row before the menu opens.
+      dgScenes.ContextMenuOpening -= DataGrid_ContextMenuOpening;
       dgScenes.ContextMenuOpening += DataGrid_ContextMenuOpening;
 
+      treeViewItems.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
       treeViewItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+      treeViewItems.PreviewMouseMove -= Ctrl_PreviewMouseMove;
       treeViewItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
       // The tree accepts only SceneItem payloads, which come from rows dragged out of the grid.
+      treeViewItems.DragEnter -= TreeViewItems_DragEnter;
       treeViewItems.DragEnter += TreeViewItems_DragEnter;
+      treeViewItems.Drop -= TreeViewItems_Drop;
       treeViewItems.Drop += TreeViewItems_Drop;
 
       // Called after all routed handlers are attached; the context menu in the XAML refers to the
@@ -868,7 +878,7 @@ namespace Dali.DcaApp
     {
       ChannelManager manager = DataContext as ChannelManager;
       // Download is available while the active channel has scene changes not yet sent.
-      e.CanExecute = manager.ActiveChannel.HasDirtyScene;
+      e.CanExecute = manager != null && manager.ActiveChannel.HasDirtyScene;
       e.Handled = true;
     }
     #endregion
@@ -984,7 +994,7 @@ namespace Dali.DcaApp
     {
       ChannelManager manager = DataContext as ChannelManager;
       // Availability follows the active scene's CanExecute property.
-      e.CanExecute = manager.ActiveChannel.ActiveScene.CanExecute;
+      e.CanExecute = manager != null && manager.ActiveChannel.ActiveScene.CanExecute;
       e.Handled = true;
     }
 
@@ -1028,8 +1038,8 @@ namespace Dali.DcaApp
             {
               try
               {
-                // The control is disabled during the synchronous load and re-enabled in finally,
-                // also when loading or parsing throws.
+                // The control is disabled during the synchronous load and re-enabled in finally;
+                // a file that cannot be read or parsed is reported by the catch below.
                 IsEnabled = false;
 
                 XmlDocument docImport = new XmlDocument();
@@ -1048,6 +1058,10 @@ namespace Dali.DcaApp
                     manager.ActiveChannel.ActiveScene.IsDirty = true;
                   }
                 }
+              }
+              catch (Exception ex)
+              {
+                manager.Context.View.ShowMessageBox(ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
               }
               finally
               {
@@ -1342,8 +1356,10 @@ namespace Dali.DcaApp
       if (theCombo != null)
       {
         // Each value combo box gets open and close handlers when it loads, so drop-down clicks can
-        // be kept from starting row drags.
+        // be kept from starting row drags; removed first, so a box loaded again keeps one of each.
+        theCombo.DropDownOpened -= OnDropDownOpened;
         theCombo.DropDownOpened += OnDropDownOpened;
+        theCombo.DropDownClosed -= OnDropDownClosed;
         theCombo.DropDownClosed += OnDropDownClosed;
       }
     }

@@ -116,6 +116,7 @@ namespace Dali.DcaApp
             this.dgTemplates.PreviewDragEnter -= DataGrid_PreviewDragEnter;
             this.dgTemplates.PreviewDragEnter += DataGrid_PreviewDragEnter;
 
+            this.dgTemplates.ContextMenuOpening -= DataGrid_ContextMenuOpening;
             this.dgTemplates.ContextMenuOpening += DataGrid_ContextMenuOpening;
 
             // None of the Cmd*_Execute and Cmd*_CanExecute handlers below is named in the markup;
@@ -641,7 +642,7 @@ namespace Dali.DcaApp
         private void CmdSortTime_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             ChannelManager mgr = this.DataContext as ChannelManager;
-            e.CanExecute = (mgr.ActiveChannel.ActiveTemplate.Commands.Count > 1);
+            e.CanExecute = (mgr != null) && (mgr.ActiveChannel.ActiveTemplate.Commands.Count > 1);
             e.Handled = true;
         }
 
@@ -654,7 +655,7 @@ namespace Dali.DcaApp
         private void CmdSortFunc_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             ChannelManager mgr = this.DataContext as ChannelManager;
-            e.CanExecute = (mgr.ActiveChannel.ActiveTemplate.Commands.Count > 1);
+            e.CanExecute = (mgr != null) && (mgr.ActiveChannel.ActiveTemplate.Commands.Count > 1);
             e.Handled = true;
         }
 
@@ -883,8 +884,8 @@ namespace Dali.DcaApp
                     // it was.
                     if ((result == true) && (!(string.IsNullOrEmpty(openDialog.FileName))))
                     {
-                        // The finally block re-enables the view even when loading the file throws;
-                        // the exception itself still leaves this method.
+                        // A file that cannot be read or parsed is reported by the catch below; the
+                        // finally block re-enables the view in either case.
                         try
                         {
                             this.IsEnabled = false;
@@ -900,6 +901,10 @@ namespace Dali.DcaApp
                                 // on the device.
                                 mgr.ActiveChannel.ActiveTemplate.IsDirty = true;
                             }
+                        }
+                        catch (Exception ex)
+                        {
+                            mgr.Context.View.ShowMessageBox(ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                         finally
                         {
@@ -976,14 +981,14 @@ namespace Dali.DcaApp
         }
 
         /// <summary>
-        /// Export is enabled only when the template has more than one command.
+        /// Export is enabled when the template has at least one command.
         /// </summary>
         private void CmdExport_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                e.CanExecute = (mgr.ActiveChannel.ActiveTemplate.Commands.Count > 1);
+                e.CanExecute = (mgr.ActiveChannel.ActiveTemplate.Commands.Count > 0);
             }
             e.Handled = true;
         }
@@ -1054,8 +1059,11 @@ namespace Dali.DcaApp
                     box.SelectedValue = cmd.CmdFadeTime.VFadeTime;
 
                     // While the list is open, the drag handlers are removed so a click in the list
-                    // does not start a row move.
+                    // does not start a row move; removed first, so a box loaded again keeps one of
+                    // each.
+                    box.DropDownOpened -= OnDropDownOpened;
                     box.DropDownOpened += OnDropDownOpened;
+                    box.DropDownClosed -= OnDropDownClosed;
                     box.DropDownClosed += OnDropDownClosed;
 
                     box.SelectionChanged += this.FadeIn_SelectionChanged;

@@ -58,32 +58,53 @@ namespace Dali.DcaApp
             {
                 this.DataContext = ((this.Parent as MainDialog).DataContext as DaliDcaVM).ActiveDevice;
             }
+            // Each handler is removed before it is added, so a repeated Loaded event (the view is
+            // shown again) leaves exactly one subscription and a drop is not handled twice.
             // ECG dragging/dropping
+            this.dataGrid1.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
             this.dataGrid1.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            this.dataGrid1.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             this.dataGrid1.PreviewMouseMove += Ctrl_PreviewMouseMove;
+            this.dataGrid1.DragOver -= DataGrid_DragOver;
             this.dataGrid1.DragOver += DataGrid_DragOver;
+            this.dataGrid1.Drop -= DataGrid_Drop;
             this.dataGrid1.Drop += DataGrid_Drop;
+            this.dataGrid1.ContextMenuOpening -= DataGrid1_ContextMenuOpening;
             this.dataGrid1.ContextMenuOpening += DataGrid1_ContextMenuOpening;
 
             // Treeview ECG Groups
+            this.treeViewGroups.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
             this.treeViewGroups.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            this.treeViewGroups.PreviewMouseRightButtonDown -= TreeViewDeviceItems_PreviewMouseRightButtonDown;
             this.treeViewGroups.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
+            this.treeViewGroups.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             this.treeViewGroups.PreviewMouseMove += Ctrl_PreviewMouseMove;
+            this.treeViewGroups.DragEnter -= TreeViewGroups_DragEnter;
             this.treeViewGroups.DragEnter += TreeViewGroups_DragEnter;
+            this.treeViewGroups.DragOver -= TreeViewGroups_DragOver;
             this.treeViewGroups.DragOver += TreeViewGroups_DragOver;
+            this.treeViewGroups.Drop -= TreeViewGroups_Drop;
             this.treeViewGroups.Drop += TreeViewGroups_Drop;
 
             // Treeview Unassigned ECGs
+            this.treeViewDeviceItems.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
             this.treeViewDeviceItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            this.treeViewDeviceItems.PreviewMouseRightButtonDown -= TreeViewDeviceItems_PreviewMouseRightButtonDown;
             this.treeViewDeviceItems.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
+            this.treeViewDeviceItems.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             this.treeViewDeviceItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
+            this.treeViewDeviceItems.DragEnter -= TreeViewDeviceItems_DragEnter;
             this.treeViewDeviceItems.DragEnter += TreeViewDeviceItems_DragEnter;
+            this.treeViewDeviceItems.DragOver -= TreeViewDeviceItems_DragOver;
             this.treeViewDeviceItems.DragOver += TreeViewDeviceItems_DragOver;
+            this.treeViewDeviceItems.Drop -= TreeViewDeviceItems_Drop;
             this.treeViewDeviceItems.Drop += TreeViewDeviceItems_Drop;
+            this.treeViewDeviceItems.ContextMenuOpening -= TreeViewDeviceItems_ContextMenuOpening;
             this.treeViewDeviceItems.ContextMenuOpening += TreeViewDeviceItems_ContextMenuOpening;
 
             // auto blink
             this.cbAutoBlink.SelectedIndex = 0;
+            this.cbAutoBlink.SelectionChanged -= CbAutoBlink_SelectionChanged;
             this.cbAutoBlink.SelectionChanged += CbAutoBlink_SelectionChanged;
 
             Command.RegisterBindings(this);
@@ -660,7 +681,7 @@ namespace Dali.DcaApp
                     var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
                     oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
-                        (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_RESTORE", "Replacing device data"));
+                        (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_REPLACE", "Replacing device data"));
                         mgr.ActiveChannel.EasyReplace(worker as IProgressIndicator);
                     };
                     oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);

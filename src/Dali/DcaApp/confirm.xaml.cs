@@ -41,11 +41,11 @@ namespace Dali.DcaApp
             checkDeleteShortAdr.IsChecked = false;
             checkTakeOver.IsChecked = false;
 
-            // Fills the selector only once, and only with a context. The items are the channel's
-            // groups in order, then singles, then unassigned, so GroupAssignNumber can map index i
-            // to i+1 for every entry but the last. Selecting the last entry makes unassigned the
-            // default.
-            if ((comboGroupSelector.Items.Count == 0) && (DataContext != null))
+            // Fills the selector only once, and only with a ChannelManager context. The items are
+            // the channel's groups in order, then singles, then unassigned, so GroupAssignNumber
+            // can map index i to i+1 for every entry but the last. Selecting the last entry makes
+            // unassigned the default.
+            if ((comboGroupSelector.Items.Count == 0) && (DataContext is ChannelManager))
             {
                 foreach (Group grp in (DataContext as ChannelManager).ActiveChannel.Groups)
                 {
