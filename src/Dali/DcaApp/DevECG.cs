@@ -155,7 +155,7 @@ namespace Dali.DcaApp
 					int iconIdx = (Type & 0x0f);
 					if (IsEmergencyLight)
 					{
-						if ((SubType & (int)SubTypeFlags.NonSwitchable) == 0x00)
+						if ((SubType & (int)SubTypeFlags.NonSwitchable) != 0x00)
 						{
 							iconIdx = 81;
 						}
@@ -177,7 +177,7 @@ namespace Dali.DcaApp
 		{
 			get
 			{
-				return mDeviceState > 0x00 && mDeviceState < DeviceStates.Lifetime;
+				return (mDeviceState & (DeviceStates.ErrorLamp | DeviceStates.ErrorECG | DeviceStates.ErrorConverter)) != 0;
 			}
 		}
 
@@ -359,7 +359,7 @@ namespace Dali.DcaApp
 						if ((varStype & (int)SubTypeFlags.TC) != 0) { fmt = fmt + ",TC"; }
 						if ((varStype & (int)SubTypeFlags.PC) != 0) { fmt = fmt + ",PC"; }
 						if ((varStype & (int)SubTypeFlags.RGBW) != 0) { fmt = fmt + ",RGBW"; }
-						fmt = fmt.Substring(1);
+						fmt = fmt.TrimStart(',');
 					}
 				}
 				else if (varType == (int)LampType.Emergency)
