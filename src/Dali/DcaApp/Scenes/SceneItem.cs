@@ -536,7 +536,6 @@ namespace Dali.DcaApp.Scenes
             if (mItem != null)
             {
                 mItem.PropertyChanged -= new PropertyChangedEventHandler(ItemPropertyChanged);
-                mItem.Dispose();
                 mItem = null;
             }
             base.Dispose();
