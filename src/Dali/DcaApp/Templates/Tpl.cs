@@ -72,11 +72,11 @@ namespace Dali.DcaApp.Templates {
                 return((mDevice != null) && (this == mDevice.ActiveTemplate));
             }
             set {
-                NotifyPropertyChanged("IsActive");
-                NotifyPropertyChanged("DisplayName");
-                NotifyPropertyChanged("Mode");
-                NotifyPropertyChanged("IsDirty");
-                NotifyPropertyChanged("Item[,]");
+                base.NotifyPropertyChanged("IsActive");
+                base.NotifyPropertyChanged("DisplayName");
+                base.NotifyPropertyChanged("Mode");
+                base.NotifyPropertyChanged("IsDirty");
+                base.NotifyPropertyChanged("Item[,]");
             }
         }
 
@@ -88,7 +88,7 @@ namespace Dali.DcaApp.Templates {
                     mIsDirty = value;
                     if(mIsDirty)
                         mDevice.HasDirtyTemplate = true;
-                    NotifyPropertyChanged();
+                    base.NotifyPropertyChanged();
                 }
             }
         }
@@ -345,8 +345,9 @@ namespace Dali.DcaApp.Templates {
                 theDevice.UpdateTplCmdCount(-cmdCount, false);
 
                 XmlAttribute xmlMode = element.Attributes["mode"];
-                if (xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value)) {
-                    Mode = (TplMode)Enum.Parse(typeof(TplMode), xmlMode.Value, true);
+                TplMode mode;
+                if (xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value) && Enum.TryParse(xmlMode.Value, true, out mode)) {
+                    Mode = mode;
                 }
                 xmlMode = element.Attributes["description"];
                 if(xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value)) {
@@ -369,7 +370,7 @@ namespace Dali.DcaApp.Templates {
                                         if(xmlAttr != null && !String.IsNullOrEmpty(xmlAttr.Value)) {
                                             if(xmlAttr.Value.EndsWith("Group", StringComparison.CurrentCultureIgnoreCase) && TheIndex < Group.MAX_GROUP_COUNT) {
                                                 Members.Add(theDevice.Groups[TheIndex]);
-                                            } else if (TheIndex < DevECG.MAX_ECG_COUNT) {
+                                            } else if (!xmlAttr.Value.EndsWith("Group", StringComparison.CurrentCultureIgnoreCase) && TheIndex < DevECG.MAX_ECG_COUNT) {
                                                 Members.Add(theDevice.ECGs[TheIndex]);
                                             }
                                         }
@@ -380,8 +381,8 @@ namespace Dali.DcaApp.Templates {
                             if (xmlWrapChild.HasChildNodes) {
                                 foreach (XmlElement xmlCmd in xmlWrapChild.SelectNodes("TplCmd")) {
                                     var xmlAttr = xmlCmd.Attributes["func"];
-                                    if (xmlAttr != null && !String.IsNullOrEmpty(xmlAttr.Value) && !theDevice.TemplateCountExceeds) {
-                                        TplFunc func = (TplFunc)Enum.Parse(typeof(TplFunc), xmlAttr.Value, true);
+                                    TplFunc func;
+                                    if (xmlAttr != null && !String.IsNullOrEmpty(xmlAttr.Value) && Enum.TryParse(xmlAttr.Value, true, out func) && !theDevice.TemplateCountExceeds) {
                                         var tplCmd = new TplCmd(this, func);
                                         tplCmd.InitWithXml(theDevice, xmlCmd);
                                         Commands.Add(tplCmd);
@@ -425,7 +426,7 @@ namespace Dali.DcaApp.Templates {
                 if (command.CmdFunc == TplFunc.ColourTemp) {
                     _line.Append(command.CmdValue.Temperature).Append(";0;0;0;");
                 } else if (command.CmdValue.CurrentType == ColorValueType.ColorXY) {
-                    _line.Append(command.CmdValue.XY.X).Append(';').Append(command.CmdValue.XY.Y2).Append(command.CmdValue.XY.Y1).Append(";0;");
+                    _line.Append(command.CmdValue.XY.X).Append(';').Append(command.CmdValue.XY.Y2).Append(';').Append(command.CmdValue.XY.Y1).Append(";0;");
                 } else if (command.CmdFunc == TplFunc.ColourRGBW) {
                     _line.Append(command.CmdValue.RGBW.R).Append(';').Append(command.CmdValue.RGBW.G).Append(';').Append(command.CmdValue.RGBW.B).Append(';').Append(command.CmdValue.RGBW.W).Append(';');
                 } else if (command.CmdFunc == TplFunc.ColourRGB) {
@@ -470,6 +471,7 @@ namespace Dali.DcaApp.Templates {
         public override string ToString() {
             return(Name);
         }
+        // Every notice marks the template dirty; IsDirty and IsActive notify through the base, as they are no template data.
         protected override void NotifyPropertyChanged([CallerMemberName] String thePropertyName = "") {
             IsDirty = true;
             base.NotifyPropertyChanged(thePropertyName);
@@ -481,7 +483,7 @@ namespace Dali.DcaApp.Templates {
                     NotifyPropertyChanged("ShowHasItems");
                     NotifyPropertyChanged("HasCommands");
                 }
-            } else if(e.Action == NotifyCollectionChangedAction.Remove) {
+            } else if(e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset) {
                 if(Commands.Count == 0) {
                     NotifyPropertyChanged("ShowHasItems");
                     NotifyPropertyChanged("HasCommands");

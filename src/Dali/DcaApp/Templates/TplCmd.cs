@@ -142,6 +142,7 @@ namespace Dali.DcaApp.Templates
 					if (value != mValue.ScaleVal + 1)
 					{
 						if (value > 16) value = 16;
+						else if (value < 1) value = 1;
 						mValue.ScaleVal = (byte)(value - 1);
 						NotifyPropertyChanged();
 					}
