@@ -60,8 +60,13 @@ namespace Dali.DcaApp.Tests
             Assert.True(lFirmware.HasGroupPreAssign);
             Assert.False(lFirmware.HasSingleEcg);
 
+            Assert.Equal(DeviceConnection.ByteCount(PropertyType.PropertyHawkFirmware), DeviceConnection.ByteCountTotal(PropertyType.PropertyHawkFirmware));
+            Assert.Equal(DeviceConnection.ByteCount(PropertyType.PropertyFirmware), DeviceConnection.ByteCountTotal(PropertyType.PropertyFirmware));
+
             lFirmware.buildFromArray(new byte[] { 2, 2, 0 });
             Assert.True(lFirmware.HasSingleEcg);
+            Assert.True(lFirmware.HasGroupPreAssign);
+            lFirmware.buildFromArray(new byte[] { 1, 3, 0 });
             Assert.False(lFirmware.HasGroupPreAssign);
             lFirmware.Reset();
             Assert.False(lFirmware.IsValid);

@@ -32,6 +32,8 @@ namespace Dali.DcaApp.Tests
             lMap.Clear();
             lName.Value = "Cellar";
             Assert.Null(lChanged);
+            lMap["ColourRGB"] = lName;
+            Assert.Same(lName, lMap["colourrgb"]);
 
             Assert.Contains("Type", ETSParameters.GetEffectedProperties(ETSParameters.NORM_PARAM_ECGTYPE));
             Assert.Contains("InitColor", ETSParameters.GetEffectedProperties(ETSParameters.NORM_PARAM_COLORRGB));
@@ -55,6 +57,12 @@ namespace Dali.DcaApp.Tests
             lTemplate.Mode = (byte)TplMode.Enabled;
             Assert.Equal(0x43, lTemplate.MM);
             Assert.Equal(59, lTemplate.Minute);
+
+            lTemplate.Overwritable = true;
+            lTemplate.Minute = 30;
+            Assert.True(lTemplate.Overwritable);
+            Assert.Equal(30, lTemplate.Minute);
+            Assert.Equal(1, lTemplate.Mode);
         }
 
         [Fact]

@@ -249,10 +249,16 @@ namespace Dali.DcaApp
                 }
                 if (TheConnection != null)
                 {
-                    mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
-                    if (doClose)
+                    try
                     {
-                        TheConnection.Dispose();
+                        mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
+                    }
+                    finally
+                    {
+                        if (doClose)
+                        {
+                            TheConnection.Dispose();
+                        }
                     }
                 }
             }
@@ -496,7 +502,7 @@ namespace Dali.DcaApp
                     Trace.WriteLine("ERROR retrieving module parameter: " + moduleInstance.ModuleDef.Name);
                 }
             }
-            mIsBusy = false;
+            IsBusy = false;
         }
         #region Data write-back to ETS
 

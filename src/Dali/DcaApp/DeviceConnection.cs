@@ -120,8 +120,8 @@ namespace Dali.DcaApp
 		{
 			switch (theType)
 			{
-				case PropertyType.PropertyFirmware: return 3;
-				case PropertyType.PropertyHawkFirmware: return 2;
+				case PropertyType.PropertyFirmware: return 2;
+				case PropertyType.PropertyHawkFirmware: return 3;
 				case PropertyType.PropertyTypeEVG_Prop: return (DevECG.MAX_ECG_COUNT * ByteCount(theType));
 				case PropertyType.PropertyTypeEVG_Static: return (DevECG.MAX_ECG_COUNT * ByteCount(theType));
 				case PropertyType.PropertyTypeEVG_Status: return (DevECG.MAX_ECG_COUNT * ByteCount(theType));

@@ -747,13 +747,13 @@ namespace Dali.DcaApp
             try
             {
                 IsBusy = true;
-                while (results == null || (results[0] != 0xFF && results[0] != 0x00))
+                while (results == null || results.Length == 0 || (results[0] != 0xFF && results[0] != 0x00))
                 {
                     theProgressIndicator.ShowProgress(completion);
                     completion += 5;
                     System.Threading.Thread.Sleep(sleepTime);
                     results = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeCommand, 1);
-                    if (!string.IsNullOrEmpty(theMessage))
+                    if (!string.IsNullOrEmpty(theMessage) && results != null && results.Length >= 3)
                     {
                         theProgressIndicator.ShowProgress(completion, string.Format(theMessage, results[1].ToString(), results[2].ToString()));
                     }
@@ -789,13 +789,13 @@ namespace Dali.DcaApp
             try
             {
                 IsBusy = true;
-                while (extResults == null || (extResults[0] != 0xFF && extResults[0] != 0x00))
+                while (extResults == null || extResults.Length == 0 || (extResults[0] != 0xFF && extResults[0] != 0x00))
                 {
                     theProgressIndicator.ShowProgress(completion);
                     completion += 5;
                     System.Threading.Thread.Sleep(2000);
                     extResults = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeExtCommand, 1);
-                    if (!string.IsNullOrEmpty(theMessage))
+                    if (!string.IsNullOrEmpty(theMessage) && extResults != null && extResults.Length >= 3)
                     {
                         theProgressIndicator.ShowProgress(completion, string.Format(theMessage, extResults[1].ToString(), extResults[2].ToString()));
                     }
@@ -1099,6 +1099,7 @@ namespace Dali.DcaApp
                     }
                 });
                 int cmdTarget = -1;
+                int cmdCount = 0;
                 ushort pos = 1;
                 while (pos <= MAX_TPL_COMMANDS)
                 {
@@ -1107,7 +1108,7 @@ namespace Dali.DcaApp
                     if (bytesColourCEvent == null || bytesColourCEvent.Length != DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)) break;
                     int _idx = bytesColourCEvent[0];
                     byte cmd = bytesColourCEvent[1];
-                    if (_idx > MAX_TEMPLATES) break;
+                    if (_idx >= MAX_TEMPLATES) break;
                     if (cmd == 0 || cmd > 17)
                     {
                         // New template, but no command
@@ -1124,6 +1125,7 @@ namespace Dali.DcaApp
                     {
                         mTemplateItems[_idx].Commands.Add(_cmd);
                     });
+                    ++cmdCount;
                     if (cmdTarget != _idx)
                     {
                         Templates.TplMode mode;
@@ -1146,7 +1148,7 @@ namespace Dali.DcaApp
                     {
                         mTemplateItems[i].SetMembers(bytesColourC_Assign, i);
                     }
-                    UpdateTplCmdCount(pos, true);
+                    UpdateTplCmdCount(cmdCount, true);
                 });
                 return;
             }
@@ -1172,7 +1174,7 @@ namespace Dali.DcaApp
             if (connection == null) return false;
             bool ret = false;
             bool _isBusy = IsBusy;
-            IsBusy = _isBusy;
+            IsBusy = true;
             try
             {
                 Trace.Enter("WriteTemplates");
@@ -1186,7 +1188,7 @@ namespace Dali.DcaApp
                         if (tpl.Commands.Count > 0)
                             tmpCommands.AddRange(tpl.Commands);
                     }
-                    int cmdCount = tmpCommands.Count + 1;
+                    int cmdCount = Math.Min(tmpCommands.Count + 1, (int)MAX_TPL_COMMANDS);
                     var bytesCmdTable = new byte[cmdCount * (int)DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)];
                     if (cmdCount > 1)
                     {
@@ -1211,7 +1213,7 @@ namespace Dali.DcaApp
 
                         }
                     }
-                    if (cmdCount <= MAX_TPL_COMMANDS)
+                    if (tmpCommands.Count < MAX_TPL_COMMANDS)
                     {
                         int endOffset = bytesCmdTable.Length - 10;
                         while (endOffset < bytesCmdTable.Length)
@@ -1333,7 +1335,7 @@ namespace Dali.DcaApp
         {
             string msgFunc = string.Empty;
             bool ret = true;
-            foreach (var tpl in mTemplateItems)
+            foreach (var tpl in Templates)
             {
                 WpfColorPicker.Base.ColorValueType wantsType = WpfColorPicker.Base.ColorValueType.NoColor;
                 WpfColorPicker.Base.ColorValueType supportedType = WpfColorPicker.Base.ColorValueType.NoColor;

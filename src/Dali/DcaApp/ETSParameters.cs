@@ -290,7 +290,7 @@ namespace Dali.DcaApp
                 set
                 {
                     HM = (byte)((HM & 0x1F) + ((value << 2) & 0xE0));
-                    MM = (byte)((MM & 0xC0) + (value & 0x07));
+                    MM = (byte)((MM & 0xE0) + (value & 0x07));
                 }
             }
 
@@ -553,7 +553,7 @@ namespace Dali.DcaApp
         public ParameterInstanceRef Add(string theName, ParameterInstanceRef theParameter)
         {
             ParameterInstanceRef _fnd = null;
-            String _lName = string.IsNullOrEmpty(theName) ? Utils.ExtractParamName(theParameter) : theName;
+            String _lName = string.IsNullOrEmpty(theName) ? Utils.ExtractParamName(theParameter) : theName.ToLower();
 
             if (mPropertyMap.ContainsKey(_lName))
             {

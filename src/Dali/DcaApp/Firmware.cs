@@ -62,7 +62,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                return IsValid && (Main >= 1 && !(Middle < 4));
+                return IsValid && (Main > 1 || (Main >= 1 && !(Middle < 4)));
             }
         }
 

@@ -95,6 +95,7 @@ namespace Dali.DcaApp
                         if (ex is NotSupportedException)
                         {
                             mDeviceManagement.Disconnect();
+                            mDeviceManagement.Dispose();
                             mDeviceManagement = Device.ParentProject.Root.CreateDeviceManagement(Device, false);
                             IsConnectionLess = false;
                         }
@@ -117,8 +118,9 @@ namespace Dali.DcaApp
                                     mDeviceManagement.MaxUsedApduLength = (int)bufferSize2;
                                 }
                             }
-                            catch (UnauthorizedAccessException)
+                            catch (UnauthorizedAccessException authEx)
                             {
+                                ex = authEx;
                                 --retryCount;
                                 continue;
                             }

@@ -76,6 +76,8 @@ namespace Dali.DcaApp
       switch (Type.GetTypeCode(theType))
       {
         case TypeCode.SByte:
+          return (sbyte)theValue[0];
+
         case TypeCode.Byte:
           return theValue[0];
 
@@ -126,7 +128,7 @@ namespace Dali.DcaApp
     {
       if (theParameter != null && theParameter.Value.IsNumeric())
       {
-        theParameter.Value = SetNumericBytes(theParameter.Value.GetType(), theBytes);
+        theParameter.Value = SetNumericBytes(theParameter.Value.GetType(), theBytes) ?? theParameter.Value;
       }
     }
 
@@ -138,7 +140,7 @@ namespace Dali.DcaApp
 
       IntPtr ptr = Marshal.AllocHGlobal(n);
 
-      Marshal.StructureToPtr(theObject, ptr, true);
+      Marshal.StructureToPtr(theObject, ptr, false);
 
       Marshal.Copy(ptr, arr, 0, n);
 
@@ -151,9 +153,15 @@ namespace Dali.DcaApp
     {
       int lSize = Marshal.SizeOf(theObject);
       IntPtr intPtr = Marshal.AllocHGlobal(lSize);
-      Marshal.Copy(theBuffer, 0, intPtr, lSize);
-      theObject = Marshal.PtrToStructure(intPtr, theObject.GetType());
-      Marshal.FreeHGlobal(intPtr);
+      try
+      {
+        Marshal.Copy(theBuffer, 0, intPtr, lSize);
+        theObject = Marshal.PtrToStructure(intPtr, theObject.GetType());
+      }
+      finally
+      {
+        Marshal.FreeHGlobal(intPtr);
+      }
     }
 
     public static T ToStructure<T>(this byte[] theBuffer)
@@ -215,7 +223,7 @@ namespace Dali.DcaApp
         }
       }
 
-      return (T)lResult;
+      return (lResult != null) ? (T)lResult : default(T);
     }
 
     public static ETSParameters.ColorProp ColorToProperty(ColorValue theValue, bool isNoScale = false)
