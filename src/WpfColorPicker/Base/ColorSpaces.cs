@@ -188,8 +188,8 @@ namespace WpfColorPicker.Base
 		}
 
 		/// <summary>
-		/// Converts HSB to HSL with L = B(2 - S)/2 and S = B·S / (1 - |2L - 1|); the hue is shared.
-		/// Example: S 0.5 and B 0.8 give L 0.6 and S 0.4 / 0.8 = 0.5.
+		/// Converts HSB to HSL with L = B(2 - S)/2 and S = B·S / (1 - |2L - 1|), or S 0 where L is 0
+		/// or 1; the hue is shared. Example: S 0.5 and B 0.8 give L 0.6 and S 0.4 / 0.8 = 0.5.
 		/// </summary>
 		public static HSL HSB_ToHSL(HSB theItem)
 		{
@@ -197,13 +197,13 @@ namespace WpfColorPicker.Base
 			hsl.H = theItem.H;
 			hsl.S = 0;
 			hsl.L = 0.5f * theItem.B * (2f - theItem.S);
-			hsl.S = theItem.B * theItem.S / (1f - Math.Abs(2f * hsl.L - 1f));
+			hsl.S = (double)hsl.L == 0.0 || (double)hsl.L == 1.0 ? 0.0f : theItem.B * theItem.S / (1f - Math.Abs(2f * hsl.L - 1f));
 			return hsl;
 		}
 
 		/// <summary>
-		/// Inverts HSB_ToHSL with B = L + S·min(L, 1 - L) and S = 2(1 - L/B). Example: L 0.6 and S
-		/// 0.5 give B 0.8 and S 0.5, which recovers the HSB_ToHSL example.
+		/// Inverts HSB_ToHSL with B = L + S·min(L, 1 - L) and S = 2(1 - L/B), or S 0 where B is 0.
+		/// Example: L 0.6 and S 0.5 give B 0.8 and S 0.5, which recovers the HSB_ToHSL example.
 		/// </summary>
 		public static HSB HSL_ToHSB(HSL theItem)
 		{
@@ -211,7 +211,7 @@ namespace WpfColorPicker.Base
 			hsb.H = theItem.H;
 			hsb.S = 0.0f;
 			hsb.B = theItem.L + 0.5f * theItem.S * (1f - Math.Abs(2f * theItem.L - 1f));
-			hsb.S = 2f * (1f - theItem.L / hsb.B);
+			hsb.S = (double)hsb.B == 0.0 ? 0.0f : 2f * (1f - theItem.L / hsb.B);
 			return hsb;
 		}
 
@@ -581,12 +581,15 @@ namespace WpfColorPicker.Base
 					theItem.H = hue / 6f;
 				}
 				else
-					theItem.S = theItem.L = 0.0f;
+				{
+					theItem.S = 0.0f;
+					theItem.L = max;
+				}
 			}
 
 			/// <summary>
 			/// q is the top of the channel range and p = 2L - q is the bottom. Each channel samples
-			/// Hue2Rgb at the hue shifted by +1/3, 0 and -1/3.
+			/// Hue2Rgb at the hue shifted by +1/3, 0 and -1/3. A saturation of 0 gives the grey at L.
 			/// </summary>
 			internal static System.Windows.Media.Color ToColor(ColorSpaces.HSL theItem)
 			{
@@ -594,7 +597,7 @@ namespace WpfColorPicker.Base
 				float green;
 				float blue;
 				if (FloatExtension.NearBy(theItem.S, 0f))
-					red = green = blue = 1f;
+					red = green = blue = theItem.L;
 				else
 				{
 					float q = (double)theItem.L < 0.5 ? theItem.L * (1f + theItem.S) : theItem.L + theItem.S - theItem.L * theItem.S;
@@ -1251,13 +1254,16 @@ namespace WpfColorPicker.Base
 				this.Y = theY;
 			}
 
+			/// <summary>
+			/// Builds the same XYZ as the overload below; Z takes the X it sets, clamped to 1.
+			/// </summary>
 			public ColorSpaces.XYZ ToXYZ()
 			{
 				return new ColorSpaces.XYZ()
 				{
 					Y = 1f,
 					X = (double)this.mY == 0.0 ? ((double)this.mX == 0.0 ? 0.0f : 1f) : this.mX / this.mY,
-					Z = (double)this.mX == 0.0 ? 0.0f : this.X / this.mX - this.X - this.Y
+					Z = (double)this.mX == 0.0 ? 0.0f : ColorSpaces.Min(this.mX / this.mY, 1f) * (1f - this.mX) / this.mX - 1f
 				};
 			}
 

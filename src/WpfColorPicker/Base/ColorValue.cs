@@ -416,12 +416,13 @@ namespace WpfColorPicker.Base
     {
       if (theOther == null) return false;
       return mCurrentType == theOther.mCurrentType && mSupportedTypes == theOther.mSupportedTypes
-             && mRGBW == theOther.mRGBW && mYXY == theOther.mYXY && ScaleVal == theOther.ScaleVal && Temperature == theOther.Temperature;
+             && mRGBW == theOther.mRGBW && mYXY == theOther.mYXY && mXYZ == theOther.mXYZ && mHSV.Equals(theOther.mHSV) && mHSV.W == theOther.mHSV.W
+             && ScaleVal == theOther.ScaleVal && Temperature == theOther.Temperature;
     }
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return (int)mCurrentType ^ ((int)mSupportedTypes << 8);
     }
 
     public override String ToString()
@@ -501,7 +502,7 @@ namespace WpfColorPicker.Base
       else if (CurrentType == ColorValueType.ColorXY || CurrentType == ColorValueType.ColorXYZ)
       {
         float _x, _y, _z;
-        if (float.TryParse(theParts[0].Replace(',', '.'), NumberStyles.Float, NumberFormatInfo.InvariantInfo, out _x) &&
+        if (theParts.Length > 1 && float.TryParse(theParts[0].Replace(',', '.'), NumberStyles.Float, NumberFormatInfo.InvariantInfo, out _x) &&
             float.TryParse(theParts[1].Replace(',', '.'), NumberStyles.Float, NumberFormatInfo.InvariantInfo, out _y))
         {
           if (theParts.Length > 2 &&
@@ -526,6 +527,8 @@ namespace WpfColorPicker.Base
             mYXY.X = _x;
             mYXY.Y2 = _y;
             mYXY.Y1 = 1;
+            if (CurrentType == ColorValueType.ColorXYZ)
+              mYXY.ToXYZ(ref mXYZ);
           }
 
         }
