@@ -27,11 +27,6 @@ namespace WpfColorPicker.Controls
             Loaded += ColorRGBWPanel_Loaded;
             Unloaded += ColorRGBWPanel_Unloaded;
             SizeChanged += ColorRGBWPanel_SizeChanged;
-
-            // Subscribe to events
-            brdSaturLight.MouseDown += SaturLight_MouseDown;
-            brdSaturLight.MouseMove += SaturLight_MouseMove;
-            brdSaturLight.MouseUp += SaturLight_MouseUp;
         }
         #endregion
 
@@ -122,17 +117,18 @@ namespace WpfColorPicker.Controls
 
         void ColorRGBWPanel_Loaded(object sender, RoutedEventArgs e)
         {
-            sliderHue.Value = Math.Round(mHSB.H * 359.0);
+            sliderHue.Value = Math.Round(mHSB.H * 360.0);
             sliderSat.Value = Math.Round(mHSB.S * 100.0);
             sliderLight.Value = Math.Round(mHSB.B * 100.0);
+
+            // Subscribe to events
+            brdSaturLight.MouseDown += SaturLight_MouseDown;
+            brdSaturLight.MouseMove += SaturLight_MouseMove;
+            brdSaturLight.MouseUp += SaturLight_MouseUp;
         }
 
         void ColorRGBWPanel_Unloaded(object sender, RoutedEventArgs e)
         {
-            Loaded -= ColorRGBWPanel_Loaded;
-            Unloaded -= ColorRGBWPanel_Unloaded;
-            SizeChanged -= ColorRGBWPanel_SizeChanged;
-
             brdSaturLight.MouseDown -= SaturLight_MouseDown;
             brdSaturLight.MouseMove -= SaturLight_MouseMove;
             brdSaturLight.MouseUp -= SaturLight_MouseUp;
@@ -366,7 +362,7 @@ namespace WpfColorPicker.Controls
                 if (useRGB)
                 {
                     mHSB = ColorSpaces.ColorToHSB(Color.FromRgb((byte)sliderRed.Value, (byte)sliderGreen.Value, (byte)sliderBlue.Value), White);
-                    sliderHue.Value = Math.Round(mHSB.H * 359);
+                    sliderHue.Value = Math.Round(mHSB.H * 360);
                     sliderSat.Value = Math.Round(mHSB.S * 100.0);
                     sliderLight.Value = Math.Round(mHSB.B * 100.0);
                 }

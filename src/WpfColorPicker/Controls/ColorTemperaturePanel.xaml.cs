@@ -24,10 +24,6 @@ namespace WpfColorPicker.Controls
 
         private void ColorTemperaturePanel_Unloaded(object sender, RoutedEventArgs e)
         {
-            SizeChanged -= ColorTemperaturePanel_SizeChanged;
-            Unloaded -= ColorTemperaturePanel_Unloaded;
-            Loaded -= ColorTemperaturePanel_Loaded;
-
             textBox.PreviewKeyDown -= TextBox_PreviewKeyDown;
             textBox.LostFocus -= TextBox_LostFocus;
         }
@@ -41,8 +37,6 @@ namespace WpfColorPicker.Controls
         {
             mIgnoreEvents = true;
 
-            valueSlider.Minimum = 1000.0;
-            valueSlider.Maximum = 10000.0;
             textInfo.Text = Translator.DoTranslate("CPICK_CTEMP_PANELTEXT", "The background colour of temperature value slider\nis an RGB estimation and does not reflect the real lighting.");
             var image = new BitmapImage();
             image.BeginInit();
@@ -147,7 +141,7 @@ namespace WpfColorPicker.Controls
                     else if (value < valueSlider.Minimum)
                     {
                         valueSlider.Value = valueSlider.Minimum;
-                        value = 1000;
+                        value = (ushort)valueSlider.Minimum;
                     }
                     mActualValue = value;
                 }
