@@ -1255,16 +1255,13 @@ namespace WpfColorPicker.Base
 			}
 
 			/// <summary>
-			/// Builds the same XYZ as the overload below; Z takes the X it sets, clamped to 1.
+			/// Builds the same XYZ as the overload below.
 			/// </summary>
 			public ColorSpaces.XYZ ToXYZ()
 			{
-				return new ColorSpaces.XYZ()
-				{
-					Y = 1f,
-					X = (double)this.mY == 0.0 ? ((double)this.mX == 0.0 ? 0.0f : 1f) : this.mX / this.mY,
-					Z = (double)this.mX == 0.0 ? 0.0f : ColorSpaces.Min(this.mX / this.mY, 1f) * (1f - this.mX) / this.mX - 1f
-				};
+				ColorSpaces.XYZ xyz = new ColorSpaces.XYZ();
+				this.ToXYZ(ref xyz);
+				return xyz;
 			}
 
 			/// <summary>
