@@ -52,7 +52,7 @@ namespace Dali.DcaApp.Tests
             var lFirmware = new Firmware();
             using (var lConnection = DeviceConnection.createDeviceConnection(lDevice, 0))
             {
-                lFirmware.buildFromArray(lConnection.ReadFirmwareProperty());
+                lFirmware.BuildFromArray(lConnection.ReadFirmwareProperty());
             }
             // 0x0900 packs version 1.4.0
             Assert.True(lFirmware.IsValid);
@@ -63,10 +63,10 @@ namespace Dali.DcaApp.Tests
             Assert.Equal(DeviceConnection.ByteCount(PropertyType.PropertyHawkFirmware), DeviceConnection.ByteCountTotal(PropertyType.PropertyHawkFirmware));
             Assert.Equal(DeviceConnection.ByteCount(PropertyType.PropertyFirmware), DeviceConnection.ByteCountTotal(PropertyType.PropertyFirmware));
 
-            lFirmware.buildFromArray(new byte[] { 2, 2, 0 });
+            lFirmware.BuildFromArray(new byte[] { 2, 2, 0 });
             Assert.True(lFirmware.HasSingleEcg);
             Assert.True(lFirmware.HasGroupPreAssign);
-            lFirmware.buildFromArray(new byte[] { 1, 3, 0 });
+            lFirmware.BuildFromArray(new byte[] { 1, 3, 0 });
             Assert.False(lFirmware.HasGroupPreAssign);
             lFirmware.Reset();
             Assert.False(lFirmware.IsValid);

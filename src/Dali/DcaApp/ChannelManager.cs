@@ -251,7 +251,7 @@ namespace Dali.DcaApp
                 {
                     try
                     {
-                        mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
+                        mFirmware.BuildFromArray(TheConnection.ReadFirmwareProperty());
                     }
                     finally
                     {

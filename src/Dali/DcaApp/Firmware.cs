@@ -2,21 +2,21 @@ namespace Dali.DcaApp
 {
     public struct Firmware
     {
-        public void buildFromArray(byte[] TheData)
+        public void BuildFromArray(byte[] theData)
         {
-            if (TheData != null)
+            if (theData != null)
             {
-                if (TheData.Length == 3)
+                if (theData.Length == 3)
                 {
-                    Main = (byte)(TheData[0] & 0xFF);
-                    Middle = (byte)(TheData[1] & 0xFF);
-                    Low = (byte)(TheData[2] & 0xFF);
+                    Main = theData[0];
+                    Middle = theData[1];
+                    Low = theData[2];
                 }
-                else if (TheData.Length == 2)
+                else if (theData.Length == 2)
                 {
-                    Main = (byte)((TheData[0] >> 3) & 0x1F);
-                    Middle = (byte)(((TheData[0] & 0x07) << 2) + ((TheData[1] >> 6) & 0x03));
-                    Low = (byte)(TheData[1] & 0x3F);
+                    Main = (byte)((theData[0] >> 3) & 0x1F);
+                    Middle = (byte)(((theData[0] & 0x07) << 2) + ((theData[1] >> 6) & 0x03));
+                    Low = (byte)(theData[1] & 0x3F);
                 }
             }
         }
@@ -46,7 +46,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                return IsValid && (Main > 0 || (Main >= 0 && !(Middle < 2)));
+                return IsValid && (Main > 0 || (Main >= 0 && Middle >= 2));
             }
         }
 
@@ -54,7 +54,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                return IsValid && (Main > 2 || (Main >= 2 && !(Middle < 2)));
+                return IsValid && (Main > 2 || (Main >= 2 && Middle >= 2));
             }
         }
 
@@ -62,7 +62,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                return IsValid && (Main > 1 || (Main >= 1 && !(Middle < 4)));
+                return IsValid && (Main > 1 || (Main >= 1 && Middle >= 4));
             }
         }
 
