@@ -14,7 +14,7 @@ namespace Knx.Ets.Common.Types.Enumerations
     /// <summary>KNX property data types.</summary>
     public enum PropType : byte
     {
-        PollGroupSetting = 0x10,
+        VariableLength = 0x10,
         Generic01 = 0x11,
         Generic02 = 0x12,
         Generic03 = 0x13,
@@ -35,7 +35,7 @@ namespace Knx.Ets.Sdk.Utils
         /// <summary>Bytes of one element of that type.</summary>
         public static int GetByteCountForReadAccess(this PropType propType)
         {
-            return propType == PropType.PollGroupSetting ? 3 : propType - PropType.Generic01 + 1;
+            return propType == PropType.VariableLength ? 3 : propType - PropType.Generic01 + 1;
         }
     }
 }

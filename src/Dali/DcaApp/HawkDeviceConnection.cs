@@ -1,5 +1,6 @@
 using Dali.Localization;
 using Knx.Ets.Common.Types;
+using Knx.Ets.Common.Types.Enumerations;
 using Knx.Ets.Sdk.AddIns.AddInViews;
 using Knx.Ets.Sdk.Dialogs;
 using Knx.Ets.Sdk.Network;
@@ -15,16 +16,6 @@ namespace Dali.DcaApp
     /// </summary>
     public class HawkDeviceConnection : DeviceConnection
     {
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeVariableLength = (Knx.Ets.Common.Types.Enumerations.PropType)0x10;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric01 = (Knx.Ets.Common.Types.Enumerations.PropType)0x11;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric02 = (Knx.Ets.Common.Types.Enumerations.PropType)0x12;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric03 = (Knx.Ets.Common.Types.Enumerations.PropType)0x13;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric04 = (Knx.Ets.Common.Types.Enumerations.PropType)0x14;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric05 = (Knx.Ets.Common.Types.Enumerations.PropType)0x15;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric06 = (Knx.Ets.Common.Types.Enumerations.PropType)0x16;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric08 = (Knx.Ets.Common.Types.Enumerations.PropType)0x18;
-        private const Knx.Ets.Common.Types.Enumerations.PropType PropTypeGeneric10 = (Knx.Ets.Common.Types.Enumerations.PropType)0x1A;
-
         /// <summary>
         /// Constructor of a HawkDeviceConnection.
         /// </summary>
@@ -164,29 +155,29 @@ namespace Dali.DcaApp
         }
 
 
-        private static Knx.Ets.Common.Types.Enumerations.PropType DataType(DeviceConnection.PropertyType type)
+        private static PropType DataType(DeviceConnection.PropertyType type)
         {
             switch (type)
             {
-                case DeviceConnection.PropertyType.PropertyHawkFirmware: return PropTypeGeneric02;
-                case DeviceConnection.PropertyType.PropertyFirmware: return PropTypeGeneric03;
-                case DeviceConnection.PropertyType.PropertyTypeComissionSync: return PropTypeGeneric02;
-                case DeviceConnection.PropertyType.PropertyTypeEVG_Prop: return PropTypeGeneric04;
-                case DeviceConnection.PropertyType.PropertyTypeEVG_Static: return PropTypeGeneric08;
-                case DeviceConnection.PropertyType.PropertyTypeEVG_Status: return PropTypeGeneric05;
-                case DeviceConnection.PropertyType.PropertyTypeGroup_Dyn: return PropTypeGeneric06;
-                case DeviceConnection.PropertyType.PropertyTypeGroup_Status: return PropTypeGeneric08;
-                case DeviceConnection.PropertyType.PropertyTypeGroup_Failure: return PropTypeGeneric06;
-                case DeviceConnection.PropertyType.PropertyTypeScene_Assign: return PropTypeGeneric01;
-                case DeviceConnection.PropertyType.PropertyTypeScene_GroupValue: return PropTypeGeneric08;
-                case DeviceConnection.PropertyType.PropertyTypeScene_KnxMap: return PropTypeGeneric01;
-                case DeviceConnection.PropertyType.PropertyTypeCommand: return PropTypeGeneric03;
-                case DeviceConnection.PropertyType.PropertyTypeColourC_Event: return PropTypeGeneric10;
-                case DeviceConnection.PropertyType.PropertyTypeColourC_Assign: return PropTypeGeneric10;
-                case DeviceConnection.PropertyType.PropertyTypeExtCommand: return PropTypeGeneric08;
+                case DeviceConnection.PropertyType.PropertyHawkFirmware: return PropType.Generic02;
+                case DeviceConnection.PropertyType.PropertyFirmware: return PropType.Generic03;
+                case DeviceConnection.PropertyType.PropertyTypeComissionSync: return PropType.Generic02;
+                case DeviceConnection.PropertyType.PropertyTypeEVG_Prop: return PropType.Generic04;
+                case DeviceConnection.PropertyType.PropertyTypeEVG_Static: return PropType.Generic08;
+                case DeviceConnection.PropertyType.PropertyTypeEVG_Status: return PropType.Generic05;
+                case DeviceConnection.PropertyType.PropertyTypeGroup_Dyn: return PropType.Generic06;
+                case DeviceConnection.PropertyType.PropertyTypeGroup_Status: return PropType.Generic08;
+                case DeviceConnection.PropertyType.PropertyTypeGroup_Failure: return PropType.Generic06;
+                case DeviceConnection.PropertyType.PropertyTypeScene_Assign: return PropType.Generic01;
+                case DeviceConnection.PropertyType.PropertyTypeScene_GroupValue: return PropType.Generic08;
+                case DeviceConnection.PropertyType.PropertyTypeScene_KnxMap: return PropType.Generic01;
+                case DeviceConnection.PropertyType.PropertyTypeCommand: return PropType.Generic03;
+                case DeviceConnection.PropertyType.PropertyTypeColourC_Event: return PropType.Generic10;
+                case DeviceConnection.PropertyType.PropertyTypeColourC_Assign: return PropType.Generic10;
+                case DeviceConnection.PropertyType.PropertyTypeExtCommand: return PropType.Generic08;
             }
 
-            return PropTypeVariableLength;
+            return PropType.VariableLength;
         }
 
         /// <summary>
@@ -216,7 +207,7 @@ namespace Dali.DcaApp
                     throw new Exception("Read Property: Device Management: Connection failed.");
                 }
             }
-            var dataType = PropTypeGeneric02;
+            var dataType = PropType.Generic02;
             var bytesToRead = dataType.GetByteCountForReadAccess();
             var result = mDeviceManagement.ReadProperty(ChannelObjId, (byte)theProperty, dataType, 0x00, 1, bytesToRead);
             if(result != null && result.Length == 2)
@@ -294,7 +285,7 @@ namespace Dali.DcaApp
             byte[] bytes = new byte[2];
             bytes[0] = (byte)((size & 0xFF00) >> 8);
             bytes[1] = (byte)(size & 0xFF);
-            mDeviceManagement.WriteProperty(ChannelObjId, (byte)type, PropTypeGeneric02, 0x00, 1, bytes, null, default(WriteOptions));
+            mDeviceManagement.WriteProperty(ChannelObjId, (byte)type, PropType.Generic02, 0x00, 1, bytes, null, default(WriteOptions));
             return true;
         }
 
