@@ -70,7 +70,7 @@ namespace Dali.DcaApp
                         ushort bufferSize = (ushort)Math.Min(Device.ReadMaxApduLength, mDeviceManagement.MaxApduLength);
                         if (bufferSize > 0 )
                         {
-                            mDeviceManagement.MaxUsedApduLength = (int)bufferSize;
+                            mDeviceManagement.MaxUsedApduLength = bufferSize;
                         }
 
                         IsConnected = true;
@@ -103,10 +103,10 @@ namespace Dali.DcaApp
                             try
                             {
                                 mDeviceManagement.Connect();
-                                ushort bufferSize2 = (ushort)Math.Min(Device.ReadMaxApduLength, mDeviceManagement.MaxApduLength);
-                                if (bufferSize2 > 0)
+                                ushort bufferSize = (ushort)Math.Min(Device.ReadMaxApduLength, mDeviceManagement.MaxApduLength);
+                                if (bufferSize > 0)
                                 {
-                                    mDeviceManagement.MaxUsedApduLength = (int)bufferSize2;
+                                    mDeviceManagement.MaxUsedApduLength = bufferSize;
                                 }
                             }
                             catch (UnauthorizedAccessException authEx)
@@ -212,7 +212,7 @@ namespace Dali.DcaApp
             var result = mDeviceManagement.ReadProperty(ChannelObjId, (byte)theProperty, dataType, 0x00, 1, bytesToRead);
             if(result != null && result.Length == 2)
             {
-                return (0x0000 | ((result[0] << 8) & 0xFF00) | (result[1] & 0x00FF));
+                return (result[0] << 8) | result[1];
             }
             return 0;
         }
@@ -244,12 +244,12 @@ namespace Dali.DcaApp
         /// <summary>
         /// Function to read a property of with the specific object ObjIndex at the given index.
         /// </summary>
-        /// <param name="ObjIndex">Index of the device </param>
+        /// <param name="objIndex">Index of the device </param>
         /// <param name="type">Type of the property</param>
         /// <param name="index">Index of object instance</param>
         /// <param name="count">Count of elements to be read</param>
         /// <returns>The array of bytes that was read by the device</returns>
-        public byte[] ReadProperty(byte ObjIndex, DeviceConnection.PropertyType type, ushort index, ushort count)
+        public byte[] ReadProperty(byte objIndex, DeviceConnection.PropertyType type, ushort index, ushort count)
         {
             if (!IsConnected)
             {
@@ -262,7 +262,7 @@ namespace Dali.DcaApp
             }
             var dataType = DataType(type);
             var bytes = dataType.GetByteCountForReadAccess();
-            return mDeviceManagement.ReadProperty(ObjIndex, (byte)type, dataType, index, count, bytes);
+            return mDeviceManagement.ReadProperty(objIndex, (byte)type, dataType, index, count, bytes);
         }
 
         /// <summary>
@@ -317,26 +317,26 @@ namespace Dali.DcaApp
         /// <summary>
         /// Function to write a property with the given data array, to the device with a default count and a default index.
         /// </summary>
-        /// <param name="ObjIndex">ObjIndex to write</param>
+        /// <param name="objIndex">ObjIndex to write</param>
         /// <param name="type">Type of property to write</param>
         /// <param name="bytes">Data to write onto the device</param>
         /// <param name="count">Count of elements to be written</param>
         /// <returns>Written successfully? yes/no</returns>
-        public bool WriteProperty(byte ObjIndex, DeviceConnection.PropertyType type, byte[] bytes, ushort count)
+        public bool WriteProperty(byte objIndex, DeviceConnection.PropertyType type, byte[] bytes, ushort count)
         {
-            return WriteProperty(ObjIndex, type, bytes, 1, count);
+            return WriteProperty(objIndex, type, bytes, 1, count);
         }
 
         /// <summary>
         /// Function to write a property with the given data array, to the device with the given parameters: 
         /// </summary>
-        /// <param name="ObjId">ObjIndex to write</param>
+        /// <param name="objId">ObjIndex to write</param>
         /// <param name="type">Type of property to write</param>
         /// <param name="bytes">Data to write onto the device</param>
         /// <param name="index">Index to specify the array element to be written</param>
         /// <param name="count">Count of elements to be written</param>
         /// <returns>Written successfully? yes/no</returns>
-        public override bool WriteProperty(byte ObjId, DeviceConnection.PropertyType type, byte[] bytes, ushort index, ushort count)
+        public override bool WriteProperty(byte objId, DeviceConnection.PropertyType type, byte[] bytes, ushort index, ushort count)
         {
             if (!IsConnected)
             {
@@ -347,7 +347,7 @@ namespace Dali.DcaApp
                     throw new Exception("Write Property: Device Management: Connection failed.");
                 }
             }
-            mDeviceManagement.WriteProperty(ObjId, (byte)type, DataType(type), index, count, bytes, null, WriteOptions.LinkSegmentation | WriteOptions.WaitForTpAck);
+            mDeviceManagement.WriteProperty(objId, (byte)type, DataType(type), index, count, bytes, null, WriteOptions.LinkSegmentation | WriteOptions.WaitForTpAck);
             return true;
         }
 
