@@ -16,7 +16,7 @@ namespace Dali.DcaApp.Tests
         public void TableWrittenOnAChannelIsReadBackWithItsCount()
         {
             var lDevice = NewGateway();
-            using (var lConnection = DeviceConnection.createDeviceConnection(lDevice, 1))
+            using (var lConnection = DeviceConnection.CreateDeviceConnection(lDevice, 1))
             {
                 byte[] lEcgs = { 1, 2, 3, 4, 5, 6, 7, 8 };
                 Assert.True(lConnection.WriteProperty(PropertyType.PropertyTypeEVG_Prop, lEcgs, 2));
@@ -25,7 +25,7 @@ namespace Dali.DcaApp.Tests
                 Assert.Equal(lEcgs, lConnection.ReadProperty(PropertyType.PropertyTypeEVG_Prop, 2));
                 Assert.Equal(new byte[] { 5, 6, 7, 8 }, lConnection.ReadProperty(PropertyType.PropertyTypeEVG_Prop, 2, 5));
             }
-            using (var lOther = DeviceConnection.createDeviceConnection(lDevice, 0))
+            using (var lOther = DeviceConnection.CreateDeviceConnection(lDevice, 0))
             {
                 Assert.Equal(0, lOther.ReadPropertyTableSize(PropertyType.PropertyTypeEVG_Prop));
             }
@@ -34,7 +34,7 @@ namespace Dali.DcaApp.Tests
         [Fact]
         public void TableSizeWrittenAtIndexZeroSetsTheCount()
         {
-            using (var lConnection = DeviceConnection.createDeviceConnection(NewGateway(), 0))
+            using (var lConnection = DeviceConnection.CreateDeviceConnection(NewGateway(), 0))
             {
                 Assert.True(lConnection.WritePropertyTableSize(PropertyType.PropertyTypeGroup_Status, 16));
                 Assert.Equal(16, lConnection.ReadPropertyTableSize(PropertyType.PropertyTypeGroup_Status));
@@ -50,7 +50,7 @@ namespace Dali.DcaApp.Tests
                 .WriteProperty(0, 0x19, (Knx.Ets.Common.Types.Enumerations.PropType)0x12, 1, 1, new byte[] { 0x09, 0x00 }, null, default);
 
             var lFirmware = new Firmware();
-            using (var lConnection = DeviceConnection.createDeviceConnection(lDevice, 0))
+            using (var lConnection = DeviceConnection.CreateDeviceConnection(lDevice, 0))
             {
                 lFirmware.BuildFromArray(lConnection.ReadFirmwareProperty());
             }

@@ -227,7 +227,7 @@ namespace Dali.DcaApp
         {
             try
             {
-                return DeviceConnection.createDeviceConnection(mEtsDevice,
+                return DeviceConnection.CreateDeviceConnection(mEtsDevice,
                     theChannelIndex,
                     useConnectionLess);
             }

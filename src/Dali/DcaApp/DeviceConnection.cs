@@ -291,7 +291,7 @@ namespace Dali.DcaApp
 		/// <param name="theDevice">Knx.Ets.Sdk.Project.Device object.</param>
 		/// <param name="theIndex">Index of the out goin object.</param>
 		/// <param name="isConnectionLess">indictates if the connection is supported by connectionless data transfers.</param>
-		public static DeviceConnection createDeviceConnection(Knx.Ets.Sdk.Project.Device theDevice, int theIndex, Boolean isConnectionLess = false)
+		public static DeviceConnection CreateDeviceConnection(Knx.Ets.Sdk.Project.Device theDevice, int theIndex, Boolean isConnectionLess = false)
 		{
 			return new HawkDeviceConnection(theDevice, theIndex, isConnectionLess);
 		}
