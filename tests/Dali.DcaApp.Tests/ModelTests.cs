@@ -35,9 +35,9 @@ namespace Dali.DcaApp.Tests
             lMap["ColourRGB"] = lName;
             Assert.Same(lName, lMap["colourrgb"]);
 
-            Assert.Contains("Type", ETSParameters.GetEffectedProperties(ETSParameters.NORM_PARAM_ECGTYPE));
-            Assert.Contains("InitColor", ETSParameters.GetEffectedProperties(ETSParameters.NORM_PARAM_COLORRGB));
-            Assert.Empty(ETSParameters.GetEffectedProperties("unknown"));
+            Assert.Contains("Type", ETSParameters.GetAffectedProperties(ETSParameters.NORM_PARAM_ECGTYPE));
+            Assert.Contains("InitColor", ETSParameters.GetAffectedProperties(ETSParameters.NORM_PARAM_COLORRGB));
+            Assert.Empty(ETSParameters.GetAffectedProperties("unknown"));
         }
 
         [Fact]

@@ -211,7 +211,7 @@ namespace Dali.DcaApp
                 return false;
             }
 
-            foreach (var property in ETSParameters.GetEffectedProperties(theParamName))
+            foreach (var property in ETSParameters.GetAffectedProperties(theParamName))
             {
                 NotifyPropertyChanged(property);
             }

@@ -594,7 +594,7 @@ namespace Dali.DcaApp
             }
             set
             {
-                ParameterInstanceRef _param = Add(theName, value);
+                Add(theName, value);
             }
         }
 
@@ -638,7 +638,7 @@ namespace Dali.DcaApp
         }
 
 
-        public static IEnumerable<string> GetEffectedProperties(string theParameterName)
+        public static IEnumerable<string> GetAffectedProperties(string theParameterName)
         {
             if (theParameterName == NORM_PARAM_NAME)
             {
