@@ -244,7 +244,7 @@ namespace Dali.DcaApp
           }           
           break;
         case ColorValueType.ColorTemperature:
-          lResult.Temperature = theValue.Temperature == 0 ? (UInt16)0 : theValue.Temperature;
+          lResult.Temperature = theValue.Temperature;
           break;
         case ColorValueType.ColorXY:
           lResult.XY.X = (UInt16)Math.Round(theValue.XY.X * 0xFFFF);
@@ -281,7 +281,7 @@ namespace Dali.DcaApp
           lProperties[1] = lProperties[2] = lProperties[3] = 0x00;
           break;
         case ColorValueType.ColorTemperature:
-          ushort colorTemp = TheValue.Temperature == 0 ? (ushort)0 : TheValue.Temperature;
+          ushort colorTemp = TheValue.Temperature;
           lProperties[0] = (byte)(colorTemp & 0xFF);
           lProperties[1] = (byte)((colorTemp >> 8) & 0xFF);
           lProperties[2] = lProperties[3] = 0x00;
@@ -361,7 +361,7 @@ namespace Dali.DcaApp
 
     public static bool IsColorType(this ColorValueType theType)
     {
-      return (theType != ColorValueType.NoColor && !(theType == ColorValueType.None));
+      return (theType != ColorValueType.NoColor && theType != ColorValueType.None);
     }
 
     public static ETSParameters.EtsGroupColorType ToGroupColorType(this ETSParameters.EtsColorType theEtsColorType)
