@@ -269,54 +269,54 @@ namespace Dali.DcaApp
       return lResult;
     }
 
-    public static byte[] ColorToBytes(ColorValue TheValue)
+    public static byte[] ColorToBytes(ColorValue theValue)
     {
       byte[] lProperties = new byte[4];
 
-      switch (TheValue.CurrentType)
+      switch (theValue.CurrentType)
       {
         case ColorValueType.NoColor:
           //== Scale is between 0 and 100% - need to convert to 0..255
-          lProperties[0] = (byte)Math.Round(TheValue.ScaleVal * 255D / 100D);
+          lProperties[0] = (byte)Math.Round(theValue.ScaleVal * 255D / 100D);
           lProperties[1] = lProperties[2] = lProperties[3] = 0x00;
           break;
         case ColorValueType.ColorTemperature:
-          ushort colorTemp = TheValue.Temperature;
+          ushort colorTemp = theValue.Temperature;
           lProperties[0] = (byte)(colorTemp & 0xFF);
           lProperties[1] = (byte)((colorTemp >> 8) & 0xFF);
           lProperties[2] = lProperties[3] = 0x00;
           break;
         case ColorValueType.ColorXY:
-          ushort x = (ushort)Math.Round(TheValue.XYZ.X * 0xFFFF);
-          ushort y = (ushort)Math.Round(TheValue.XYZ.Y * 0xFFFF);
+          ushort x = (ushort)Math.Round(theValue.XYZ.X * 0xFFFF);
+          ushort y = (ushort)Math.Round(theValue.XYZ.Y * 0xFFFF);
           lProperties[0] = (byte)(x & 0xFF);
           lProperties[1] = (byte)((x >> 8) & 0xFF);
           lProperties[2] = (byte)(y & 0xFF);
           lProperties[3] = (byte)((y >> 8) & 0xFF);
           break;
         case ColorValueType.ColorRGBW:
-          lProperties[0] = TheValue.RGBW.R;
-          lProperties[1] = TheValue.RGBW.G;
-          lProperties[2] = TheValue.RGBW.B;
-          lProperties[3] = TheValue.RGBW.W;
+          lProperties[0] = theValue.RGBW.R;
+          lProperties[1] = theValue.RGBW.G;
+          lProperties[2] = theValue.RGBW.B;
+          lProperties[3] = theValue.RGBW.W;
           break;
         case ColorValueType.ColorRGB:
-          lProperties[0] = TheValue.RGBW.R;
-          lProperties[1] = TheValue.RGBW.G;
-          lProperties[2] = TheValue.RGBW.B;
+          lProperties[0] = theValue.RGBW.R;
+          lProperties[1] = theValue.RGBW.G;
+          lProperties[2] = theValue.RGBW.B;
           lProperties[3] = 0;
           break;
         case ColorValueType.ColorHSV:
-          lProperties[0] = (byte)Math.Round(TheValue.HSV.H * 0xFF); 
-          lProperties[1] = (byte)Math.Round(TheValue.HSV.S * 0xFF); 
-          lProperties[2] = (byte)Math.Round(TheValue.HSV.B * 0xFF); //== NOTE: The converter does not scale corectly and B (= brightness) should be vaule V
+          lProperties[0] = (byte)Math.Round(theValue.HSV.H * 0xFF); 
+          lProperties[1] = (byte)Math.Round(theValue.HSV.S * 0xFF); 
+          lProperties[2] = (byte)Math.Round(theValue.HSV.B * 0xFF); //== NOTE: The converter does not scale corectly and B (= brightness) should be vaule V
           lProperties[3] = 0x00;
           break;
         case ColorValueType.ColorHSVW:
-          lProperties[0] = (byte)Math.Round(TheValue.HSV.H * 0xFF); 
-          lProperties[1] = (byte)Math.Round(TheValue.HSV.S * 0xFF); 
-          lProperties[2] = (byte)Math.Round(TheValue.HSV.B * 0xFF); //== NOTE: The converter does not scale corectly and B (= brightness) should be vaule V
-          lProperties[3] = TheValue.HSV.W;
+          lProperties[0] = (byte)Math.Round(theValue.HSV.H * 0xFF); 
+          lProperties[1] = (byte)Math.Round(theValue.HSV.S * 0xFF); 
+          lProperties[2] = (byte)Math.Round(theValue.HSV.B * 0xFF); //== NOTE: The converter does not scale corectly and B (= brightness) should be vaule V
+          lProperties[3] = theValue.HSV.W;
           break;
         default:
           lProperties[3] = lProperties[2] = lProperties[1] = lProperties[0] = 0x00;
@@ -444,14 +444,14 @@ namespace Dali.DcaApp
       return string.Empty;
     }
 
-    public static string Reverse(this string TheText)
+    public static string Reverse(this string theText)
     {
-      if (string.IsNullOrEmpty(TheText))
+      if (string.IsNullOrEmpty(theText))
       {
         return string.Empty;
       }
 
-      char[] charArray = TheText.ToCharArray();
+      char[] charArray = theText.ToCharArray();
       Array.Reverse(charArray);
       return new string(charArray);
     }
