@@ -227,7 +227,7 @@ namespace Dali.DcaApp
         {
             try
             {
-                return DeviceConnection.createDeviceConnection(mEtsDevice,
+                return DeviceConnection.CreateDeviceConnection(mEtsDevice,
                     theChannelIndex,
                     useConnectionLess);
             }
@@ -251,7 +251,7 @@ namespace Dali.DcaApp
                 {
                     try
                     {
-                        mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
+                        mFirmware.BuildFromArray(TheConnection.ReadFirmwareProperty());
                     }
                     finally
                     {
