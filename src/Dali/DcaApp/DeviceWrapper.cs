@@ -1106,27 +1106,27 @@ namespace Dali.DcaApp
                     // Read all commands
                     byte[] bytesColourCEvent = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeColourC_Event, pos, 1);
                     if (bytesColourCEvent == null || bytesColourCEvent.Length != DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)) break;
-                    int _idx = bytesColourCEvent[0];
+                    int tplIndex = bytesColourCEvent[0];
                     byte cmd = bytesColourCEvent[1];
-                    if (_idx >= MAX_TEMPLATES) break;
+                    if (tplIndex >= MAX_TEMPLATES) break;
                     if (cmd == 0 || cmd > 17)
                     {
                         // New template, but no command
                         ++pos;
                         continue;
                     }
-                    var _cmd = new Templates.TplCmd(mTemplateItems[_idx], (Templates.TplFunc)cmd);
-                    _cmd.setValue(new byte[] { bytesColourCEvent[2], bytesColourCEvent[3], bytesColourCEvent[4], bytesColourCEvent[5] })
+                    var tplCmd = new Templates.TplCmd(mTemplateItems[tplIndex], (Templates.TplFunc)cmd);
+                    tplCmd.setValue(new byte[] { bytesColourCEvent[2], bytesColourCEvent[3], bytesColourCEvent[4], bytesColourCEvent[5] })
                         .setFadeTime(bytesColourCEvent[6])
                         .setWeekdays(bytesColourCEvent[7])
                         .setDayTime(bytesColourCEvent[8], bytesColourCEvent[9]);
 
                     UIAction.DoInvoke(() =>
                     {
-                        mTemplateItems[_idx].Commands.Add(_cmd);
+                        mTemplateItems[tplIndex].Commands.Add(tplCmd);
                     });
                     ++cmdCount;
-                    if (cmdTarget != _idx)
+                    if (cmdTarget != tplIndex)
                     {
                         Templates.TplMode mode;
                         try
@@ -1134,9 +1134,9 @@ namespace Dali.DcaApp
                             mode = (Templates.TplMode)((bytesColourCEvent[9] >> 6) & 0x03);
                         }
                         catch { mode = Dali.DcaApp.Templates.TplMode.Enabled; }
-                        if (mTemplateItems[_idx].Mode != mode) mTemplateItems[_idx].Mode = mode;
-                        mTemplateItems[_idx].IsOverwritable = ((bytesColourCEvent[9] & 0x20) != 0);
-                        cmdTarget = _idx;
+                        if (mTemplateItems[tplIndex].Mode != mode) mTemplateItems[tplIndex].Mode = mode;
+                        mTemplateItems[tplIndex].IsOverwritable = ((bytesColourCEvent[9] & 0x20) != 0);
+                        cmdTarget = tplIndex;
                         progress += 5;
                         theProgressIndicator.ShowProgress(progress);
                     }
