@@ -839,7 +839,7 @@ namespace Dali.DcaApp
         public void ReadScenes(DeviceConnection theConnection, IProgressIndicator progressIndicator, bool waitOnConfirmation = true)
         {
             if (theConnection == null) return;
-            var _isBusy = IsBusy;
+            var wasBusy = IsBusy;
             IsBusy = true;
 
             try
@@ -941,7 +941,7 @@ namespace Dali.DcaApp
             }
             finally
             {
-                IsBusy = _isBusy | waitOnConfirmation;
+                IsBusy = wasBusy | waitOnConfirmation;
                 Trace.Leave("ReadScenes");
             }
         }
@@ -1079,7 +1079,7 @@ namespace Dali.DcaApp
         public void ReadTemplates(DeviceConnection theConnection, IProgressIndicator theProgressIndicator)
         {
             if (theConnection == null) return;
-            var _isBusy = IsBusy;
+            var wasBusy = IsBusy;
             IsBusy = true;
             try
             {
@@ -1159,7 +1159,7 @@ namespace Dali.DcaApp
             finally
             {
                 theProgressIndicator.ShowProgress(100);
-                IsBusy = _isBusy;
+                IsBusy = wasBusy;
                 Trace.Leave("ReadTemplates");
             }
         }
@@ -1173,7 +1173,7 @@ namespace Dali.DcaApp
         {
             if (connection == null) return false;
             bool ret = false;
-            bool _isBusy = IsBusy;
+            bool wasBusy = IsBusy;
             IsBusy = true;
             try
             {
@@ -1244,7 +1244,7 @@ namespace Dali.DcaApp
             }
             finally
             {
-                IsBusy = waitOnConfirmation | _isBusy;
+                IsBusy = waitOnConfirmation | wasBusy;
                 Trace.Leave("WriteTemplates");
             }
             return ret;
@@ -1259,7 +1259,7 @@ namespace Dali.DcaApp
         {
             if (theConnection == null) return;
 
-            var _isBusy = IsBusy;
+            var wasBusy = IsBusy;
             IsBusy = true;
             try
             {
@@ -1286,7 +1286,7 @@ namespace Dali.DcaApp
             }
             finally
             {
-                IsBusy = _isBusy;
+                IsBusy = wasBusy;
                 Trace.Leave("WriteTemplateTestCommand");
             }
         }
