@@ -580,9 +580,9 @@ namespace Dali.DcaApp
                     foreach (XmlElement childnode in node.ChildNodes)
                     {
                         int ecgIndex;
-                        var attrGroupIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
-                        if (attrGroupIndex != null && !string.IsNullOrEmpty(attrGroupIndex.Value) &&
-                            int.TryParse(attrGroupIndex.Value, out ecgIndex) &&
+                        var attrIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
+                        if (attrIndex != null && !string.IsNullOrEmpty(attrIndex.Value) &&
+                            int.TryParse(attrIndex.Value, out ecgIndex) &&
                             ecgIndex >= 0 && ecgIndex < ECGs.Length)
                         {
                             ECG ecg = ECGs[ecgIndex];
@@ -635,9 +635,9 @@ namespace Dali.DcaApp
                         try
                         {
                             int sceneIndex;
-                            var attrGroupIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
-                            if (attrGroupIndex != null && !string.IsNullOrEmpty(attrGroupIndex.Value) &&
-                                int.TryParse(attrGroupIndex.Value, out sceneIndex) &&
+                            var attrIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
+                            if (attrIndex != null && !string.IsNullOrEmpty(attrIndex.Value) &&
+                                int.TryParse(attrIndex.Value, out sceneIndex) &&
                                 sceneIndex >= 0 && sceneIndex < Scenes.Count)
                             {
                                 Scenes[sceneIndex].InitWithXml(this, childnode);
@@ -660,9 +660,9 @@ namespace Dali.DcaApp
                         try
                         {
                             int tplIndex;
-                            var attrGroupIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
-                            if (attrGroupIndex != null && !string.IsNullOrEmpty(attrGroupIndex.Value) &&
-                                int.TryParse(attrGroupIndex.Value, out tplIndex) && tplIndex >= 0 && tplIndex < MAX_TEMPLATES)
+                            var attrIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
+                            if (attrIndex != null && !string.IsNullOrEmpty(attrIndex.Value) &&
+                                int.TryParse(attrIndex.Value, out tplIndex) && tplIndex >= 0 && tplIndex < MAX_TEMPLATES)
                             {
                                 Templates[tplIndex].InitWithXml(this, childnode);
                             }
