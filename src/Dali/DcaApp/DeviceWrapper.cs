@@ -450,7 +450,7 @@ namespace Dali.DcaApp
 
         internal void UpdateECGListItems(ECG theEcg)
         {
-            if (theEcg.GroupIndex < Group.GROUP_SINGLE || theEcg.Type == 129)
+            if (theEcg.GroupIndex < Group.GROUP_SINGLE || theEcg.Type == (int)DevECG.LampType.NotSwitchableEmergency)
             {
                 FxECGs.Remove(theEcg);
             }
@@ -622,7 +622,7 @@ namespace Dali.DcaApp
                 {
                     ecg.OnGroupChanged += HandleEcg_PropertyChanged;
                     ecg.OnMappingChanged += HandleEcg_PropertyChanged;
-                    if (ecg.GroupIndex >= Group.GROUP_SINGLE && ecg.Type != 129) FxECGs.Add(ecg);
+                    if (ecg.GroupIndex >= Group.GROUP_SINGLE && ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency) FxECGs.Add(ecg);
                 }
 
                 theIndicator.ShowProgress(60);
@@ -1412,7 +1412,7 @@ namespace Dali.DcaApp
                 if (ecg.IsAssigned)
                 {
                     var colorType = ecg.DefaultColorType;
-                    if (Utils.IsColorType(colorType) && ecg.GroupIndex == 16 && !ecg.DeviceEcg.SupportsColorType(colorType))
+                    if (Utils.IsColorType(colorType) && ecg.GroupIndex == Group.GROUP_SINGLE && !ecg.DeviceEcg.SupportsColorType(colorType))
                     {
                         msgDt8 += string.Format(XmlLangDictionary.Get("MSGBOX_FMT_NOTCOMPATIBLE_CTYPE", "ECG {0} colour type {1} is not compatible with assigned device ECG\n"), ecg.Number, Utils.GetEnumDescription(colorType));
                     }
