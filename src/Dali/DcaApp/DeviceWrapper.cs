@@ -1109,7 +1109,7 @@ namespace Dali.DcaApp
                     int tplIndex = bytesColourCEvent[0];
                     byte cmd = bytesColourCEvent[1];
                     if (tplIndex >= MAX_TEMPLATES) break;
-                    if (cmd == 0 || cmd > 17)
+                    if (cmd == 0 || cmd > (byte)Dali.DcaApp.Templates.TplUtils.MaxTplFunc)
                     {
                         // New template, but no command
                         ++pos;
@@ -1566,7 +1566,7 @@ namespace Dali.DcaApp
             for (int i = 0; i < Group.MAX_GROUP_COUNT; i++)
             {
                 var grp = mGroupItems[i];
-                grp.LifeTimeExceeded = (gr_status[offset] & 128) == 128;
+                grp.LifeTimeExceeded = (gr_status[offset] & (byte)Group.GroupMode.LifeTimeExceeded) != 0;
                 grp.Value = (byte)Math.Round((float)(100.0 * gr_status[offset + 3] / 255.0));
 
                 offset += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeGroup_Status);
@@ -2029,10 +2029,10 @@ namespace Dali.DcaApp
                         }
                         else if (results != null && results.Length == 3)
                         {
-                            var respCode = results[1];
-                            if (respCode >= 7 && respCode <= 11)
+                            var respCode = (ETSParameters.EasyReplaceResponse)results[1];
+                            if (respCode >= ETSParameters.EasyReplaceResponse.NoEcgFailure && respCode <= ETSParameters.EasyReplaceResponse.MultipleNewEcgs)
                             {
-                                var msg = Utils.GetEnumDescription((ETSParameters.EasyReplaceResponse)results[1]);
+                                var msg = Utils.GetEnumDescription(respCode);
                                 theProgressIndicator.ShowMessageBox(XmlLangDictionary.Get(msg, msg), XmlLangDictionary.Get("DIALOG_CAPTION_INFO", "Information"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                             }
                             else
