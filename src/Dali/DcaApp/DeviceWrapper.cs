@@ -148,7 +148,7 @@ namespace Dali.DcaApp
             {
                 if (mSceneItems == null)
                 {
-                    mSceneItems = new System.Collections.Generic.List<Scenes.Scene>((int)MAX_SCENES);
+                    mSceneItems = new System.Collections.Generic.List<Scenes.Scene>(MAX_SCENES);
                     for (int i = 0; i < MAX_SCENES; i++)
                     {
                         var scene = new Scenes.Scene(this, i);
@@ -207,7 +207,7 @@ namespace Dali.DcaApp
             {
                 if (mTemplateItems == null)
                 {
-                    mTemplateItems = new System.Collections.Generic.List<Templates.Tpl>((int)MAX_TEMPLATES);
+                    mTemplateItems = new System.Collections.Generic.List<Templates.Tpl>(MAX_TEMPLATES);
                     for (int i = 0; i < MAX_TEMPLATES; i++)
                     {
                         var tpl = new Templates.Tpl(this, i);
@@ -893,7 +893,7 @@ namespace Dali.DcaApp
 
                         ControllerItem item = null;
 
-                        int target = bytesGroupValue[1] & 255;
+                        int target = bytesGroupValue[1];
                         if (target < Group.MAX_GROUP_COUNT)
                         {
                             item = Groups[target];
@@ -914,8 +914,8 @@ namespace Dali.DcaApp
 
                         Scenes.SceneItem sceneItem = new Scenes.SceneItem();
                         var settingFlag = Dali.DcaApp.Scenes.SettingFlags.None;
-                        if ((bytesGroupValue[7] & (byte)0x01) != 0) settingFlag = Dali.DcaApp.Scenes.SettingFlags.KeepColor;
-                        if ((bytesGroupValue[7] & (byte)0x02) != 0) settingFlag |= Dali.DcaApp.Scenes.SettingFlags.KeepValue;
+                        if ((bytesGroupValue[7] & 0x01) != 0) settingFlag = Dali.DcaApp.Scenes.SettingFlags.KeepColor;
+                        if ((bytesGroupValue[7] & 0x02) != 0) settingFlag |= Dali.DcaApp.Scenes.SettingFlags.KeepValue;
 
                         sceneItem.Item = item;
                         sceneItem.SettingFlag = settingFlag;
@@ -928,7 +928,7 @@ namespace Dali.DcaApp
                             scene.Items.Add(sceneItem);
                         });
                     }
-                    else if ((sceneIndex & (byte)0xff) == 0xff)
+                    else if (sceneIndex == 0xff)
                         break;
                 }
 
@@ -982,7 +982,7 @@ namespace Dali.DcaApp
                         {
                             if (scene.KnxSceneNumber > 0 && scene.KnxSceneNumber <= 64)
                             {
-                                ulong m = (ulong)(1UL << scene.KnxSceneNumber - 1);
+                                ulong m = 1UL << scene.KnxSceneNumber - 1;
                                 if ((m & knxSceneMap) != 0)
                                 {
                                     var confirmMsg = string.Format(XmlLangDictionary.Get("MSGBOX_FMT_SCENEMAP_INUSE", "The scene '{0}' has a knx association {1} which is already in use.\nContinue download?"), scene.Name, scene.KnxSceneNumber);
@@ -1188,8 +1188,8 @@ namespace Dali.DcaApp
                         if (tpl.Commands.Count > 0)
                             tmpCommands.AddRange(tpl.Commands);
                     }
-                    int cmdCount = Math.Min(tmpCommands.Count + 1, (int)MAX_TPL_COMMANDS);
-                    var bytesCmdTable = new byte[cmdCount * (int)DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)];
+                    int cmdCount = Math.Min(tmpCommands.Count + 1, MAX_TPL_COMMANDS);
+                    var bytesCmdTable = new byte[cmdCount * DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)];
                     if (cmdCount > 1)
                     {
                         tmpCommands.Sort((a, b) =>
