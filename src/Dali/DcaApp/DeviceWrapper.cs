@@ -511,8 +511,8 @@ namespace Dali.DcaApp
 
             foreach (var itr in mECGItems)
             {
-                itr.OnGroupChanged += HandleEcg_PropertyChanged;
-                itr.OnMappingChanged += HandleEcg_PropertyChanged;
+                itr.OnGroupChanged += Ecg_GroupOrMappingChanged;
+                itr.OnMappingChanged += Ecg_GroupOrMappingChanged;
                 FxECGs.Add(itr);
             }
         }
@@ -620,8 +620,8 @@ namespace Dali.DcaApp
 
                 foreach (var ecg in mECGItems)
                 {
-                    ecg.OnGroupChanged += HandleEcg_PropertyChanged;
-                    ecg.OnMappingChanged += HandleEcg_PropertyChanged;
+                    ecg.OnGroupChanged += Ecg_GroupOrMappingChanged;
+                    ecg.OnMappingChanged += Ecg_GroupOrMappingChanged;
                     if (ecg.GroupIndex >= Group.GROUP_SINGLE && ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency) FxECGs.Add(ecg);
                 }
 
@@ -688,10 +688,9 @@ namespace Dali.DcaApp
             }
         }
 
-        void HandleEcg_PropertyChanged(object sender, EventArgs e)
+        void Ecg_GroupOrMappingChanged(object sender, EventArgs e)
         {
-            ECG etsEcg = sender as ECG;
-            UpdateECGListItems(etsEcg);
+            UpdateECGListItems(sender as ECG);
         }
 
         public bool SendCommand(ETSParameters.CommandProp theCommand, DeviceConnection theConnection = null)
