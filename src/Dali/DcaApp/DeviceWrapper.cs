@@ -843,7 +843,7 @@ namespace Dali.DcaApp
 
             try
             {
-                int theScenesCount = MAX_SCENES * DevECG.MAX_ECG_COUNT;
+                int maxSceneItems = MAX_SCENES * DevECG.MAX_ECG_COUNT;
                 int progress = 10;
                 bool hasKnxSceneMap = HasKnxSceneMap(theConnection);
                 Trace.Enter("ReadScenes");
@@ -870,7 +870,7 @@ namespace Dali.DcaApp
                 });
                 int currentScene = -1;
 
-                for (UInt16 pos = 1; pos <= theScenesCount; pos++)
+                for (UInt16 pos = 1; pos <= maxSceneItems; pos++)
                 {
                     var bytesGroupValue = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeScene_GroupValue, pos, 1);
                     if (bytesGroupValue == null || bytesGroupValue.Length != DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeScene_GroupValue)) break;
@@ -1225,12 +1225,12 @@ namespace Dali.DcaApp
                     connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeColourC_Event, bytesCmdTable, (UInt16)cmdCount);
                     System.Threading.Thread.Sleep(500);
                     int bytePos = 0;
-                    int tmpEntities = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign);
-                    var bytesMembers = new byte[MAX_TEMPLATES * tmpEntities];
+                    int tplMemberSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign);
+                    var bytesMembers = new byte[MAX_TEMPLATES * tplMemberSize];
                     foreach (var tpl in Templates)
                     {
-                        Array.Copy(tpl.GetMemberBytes(), 0, bytesMembers, bytePos, tmpEntities);
-                        bytePos += tmpEntities;
+                        Array.Copy(tpl.GetMemberBytes(), 0, bytesMembers, bytePos, tplMemberSize);
+                        bytePos += tplMemberSize;
                     }
                     progressIndicator.ShowProgress(90, XmlLangDictionary.Get("PROGRESS_WRITETPLMEMBERS", "Write Template Members"));
                     connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeColourC_Assign, bytesMembers, MAX_TEMPLATES);
@@ -1392,12 +1392,12 @@ namespace Dali.DcaApp
         {
             string msgDt8 = string.Empty;
             bool ret = true;
-            foreach (var ctrItm in mGroupItems)
+            foreach (var grp in mGroupItems)
             {
-                var colorType = ctrItm.DefaultColorType;
-                if (ctrItm.MembersCount > 0 && Utils.IsColorType(colorType))
+                var colorType = grp.DefaultColorType;
+                if (grp.MembersCount > 0 && Utils.IsColorType(colorType))
                 {
-                    foreach (var etsEcg in ctrItm.ECGList)
+                    foreach (var etsEcg in grp.ECGList)
                     {
                         if (etsEcg.IsAssigned && !etsEcg.DeviceEcg.SupportsColorType(colorType))
                         {
