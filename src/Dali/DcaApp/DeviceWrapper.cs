@@ -1687,11 +1687,11 @@ namespace Dali.DcaApp
                     DevECG devECG = mDevItems[i];
                     int type = data[offset];
                     byte subType = data[offset + 1];
-                    int groIndex = Group.ToIndex(data[offset + 2]);
+                    int groupIndex = Group.ToIndex(data[offset + 2]);
                     int shortAdr = data[offset + 3];
                     offset += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
 
-                    if (!Group.IsValid(groIndex))
+                    if (!Group.IsValid(groupIndex))
                     {
                         devECG.Init();
                         devECG.Type = type;
@@ -1699,22 +1699,22 @@ namespace Dali.DcaApp
                         devECG.ShortAddress = DevECG.UNASSIGNED_ADDR;
                         devECG.GroupIndex = Group.GROUP_MISSING;
                     }
-                    else if (groIndex == Group.GROUP_UNASSIGNED)
+                    else if (groupIndex == Group.GROUP_UNASSIGNED)
                     {
                         devECG.Type = type;
                         devECG.SubType = subType;
                         devECG.ShortAddress = shortAdr;
-                        devECG.GroupIndex = groIndex;
+                        devECG.GroupIndex = groupIndex;
                         ListDeviceEcg(devECG);
                     }
-                    else if (isDeviceMaster || keepExisting || theDefaultGroup > 0 && groIndex == theDefaultGroup - 1)
+                    else if (isDeviceMaster || keepExisting || theDefaultGroup > 0 && groupIndex == theDefaultGroup - 1)
                     {
-                        if (groIndex == Group.GROUP_SINGLE && shortAdr < DevECG.MAX_ECG_COUNT)
+                        if (groupIndex == Group.GROUP_SINGLE && shortAdr < DevECG.MAX_ECG_COUNT)
                         {
                             devECG.Type = type;
                             devECG.SubType = subType;
                             devECG.ShortAddress = shortAdr;
-                            devECG.GroupIndex = groIndex;
+                            devECG.GroupIndex = groupIndex;
 
                             var ecg = mECGItems[devECG.ShortAddress];
                             ecg.UnlinkGroup();
@@ -1726,7 +1726,7 @@ namespace Dali.DcaApp
                             devECG.Type = type;
                             devECG.SubType = subType;
                             devECG.ShortAddress = shortAdr;
-                            devECG.GroupIndex = groIndex;
+                            devECG.GroupIndex = groupIndex;
 
                             if (devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
                             {
@@ -1758,7 +1758,7 @@ namespace Dali.DcaApp
                                 if (etsEcg.StateFlag == ECG.CommissioningFlag.Assigned || etsEcg.StateFlag == ECG.CommissioningFlag.PlanAssign)
                                 {
                                     if (etsEcg.StateFlag != ECG.CommissioningFlag.Assigned || (
-                                        devECG.GroupIndex == groIndex &&
+                                        devECG.GroupIndex == groupIndex &&
                                         devECG.ShortAddress == shortAdr &&
                                         devECG.Type == type &&
                                         devECG.SubType == subType))
@@ -1780,7 +1780,7 @@ namespace Dali.DcaApp
                                     devECG.Type = type;
                                     devECG.SubType = subType;
                                     devECG.ShortAddress = shortAdr;
-                                    devECG.GroupIndex = groIndex;
+                                    devECG.GroupIndex = groupIndex;
                                     AssignEcg(etsEcg, devECG);
                                     continue;
                                 }
@@ -1902,11 +1902,11 @@ namespace Dali.DcaApp
                     DevECG devECG = mDevItems[i];
                     int type = data[offset];
                     byte subType = data[offset + 1];
-                    int groIndex = Group.ToIndex(data[offset + 2]);
+                    int groupIndex = Group.ToIndex(data[offset + 2]);
                     int shortAdr = data[offset + 3];
                     offset += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
 
-                    if (!Group.IsValid(groIndex))
+                    if (!Group.IsValid(groupIndex))
                     {
                         devECG.Init();
                         devECG.Type = type;
@@ -1914,13 +1914,13 @@ namespace Dali.DcaApp
                         devECG.ShortAddress = DevECG.UNASSIGNED_ADDR;
                         devECG.GroupIndex = Group.GROUP_MISSING;
                     }
-                    else if (Group.IsUnassigned(groIndex))
+                    else if (Group.IsUnassigned(groupIndex))
                     {
                         devECG.Type = type;
                         devECG.SubType = subType;
                         devECG.ShortAddress = shortAdr;
-                        devECG.GroupIndex = groIndex;
-                        if (groIndex == Group.GROUP_SINGLE && devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
+                        devECG.GroupIndex = groupIndex;
+                        if (groupIndex == Group.GROUP_SINGLE && devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
                             var ecg = mECGItems[devECG.ShortAddress];
                             ecg.UnlinkGroup();
@@ -1937,7 +1937,7 @@ namespace Dali.DcaApp
                         devECG.Type = type;
                         devECG.SubType = subType;
                         devECG.ShortAddress = shortAdr;
-                        devECG.GroupIndex = groIndex;
+                        devECG.GroupIndex = groupIndex;
 
                         if (devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
