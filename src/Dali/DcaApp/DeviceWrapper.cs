@@ -1337,7 +1337,7 @@ namespace Dali.DcaApp
             foreach (var tpl in Templates)
             {
                 WpfColorPicker.Base.ColorValueType wantsType = WpfColorPicker.Base.ColorValueType.NoColor;
-                WpfColorPicker.Base.ColorValueType supportedType = WpfColorPicker.Base.ColorValueType.NoColor;
+                WpfColorPicker.Base.ColorValueType reportedType = WpfColorPicker.Base.ColorValueType.NoColor;
                 foreach (var itr in tpl.Members)
                 {
                     var grp = itr as Group;
@@ -1357,11 +1357,11 @@ namespace Dali.DcaApp
                             case WpfColorPicker.Base.ColorValueType.None:
                                 break;
                             default:
-                                if ((functionType & supportedType) == 0 &&
+                                if ((functionType & reportedType) == 0 &&
                                     (functionType & wantsType) == 0)
                                 {
                                     msgFunc += string.Format(XmlLangDictionary.Get("MSGBOX_FMT_NOTSUPPORTED_FUNCTYPE", "Command function {0} in template {1} is not compatible with selected member settings\n"), Utils.GetEnumDescription(itr.CmdFunc), tpl.Index + 1);
-                                    supportedType |= functionType;
+                                    reportedType |= functionType;
                                 }
                                 break;
                         }
