@@ -148,7 +148,7 @@ namespace Dali.DcaApp
             {
                 if (mSceneItems == null)
                 {
-                    mSceneItems = new System.Collections.Generic.List<Scenes.Scene>((int)MAX_SCENES);
+                    mSceneItems = new System.Collections.Generic.List<Scenes.Scene>(MAX_SCENES);
                     for (int i = 0; i < MAX_SCENES; i++)
                     {
                         var scene = new Scenes.Scene(this, i);
@@ -207,7 +207,7 @@ namespace Dali.DcaApp
             {
                 if (mTemplateItems == null)
                 {
-                    mTemplateItems = new System.Collections.Generic.List<Templates.Tpl>((int)MAX_TEMPLATES);
+                    mTemplateItems = new System.Collections.Generic.List<Templates.Tpl>(MAX_TEMPLATES);
                     for (int i = 0; i < MAX_TEMPLATES; i++)
                     {
                         var tpl = new Templates.Tpl(this, i);
@@ -450,7 +450,7 @@ namespace Dali.DcaApp
 
         internal void UpdateECGListItems(ECG theEcg)
         {
-            if (theEcg.GroupIndex < Group.GROUP_SINGLE || theEcg.Type == 129)
+            if (theEcg.GroupIndex < Group.GROUP_SINGLE || theEcg.Type == (int)DevECG.LampType.NotSwitchableEmergency)
             {
                 FxECGs.Remove(theEcg);
             }
@@ -511,8 +511,8 @@ namespace Dali.DcaApp
 
             foreach (var itr in mECGItems)
             {
-                itr.OnGroupChanged += HandleEcg_PropertyChanged;
-                itr.OnMappingChanged += HandleEcg_PropertyChanged;
+                itr.OnGroupChanged += Ecg_GroupOrMappingChanged;
+                itr.OnMappingChanged += Ecg_GroupOrMappingChanged;
                 FxECGs.Add(itr);
             }
         }
@@ -580,9 +580,9 @@ namespace Dali.DcaApp
                     foreach (XmlElement childnode in node.ChildNodes)
                     {
                         int ecgIndex;
-                        var attrGroupIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
-                        if (attrGroupIndex != null && !string.IsNullOrEmpty(attrGroupIndex.Value) &&
-                            int.TryParse(attrGroupIndex.Value, out ecgIndex) &&
+                        var attrIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
+                        if (attrIndex != null && !string.IsNullOrEmpty(attrIndex.Value) &&
+                            int.TryParse(attrIndex.Value, out ecgIndex) &&
                             ecgIndex >= 0 && ecgIndex < ECGs.Length)
                         {
                             ECG ecg = ECGs[ecgIndex];
@@ -620,9 +620,9 @@ namespace Dali.DcaApp
 
                 foreach (var ecg in mECGItems)
                 {
-                    ecg.OnGroupChanged += HandleEcg_PropertyChanged;
-                    ecg.OnMappingChanged += HandleEcg_PropertyChanged;
-                    if (ecg.GroupIndex >= Group.GROUP_SINGLE && ecg.Type != 129) FxECGs.Add(ecg);
+                    ecg.OnGroupChanged += Ecg_GroupOrMappingChanged;
+                    ecg.OnMappingChanged += Ecg_GroupOrMappingChanged;
+                    if (ecg.GroupIndex >= Group.GROUP_SINGLE && ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency) FxECGs.Add(ecg);
                 }
 
                 theIndicator.ShowProgress(60);
@@ -635,9 +635,9 @@ namespace Dali.DcaApp
                         try
                         {
                             int sceneIndex;
-                            var attrGroupIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
-                            if (attrGroupIndex != null && !string.IsNullOrEmpty(attrGroupIndex.Value) &&
-                                int.TryParse(attrGroupIndex.Value, out sceneIndex) &&
+                            var attrIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
+                            if (attrIndex != null && !string.IsNullOrEmpty(attrIndex.Value) &&
+                                int.TryParse(attrIndex.Value, out sceneIndex) &&
                                 sceneIndex >= 0 && sceneIndex < Scenes.Count)
                             {
                                 Scenes[sceneIndex].InitWithXml(this, childnode);
@@ -660,9 +660,9 @@ namespace Dali.DcaApp
                         try
                         {
                             int tplIndex;
-                            var attrGroupIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
-                            if (attrGroupIndex != null && !string.IsNullOrEmpty(attrGroupIndex.Value) &&
-                                int.TryParse(attrGroupIndex.Value, out tplIndex) && tplIndex >= 0 && tplIndex < MAX_TEMPLATES)
+                            var attrIndex = childnode.Attributes[ControllerItem.XML_ATTR_INDEX];
+                            if (attrIndex != null && !string.IsNullOrEmpty(attrIndex.Value) &&
+                                int.TryParse(attrIndex.Value, out tplIndex) && tplIndex >= 0 && tplIndex < MAX_TEMPLATES)
                             {
                                 Templates[tplIndex].InitWithXml(this, childnode);
                             }
@@ -688,10 +688,9 @@ namespace Dali.DcaApp
             }
         }
 
-        void HandleEcg_PropertyChanged(object sender, EventArgs e)
+        void Ecg_GroupOrMappingChanged(object sender, EventArgs e)
         {
-            ECG etsEcg = sender as ECG;
-            UpdateECGListItems(etsEcg);
+            UpdateECGListItems(sender as ECG);
         }
 
         public bool SendCommand(ETSParameters.CommandProp theCommand, DeviceConnection theConnection = null)
@@ -839,12 +838,12 @@ namespace Dali.DcaApp
         public void ReadScenes(DeviceConnection theConnection, IProgressIndicator progressIndicator, bool waitOnConfirmation = true)
         {
             if (theConnection == null) return;
-            var _isBusy = IsBusy;
+            var wasBusy = IsBusy;
             IsBusy = true;
 
             try
             {
-                int theScenesCount = MAX_SCENES * DevECG.MAX_ECG_COUNT;
+                int maxSceneItems = MAX_SCENES * DevECG.MAX_ECG_COUNT;
                 int progress = 10;
                 bool hasKnxSceneMap = HasKnxSceneMap(theConnection);
                 Trace.Enter("ReadScenes");
@@ -871,7 +870,7 @@ namespace Dali.DcaApp
                 });
                 int currentScene = -1;
 
-                for (UInt16 pos = 1; pos <= theScenesCount; pos++)
+                for (UInt16 pos = 1; pos <= maxSceneItems; pos++)
                 {
                     var bytesGroupValue = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeScene_GroupValue, pos, 1);
                     if (bytesGroupValue == null || bytesGroupValue.Length != DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeScene_GroupValue)) break;
@@ -893,7 +892,7 @@ namespace Dali.DcaApp
 
                         ControllerItem item = null;
 
-                        int target = bytesGroupValue[1] & 255;
+                        int target = bytesGroupValue[1];
                         if (target < Group.MAX_GROUP_COUNT)
                         {
                             item = Groups[target];
@@ -914,8 +913,8 @@ namespace Dali.DcaApp
 
                         Scenes.SceneItem sceneItem = new Scenes.SceneItem();
                         var settingFlag = Dali.DcaApp.Scenes.SettingFlags.None;
-                        if ((bytesGroupValue[7] & (byte)0x01) != 0) settingFlag = Dali.DcaApp.Scenes.SettingFlags.KeepColor;
-                        if ((bytesGroupValue[7] & (byte)0x02) != 0) settingFlag |= Dali.DcaApp.Scenes.SettingFlags.KeepValue;
+                        if ((bytesGroupValue[7] & 0x01) != 0) settingFlag = Dali.DcaApp.Scenes.SettingFlags.KeepColor;
+                        if ((bytesGroupValue[7] & 0x02) != 0) settingFlag |= Dali.DcaApp.Scenes.SettingFlags.KeepValue;
 
                         sceneItem.Item = item;
                         sceneItem.SettingFlag = settingFlag;
@@ -928,7 +927,7 @@ namespace Dali.DcaApp
                             scene.Items.Add(sceneItem);
                         });
                     }
-                    else if ((sceneIndex & (byte)0xff) == 0xff)
+                    else if (sceneIndex == 0xff)
                         break;
                 }
 
@@ -941,7 +940,7 @@ namespace Dali.DcaApp
             }
             finally
             {
-                IsBusy = _isBusy | waitOnConfirmation;
+                IsBusy = wasBusy | waitOnConfirmation;
                 Trace.Leave("ReadScenes");
             }
         }
@@ -982,7 +981,7 @@ namespace Dali.DcaApp
                         {
                             if (scene.KnxSceneNumber > 0 && scene.KnxSceneNumber <= 64)
                             {
-                                ulong m = (ulong)(1UL << scene.KnxSceneNumber - 1);
+                                ulong m = 1UL << scene.KnxSceneNumber - 1;
                                 if ((m & knxSceneMap) != 0)
                                 {
                                     var confirmMsg = string.Format(XmlLangDictionary.Get("MSGBOX_FMT_SCENEMAP_INUSE", "The scene '{0}' has a knx association {1} which is already in use.\nContinue download?"), scene.Name, scene.KnxSceneNumber);
@@ -1079,7 +1078,7 @@ namespace Dali.DcaApp
         public void ReadTemplates(DeviceConnection theConnection, IProgressIndicator theProgressIndicator)
         {
             if (theConnection == null) return;
-            var _isBusy = IsBusy;
+            var wasBusy = IsBusy;
             IsBusy = true;
             try
             {
@@ -1106,27 +1105,27 @@ namespace Dali.DcaApp
                     // Read all commands
                     byte[] bytesColourCEvent = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeColourC_Event, pos, 1);
                     if (bytesColourCEvent == null || bytesColourCEvent.Length != DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)) break;
-                    int _idx = bytesColourCEvent[0];
+                    int tplIndex = bytesColourCEvent[0];
                     byte cmd = bytesColourCEvent[1];
-                    if (_idx >= MAX_TEMPLATES) break;
-                    if (cmd == 0 || cmd > 17)
+                    if (tplIndex >= MAX_TEMPLATES) break;
+                    if (cmd == 0 || cmd > (byte)Dali.DcaApp.Templates.TplUtils.MaxTplFunc)
                     {
                         // New template, but no command
                         ++pos;
                         continue;
                     }
-                    var _cmd = new Templates.TplCmd(mTemplateItems[_idx], (Templates.TplFunc)cmd);
-                    _cmd.setValue(new byte[] { bytesColourCEvent[2], bytesColourCEvent[3], bytesColourCEvent[4], bytesColourCEvent[5] })
+                    var tplCmd = new Templates.TplCmd(mTemplateItems[tplIndex], (Templates.TplFunc)cmd);
+                    tplCmd.setValue(new byte[] { bytesColourCEvent[2], bytesColourCEvent[3], bytesColourCEvent[4], bytesColourCEvent[5] })
                         .setFadeTime(bytesColourCEvent[6])
                         .setWeekdays(bytesColourCEvent[7])
                         .setDayTime(bytesColourCEvent[8], bytesColourCEvent[9]);
 
                     UIAction.DoInvoke(() =>
                     {
-                        mTemplateItems[_idx].Commands.Add(_cmd);
+                        mTemplateItems[tplIndex].Commands.Add(tplCmd);
                     });
                     ++cmdCount;
-                    if (cmdTarget != _idx)
+                    if (cmdTarget != tplIndex)
                     {
                         Templates.TplMode mode;
                         try
@@ -1134,9 +1133,9 @@ namespace Dali.DcaApp
                             mode = (Templates.TplMode)((bytesColourCEvent[9] >> 6) & 0x03);
                         }
                         catch { mode = Dali.DcaApp.Templates.TplMode.Enabled; }
-                        if (mTemplateItems[_idx].Mode != mode) mTemplateItems[_idx].Mode = mode;
-                        mTemplateItems[_idx].IsOverwritable = ((bytesColourCEvent[9] & 0x20) != 0);
-                        cmdTarget = _idx;
+                        if (mTemplateItems[tplIndex].Mode != mode) mTemplateItems[tplIndex].Mode = mode;
+                        mTemplateItems[tplIndex].IsOverwritable = ((bytesColourCEvent[9] & 0x20) != 0);
+                        cmdTarget = tplIndex;
                         progress += 5;
                         theProgressIndicator.ShowProgress(progress);
                     }
@@ -1159,7 +1158,7 @@ namespace Dali.DcaApp
             finally
             {
                 theProgressIndicator.ShowProgress(100);
-                IsBusy = _isBusy;
+                IsBusy = wasBusy;
                 Trace.Leave("ReadTemplates");
             }
         }
@@ -1173,7 +1172,7 @@ namespace Dali.DcaApp
         {
             if (connection == null) return false;
             bool ret = false;
-            bool _isBusy = IsBusy;
+            bool wasBusy = IsBusy;
             IsBusy = true;
             try
             {
@@ -1188,8 +1187,8 @@ namespace Dali.DcaApp
                         if (tpl.Commands.Count > 0)
                             tmpCommands.AddRange(tpl.Commands);
                     }
-                    int cmdCount = Math.Min(tmpCommands.Count + 1, (int)MAX_TPL_COMMANDS);
-                    var bytesCmdTable = new byte[cmdCount * (int)DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)];
+                    int cmdCount = Math.Min(tmpCommands.Count + 1, MAX_TPL_COMMANDS);
+                    var bytesCmdTable = new byte[cmdCount * DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)];
                     if (cmdCount > 1)
                     {
                         tmpCommands.Sort((a, b) =>
@@ -1226,12 +1225,12 @@ namespace Dali.DcaApp
                     connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeColourC_Event, bytesCmdTable, (UInt16)cmdCount);
                     System.Threading.Thread.Sleep(500);
                     int bytePos = 0;
-                    int tmpEntities = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign);
-                    var bytesMembers = new byte[MAX_TEMPLATES * tmpEntities];
+                    int tplMemberSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign);
+                    var bytesMembers = new byte[MAX_TEMPLATES * tplMemberSize];
                     foreach (var tpl in Templates)
                     {
-                        Array.Copy(tpl.GetMemberBytes(), 0, bytesMembers, bytePos, tmpEntities);
-                        bytePos += tmpEntities;
+                        Array.Copy(tpl.GetMemberBytes(), 0, bytesMembers, bytePos, tplMemberSize);
+                        bytePos += tplMemberSize;
                     }
                     progressIndicator.ShowProgress(90, XmlLangDictionary.Get("PROGRESS_WRITETPLMEMBERS", "Write Template Members"));
                     connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeColourC_Assign, bytesMembers, MAX_TEMPLATES);
@@ -1244,7 +1243,7 @@ namespace Dali.DcaApp
             }
             finally
             {
-                IsBusy = waitOnConfirmation | _isBusy;
+                IsBusy = waitOnConfirmation | wasBusy;
                 Trace.Leave("WriteTemplates");
             }
             return ret;
@@ -1259,7 +1258,7 @@ namespace Dali.DcaApp
         {
             if (theConnection == null) return;
 
-            var _isBusy = IsBusy;
+            var wasBusy = IsBusy;
             IsBusy = true;
             try
             {
@@ -1286,7 +1285,7 @@ namespace Dali.DcaApp
             }
             finally
             {
-                IsBusy = _isBusy;
+                IsBusy = wasBusy;
                 Trace.Leave("WriteTemplateTestCommand");
             }
         }
@@ -1338,7 +1337,7 @@ namespace Dali.DcaApp
             foreach (var tpl in Templates)
             {
                 WpfColorPicker.Base.ColorValueType wantsType = WpfColorPicker.Base.ColorValueType.NoColor;
-                WpfColorPicker.Base.ColorValueType supportedType = WpfColorPicker.Base.ColorValueType.NoColor;
+                WpfColorPicker.Base.ColorValueType reportedType = WpfColorPicker.Base.ColorValueType.NoColor;
                 foreach (var itr in tpl.Members)
                 {
                     var grp = itr as Group;
@@ -1358,11 +1357,11 @@ namespace Dali.DcaApp
                             case WpfColorPicker.Base.ColorValueType.None:
                                 break;
                             default:
-                                if ((functionType & supportedType) == 0 &&
+                                if ((functionType & reportedType) == 0 &&
                                     (functionType & wantsType) == 0)
                                 {
                                     msgFunc += string.Format(XmlLangDictionary.Get("MSGBOX_FMT_NOTSUPPORTED_FUNCTYPE", "Command function {0} in template {1} is not compatible with selected member settings\n"), Utils.GetEnumDescription(itr.CmdFunc), tpl.Index + 1);
-                                    supportedType |= functionType;
+                                    reportedType |= functionType;
                                 }
                                 break;
                         }
@@ -1393,12 +1392,12 @@ namespace Dali.DcaApp
         {
             string msgDt8 = string.Empty;
             bool ret = true;
-            foreach (var ctrItm in mGroupItems)
+            foreach (var grp in mGroupItems)
             {
-                var colorType = ctrItm.DefaultColorType;
-                if (ctrItm.MembersCount > 0 && Utils.IsColorType(colorType))
+                var colorType = grp.DefaultColorType;
+                if (grp.MembersCount > 0 && Utils.IsColorType(colorType))
                 {
-                    foreach (var etsEcg in ctrItm.ECGList)
+                    foreach (var etsEcg in grp.ECGList)
                     {
                         if (etsEcg.IsAssigned && !etsEcg.DeviceEcg.SupportsColorType(colorType))
                         {
@@ -1412,7 +1411,7 @@ namespace Dali.DcaApp
                 if (ecg.IsAssigned)
                 {
                     var colorType = ecg.DefaultColorType;
-                    if (Utils.IsColorType(colorType) && ecg.GroupIndex == 16 && !ecg.DeviceEcg.SupportsColorType(colorType))
+                    if (Utils.IsColorType(colorType) && ecg.GroupIndex == Group.GROUP_SINGLE && !ecg.DeviceEcg.SupportsColorType(colorType))
                     {
                         msgDt8 += string.Format(XmlLangDictionary.Get("MSGBOX_FMT_NOTCOMPATIBLE_CTYPE", "ECG {0} colour type {1} is not compatible with assigned device ECG\n"), ecg.Number, Utils.GetEnumDescription(colorType));
                     }
@@ -1566,7 +1565,7 @@ namespace Dali.DcaApp
             for (int i = 0; i < Group.MAX_GROUP_COUNT; i++)
             {
                 var grp = mGroupItems[i];
-                grp.LifeTimeExceeded = (gr_status[offset] & 128) == 128;
+                grp.LifeTimeExceeded = (gr_status[offset] & (byte)Group.GroupMode.LifeTimeExceeded) != 0;
                 grp.Value = (byte)Math.Round((float)(100.0 * gr_status[offset + 3] / 255.0));
 
                 offset += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeGroup_Status);
@@ -1688,11 +1687,11 @@ namespace Dali.DcaApp
                     DevECG devECG = mDevItems[i];
                     int type = data[offset];
                     byte subType = data[offset + 1];
-                    int groIndex = Group.ToIndex(data[offset + 2]);
+                    int groupIndex = Group.ToIndex(data[offset + 2]);
                     int shortAdr = data[offset + 3];
                     offset += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
 
-                    if (!Group.IsValid(groIndex))
+                    if (!Group.IsValid(groupIndex))
                     {
                         devECG.Init();
                         devECG.Type = type;
@@ -1700,22 +1699,22 @@ namespace Dali.DcaApp
                         devECG.ShortAddress = DevECG.UNASSIGNED_ADDR;
                         devECG.GroupIndex = Group.GROUP_MISSING;
                     }
-                    else if (groIndex == Group.GROUP_UNASSIGNED)
+                    else if (groupIndex == Group.GROUP_UNASSIGNED)
                     {
                         devECG.Type = type;
                         devECG.SubType = subType;
                         devECG.ShortAddress = shortAdr;
-                        devECG.GroupIndex = groIndex;
+                        devECG.GroupIndex = groupIndex;
                         ListDeviceEcg(devECG);
                     }
-                    else if (isDeviceMaster || keepExisting || theDefaultGroup > 0 && groIndex == theDefaultGroup - 1)
+                    else if (isDeviceMaster || keepExisting || theDefaultGroup > 0 && groupIndex == theDefaultGroup - 1)
                     {
-                        if (groIndex == Group.GROUP_SINGLE && shortAdr < DevECG.MAX_ECG_COUNT)
+                        if (groupIndex == Group.GROUP_SINGLE && shortAdr < DevECG.MAX_ECG_COUNT)
                         {
                             devECG.Type = type;
                             devECG.SubType = subType;
                             devECG.ShortAddress = shortAdr;
-                            devECG.GroupIndex = groIndex;
+                            devECG.GroupIndex = groupIndex;
 
                             var ecg = mECGItems[devECG.ShortAddress];
                             ecg.UnlinkGroup();
@@ -1727,7 +1726,7 @@ namespace Dali.DcaApp
                             devECG.Type = type;
                             devECG.SubType = subType;
                             devECG.ShortAddress = shortAdr;
-                            devECG.GroupIndex = groIndex;
+                            devECG.GroupIndex = groupIndex;
 
                             if (devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
                             {
@@ -1759,7 +1758,7 @@ namespace Dali.DcaApp
                                 if (etsEcg.StateFlag == ECG.CommissioningFlag.Assigned || etsEcg.StateFlag == ECG.CommissioningFlag.PlanAssign)
                                 {
                                     if (etsEcg.StateFlag != ECG.CommissioningFlag.Assigned || (
-                                        devECG.GroupIndex == groIndex &&
+                                        devECG.GroupIndex == groupIndex &&
                                         devECG.ShortAddress == shortAdr &&
                                         devECG.Type == type &&
                                         devECG.SubType == subType))
@@ -1781,7 +1780,7 @@ namespace Dali.DcaApp
                                     devECG.Type = type;
                                     devECG.SubType = subType;
                                     devECG.ShortAddress = shortAdr;
-                                    devECG.GroupIndex = groIndex;
+                                    devECG.GroupIndex = groupIndex;
                                     AssignEcg(etsEcg, devECG);
                                     continue;
                                 }
@@ -1903,11 +1902,11 @@ namespace Dali.DcaApp
                     DevECG devECG = mDevItems[i];
                     int type = data[offset];
                     byte subType = data[offset + 1];
-                    int groIndex = Group.ToIndex(data[offset + 2]);
+                    int groupIndex = Group.ToIndex(data[offset + 2]);
                     int shortAdr = data[offset + 3];
                     offset += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
 
-                    if (!Group.IsValid(groIndex))
+                    if (!Group.IsValid(groupIndex))
                     {
                         devECG.Init();
                         devECG.Type = type;
@@ -1915,13 +1914,13 @@ namespace Dali.DcaApp
                         devECG.ShortAddress = DevECG.UNASSIGNED_ADDR;
                         devECG.GroupIndex = Group.GROUP_MISSING;
                     }
-                    else if (Group.IsUnassigned(groIndex))
+                    else if (Group.IsUnassigned(groupIndex))
                     {
                         devECG.Type = type;
                         devECG.SubType = subType;
                         devECG.ShortAddress = shortAdr;
-                        devECG.GroupIndex = groIndex;
-                        if (groIndex == Group.GROUP_SINGLE && devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
+                        devECG.GroupIndex = groupIndex;
+                        if (groupIndex == Group.GROUP_SINGLE && devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
                             var ecg = mECGItems[devECG.ShortAddress];
                             ecg.UnlinkGroup();
@@ -1938,7 +1937,7 @@ namespace Dali.DcaApp
                         devECG.Type = type;
                         devECG.SubType = subType;
                         devECG.ShortAddress = shortAdr;
-                        devECG.GroupIndex = groIndex;
+                        devECG.GroupIndex = groupIndex;
 
                         if (devECG.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
@@ -2029,10 +2028,10 @@ namespace Dali.DcaApp
                         }
                         else if (results != null && results.Length == 3)
                         {
-                            var respCode = results[1];
-                            if (respCode >= 7 && respCode <= 11)
+                            var respCode = (ETSParameters.EasyReplaceResponse)results[1];
+                            if (respCode >= ETSParameters.EasyReplaceResponse.NoEcgFailure && respCode <= ETSParameters.EasyReplaceResponse.MultipleNewEcgs)
                             {
-                                var msg = Utils.GetEnumDescription((ETSParameters.EasyReplaceResponse)results[1]);
+                                var msg = Utils.GetEnumDescription(respCode);
                                 theProgressIndicator.ShowMessageBox(XmlLangDictionary.Get(msg, msg), XmlLangDictionary.Get("DIALOG_CAPTION_INFO", "Information"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                             }
                             else
