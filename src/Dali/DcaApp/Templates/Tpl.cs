@@ -344,14 +344,14 @@ namespace Dali.DcaApp.Templates {
                 int cmdCount = Commands.Count;
                 theDevice.UpdateTplCmdCount(-cmdCount, false);
 
-                XmlAttribute xmlMode = element.Attributes["mode"];
+                XmlAttribute attr = element.Attributes["mode"];
                 TplMode mode;
-                if (xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value) && Enum.TryParse(xmlMode.Value, true, out mode)) {
+                if (attr != null && !String.IsNullOrEmpty(attr.Value) && Enum.TryParse(attr.Value, true, out mode)) {
                     Mode = mode;
                 }
-                xmlMode = element.Attributes["description"];
-                if(xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value)) {
-                    Description = xmlMode.Value;
+                attr = element.Attributes["description"];
+                if(attr != null && !String.IsNullOrEmpty(attr.Value)) {
+                    Description = attr.Value;
                 } else {
                     Description = String.Empty;
                 }
@@ -398,17 +398,17 @@ namespace Dali.DcaApp.Templates {
                         }
                     }
                 });
-                xmlMode = element.Attributes["isDirty"];
+                attr = element.Attributes["isDirty"];
                 bool XmlIsDirty;
-                if (Commands.Count > 0 && xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value) && bool.TryParse(xmlMode.Value, out XmlIsDirty)) {
+                if (Commands.Count > 0 && attr != null && !String.IsNullOrEmpty(attr.Value) && bool.TryParse(attr.Value, out XmlIsDirty)) {
                     IsDirty = XmlIsDirty;
                 } else {
                     IsDirty = false;
                 }
 
-                xmlMode = element.Attributes["isOverwritable"];
+                attr = element.Attributes["isOverwritable"];
                 bool XmlIsOverwritable;
-                if (xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value) && bool.TryParse(xmlMode.Value, out XmlIsOverwritable)) {
+                if (attr != null && !String.IsNullOrEmpty(attr.Value) && bool.TryParse(attr.Value, out XmlIsOverwritable)) {
                     IsOverwritable = XmlIsOverwritable;
                 } else {
                     IsOverwritable = false;
