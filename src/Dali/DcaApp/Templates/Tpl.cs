@@ -439,7 +439,7 @@ namespace Dali.DcaApp.Templates {
                 } else {
                     _line.Append(command.CmdValue.ScaleVal).Append(";0;0;0;");
                 }
-                if((byte)command.CmdFunc < 4 || command.CmdFunc == TplFunc.SetMaxOnValue) {
+                if(command.CmdFunc < TplFunc.ColourTemp || command.CmdFunc == TplFunc.SetMaxOnValue) {
                     _line.Append((int)command.CmdFadeTime.VFadeTime).Append(';');
                 } else {
                     _line.Append((int)command.CmdFadeTime.CFadeTime).Append(';');
@@ -457,8 +457,8 @@ namespace Dali.DcaApp.Templates {
                 if (_data.Length >= 10) {
                     if (int.TryParse(_data[1], out iCmdFunc)) {
                         if (iCmdFunc > 0) {
-                            if (iCmdFunc <= 6 || iCmdFunc == 16 ) {
-                                var cmdFunc = (TplFunc)((byte)iCmdFunc);
+                            if (iCmdFunc <= (int)TplFunc.ColourRGBW || iCmdFunc == (int)TplFunc.SetMaxOnValue) {
+                                var cmdFunc = (TplFunc)iCmdFunc;
                                 var tplCmd = new TplCmd(this, cmdFunc);
                                 tplCmd.InitWithCsv(_data);
                                 Commands.Add(tplCmd);
