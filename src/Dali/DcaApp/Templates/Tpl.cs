@@ -25,7 +25,7 @@ namespace Dali.DcaApp.Templates {
             Members.CollectionChanged += new NotifyCollectionChangedEventHandler(Notify_CollectionChanged);
 
             mMode = TplMode.Disabled;
-            Mode = Templates.TplMode.Enabled;
+            Mode = TplMode.Enabled;
             mEtsParamMode = null;
             mIsOverwritable = false;
             mIsDirty = false;
@@ -202,9 +202,8 @@ namespace Dali.DcaApp.Templates {
                     int BitMask, ByteOffset;
 
                     // Set the corresponding Groups or ECGs bit in the Array
-                    int Index = TheItem.Index;
-                    ByteOffset = Index >> 3;
-                    BitMask = 1 << (Index & 0x07);
+                    ByteOffset = TheItem.Index >> 3;
+                    BitMask = 1 << (TheItem.Index & 0x07);
                     if(TheItem is ECG)
                         ByteOffset += 2;
                     ByteArray[ByteOffset] |= (byte)BitMask;
@@ -341,8 +340,7 @@ namespace Dali.DcaApp.Templates {
         public virtual void InitWithXml(DeviceWrapper theDevice, XmlElement element) {
             try {
                 // At this point the number of TemplateCommands must be subtracted due to later ADDING correct number of commands
-                int cmdCount = Commands.Count;
-                theDevice.UpdateTplCmdCount(-cmdCount, false);
+                theDevice.UpdateTplCmdCount(-Commands.Count, false);
 
                 XmlAttribute attr = element.Attributes["mode"];
                 TplMode mode;
