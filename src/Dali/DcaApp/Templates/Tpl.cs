@@ -131,13 +131,13 @@ namespace Dali.DcaApp.Templates {
             }
         }
 
-        public bool? this[int theIndex, int theBulk] {
+        public bool? this[int theIndex, int theKind] {
             get {
-                return((theBulk == 0) ? Members.Contains(mDevice.Groups[theIndex]) : Members.Contains(mDevice.ECGs[theIndex]));
+                return((theKind == 0) ? Members.Contains(mDevice.Groups[theIndex]) : Members.Contains(mDevice.ECGs[theIndex]));
             }
             set {
                 if(value != null) {
-                    ControllerItem Item = (theBulk == 0) ? mDevice.Groups[theIndex] : (ControllerItem)mDevice.ECGs[theIndex];
+                    ControllerItem Item = (theKind == 0) ? mDevice.Groups[theIndex] : (ControllerItem)mDevice.ECGs[theIndex];
                     if(value == true) {
                         if(!Members.Contains(Item))
                             Members.Add(Item);
