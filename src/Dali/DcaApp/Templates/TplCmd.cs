@@ -36,7 +36,7 @@ namespace Dali.DcaApp.Templates
 			{
 				if (mFunc != value && value != TplFunc.None)
 				{
-					bool OldFuncUsedFadeTime = (mFunc >= TplFunc.ColourTemp && mFunc < TplFunc.SetMaxOnValue);
+					bool OldFuncUsedColourFade = (mFunc >= TplFunc.ColourTemp && mFunc < TplFunc.SetMaxOnValue);
 					mFunc = value;
 					switch (value)
 					{
@@ -45,7 +45,7 @@ namespace Dali.DcaApp.Templates
 						case TplFunc.SetMaxValue:
 						case TplFunc.SetMaxOnValue:
 							mValue.CurrentType = ColorValueType.NoColor;
-							if (OldFuncUsedFadeTime)
+							if (OldFuncUsedColourFade)
 								mFadeIn.VFadeTime = TplUtils.Index2VEnum(TplUtils.CEnum2Index(mFadeIn.CFadeTime));
 
 							if (value == TplFunc.SetMaxOnValue)
@@ -54,35 +54,35 @@ namespace Dali.DcaApp.Templates
 
 						case TplFunc.ColourTemp:
 							mValue.CurrentType = ColorValueType.ColorTemperature;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 						case TplFunc.ColourXY:
 							mValue.CurrentType = ColorValueType.ColorXY;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 
 						case TplFunc.ColourRGBW:
 							mValue.CurrentType = ColorValueType.ColorRGBW;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 						case TplFunc.ColourRGB:
 							mValue.CurrentType = ColorValueType.ColorRGB;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 
 						case TplFunc.ColourHSV:
 							mValue.CurrentType = ColorValueType.ColorHSV;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 
 						case TplFunc.ColourHSVW:
 							mValue.CurrentType = ColorValueType.ColorHSVW;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 						case TplFunc.CallScene:
