@@ -165,8 +165,7 @@ namespace Dali.DcaApp.Templates
 		{
 			get
 			{
-				TplFunc f = mFunc;
-				if (f == TplFunc.SetMinValue || f == TplFunc.SetMaxValue || f == TplFunc.CallScene)
+				if (mFunc == TplFunc.SetMinValue || mFunc == TplFunc.SetMaxValue || mFunc == TplFunc.CallScene)
 					return false;
 				return true;
 			}
@@ -248,7 +247,7 @@ namespace Dali.DcaApp.Templates
 
 		public string getWeekdaysString()
 		{
-			return Convert.ToString((byte)(byte)mDaysOfWeek & 0x7F, 2).PadLeft(7, '0');
+			return Convert.ToString((byte)mDaysOfWeek & 0x7F, 2).PadLeft(7, '0');
 		}
 
 		public TplCmd notifyChanges()
@@ -595,8 +594,7 @@ namespace Dali.DcaApp.Templates
 			attr = element.Attributes["time"];
 			if (attr != null && !string.IsNullOrEmpty(attr.Value))
 			{
-				String sTime = attr.Value;
-				String[] sTimes = sTime.Split(':');
+				String[] sTimes = attr.Value.Split(':');
 				if (sTimes.Length == 2)
 				{
 					Byte.TryParse(sTimes[0], out mHour);
