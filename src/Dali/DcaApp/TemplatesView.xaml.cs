@@ -1206,7 +1206,7 @@ namespace Dali.DcaApp
                 {
                     if (cmd.CmdFunc == TplFunc.CallScene)
                     {
-                        Handle_NumberKey(sender as TextBox, e, 1, 16);
+                        Handle_NumberKey(sender as TextBox, e, 1, DeviceWrapper.MAX_SCENES);
                     }
                     else
                     {
@@ -1228,7 +1228,7 @@ namespace Dali.DcaApp
                 {
                     if (cmd.CmdFunc == TplFunc.CallScene)
                     {
-                        Handle_EditLostFocus(sender as TextBox, e, 1, 16);
+                        Handle_EditLostFocus(sender as TextBox, e, 1, DeviceWrapper.MAX_SCENES);
                     }
                     else
                     {

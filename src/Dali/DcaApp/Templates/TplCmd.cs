@@ -141,7 +141,7 @@ namespace Dali.DcaApp.Templates
 				{
 					if (value != mValue.ScaleVal + 1)
 					{
-						if (value > 16) value = 16;
+						if (value > DeviceWrapper.MAX_SCENES) value = (byte)DeviceWrapper.MAX_SCENES;
 						else if (value < 1) value = 1;
 						mValue.ScaleVal = (byte)(value - 1);
 						NotifyPropertyChanged();
@@ -277,7 +277,7 @@ namespace Dali.DcaApp.Templates
 			}
 			else if (mFunc == TplFunc.CallScene)
 			{
-				if (TheValues[0] >= 0 && TheValues[0] < 16)
+				if (TheValues[0] >= 0 && TheValues[0] < DeviceWrapper.MAX_SCENES)
 					mValue.ScaleVal = TheValues[0];
 				else
 					mValue.ScaleVal = 0;
@@ -298,8 +298,8 @@ namespace Dali.DcaApp.Templates
 			else if (mFunc == TplFunc.ColourTemp)
 			{
 				UInt16 temp = (UInt16)(TheValues[1] << 8 | TheValues[0]);
-				if (temp < 1000) temp = 1000;
-				else if (temp > 60000) temp = 60000;
+				if (temp < ColorValue.MIN_TEMPERATURE) temp = ColorValue.MIN_TEMPERATURE;
+				else if (temp > ColorValue.VMAX_TEMPERATURE) temp = ColorValue.VMAX_TEMPERATURE;
 				mValue.Temperature = temp;
 				mValue.CurrentType = ColorValueType.ColorTemperature;
 			}
