@@ -72,10 +72,10 @@ namespace Dali.DcaApp
         /// </summary>
         private void TemplatesView_Unloaded(object sender, RoutedEventArgs e)
         {
-            INotifyPropertyChanged engineVM = DataContext as INotifyPropertyChanged;
-            if (engineVM != null)
+            INotifyPropertyChanged deviceVM = DataContext as INotifyPropertyChanged;
+            if (deviceVM != null)
             {
-                engineVM.PropertyChanged -= device_PropertyChanged;
+                deviceVM.PropertyChanged -= device_PropertyChanged;
             }
         }
 
@@ -134,10 +134,10 @@ namespace Dali.DcaApp
 
             // Pairs with the removal in Unloaded, so the tree follows the active channel while the
             // view is shown.
-            INotifyPropertyChanged engineVM = DataContext as INotifyPropertyChanged;
-            if (engineVM != null)
+            INotifyPropertyChanged deviceVM = DataContext as INotifyPropertyChanged;
+            if (deviceVM != null)
             {
-                engineVM.PropertyChanged += device_PropertyChanged;
+                deviceVM.PropertyChanged += device_PropertyChanged;
             }
         }
 
@@ -251,10 +251,9 @@ namespace Dali.DcaApp
                 this.dgTemplates.Drop += this.DataGrid_Drop;
 
                 // Initialize the drag & drop operation
-                DragDropEffects der = DragDropEffects.Move;
                 // After a move that was not cancelled the dragged command is selected again at its
                 // new position.
-                if (DragDrop.DoDragDrop(this.dgTemplates, item, der) != DragDropEffects.None)
+                if (DragDrop.DoDragDrop(this.dgTemplates, item, DragDropEffects.Move) != DragDropEffects.None)
                 {
                     // Select the dummy item at the new point where the row is dropped
                     this.dgTemplates.SelectedItem = item;
@@ -409,14 +408,13 @@ namespace Dali.DcaApp
             }
             else
             {
-                item = (e.OriginalSource as FrameworkElement).DataContext as TplCmd;
+                item = origin.DataContext as TplCmd;
             }
 
             if (item != null)
             {
                 SelectColorDialog cDialog = new SelectColorDialog();
-                Window parentWindow = Window.GetWindow(this);
-                cDialog.Owner = parentWindow;
+                cDialog.Owner = Window.GetWindow(this);
                 // The dialog starts from the command's current value, so cancelling leaves
                 // CmdValue untouched.
                 cDialog.ColorValue = item.CmdValue;
@@ -443,7 +441,7 @@ namespace Dali.DcaApp
             }
             else
             {
-                item = (e.OriginalSource as FrameworkElement).DataContext as TplCmd;
+                item = origin.DataContext as TplCmd;
             }
 
             e.CanExecute = ((item != null) && (item.IsColorFunc));
@@ -869,13 +867,13 @@ namespace Dali.DcaApp
                     OpenFileDialog openDialog = new OpenFileDialog();
                     // The dialog opens in a "Templates" folder next to the executing assembly when
                     // that folder exists.
-                    string exportTplDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Templates");
+                    string templateDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Templates");
                     openDialog.Title = XmlLangDictionary.Get("DIALOG_IMPORT_TITLE", "Import");
                     openDialog.Filter = "xml files (*.xml)|*.xml|All files (*.*)|*.*";
 
-                    if (Directory.Exists(exportTplDir))
+                    if (Directory.Exists(templateDir))
                     {
-                        openDialog.InitialDirectory = exportTplDir;
+                        openDialog.InitialDirectory = templateDir;
                     }
 
                     openDialog.FilterIndex = 1;
@@ -924,7 +922,7 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                e.CanExecute = (mgr != null) && (mgr.ActiveChannel.ActiveTemplate != null);
+                e.CanExecute = (mgr.ActiveChannel.ActiveTemplate != null);
             }
             e.Handled = true;
         }
