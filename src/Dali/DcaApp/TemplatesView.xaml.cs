@@ -1023,7 +1023,7 @@ namespace Dali.DcaApp
         /// Sets a colour fade combo box to the command's current colour fade time when the box is
         /// created.
         /// </summary>
-        private void ComboBox_Loaded(object sender, RoutedEventArgs e)
+        private void ColourFadeCombo_Loaded(object sender, RoutedEventArgs e)
         {
             ComboBox box = sender as ComboBox;
             if (box != null)
@@ -1042,10 +1042,10 @@ namespace Dali.DcaApp
         }
 
         /// <summary>
-        /// Same as ComboBox_Loaded for value fade times, and also hooks the drop-down events that
+        /// Same as ColourFadeCombo_Loaded for value fade times, and also hooks the drop-down events that
         /// pause row dragging.
         /// </summary>
-        private void ComboBox2_Loaded(object sender, RoutedEventArgs e)
+        private void ValueFadeCombo_Loaded(object sender, RoutedEventArgs e)
         {
             ComboBox box = sender as ComboBox;
             if (box != null)
