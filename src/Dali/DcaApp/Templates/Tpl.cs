@@ -195,8 +195,8 @@ namespace Dali.DcaApp.Templates {
         }
         public byte[] GetMemberBytes() {
             // Build Byte array
-            byte[] ByteArray = new byte[DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign)];
-            Array.Clear(ByteArray, 0, ByteArray.Length);
+            byte[] MemberBytes = new byte[DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign)];
+            Array.Clear(MemberBytes, 0, MemberBytes.Length);
             if(Members.Count > 0) {
                 foreach(var TheItem in Members) {
                     int BitMask, ByteOffset;
@@ -206,10 +206,10 @@ namespace Dali.DcaApp.Templates {
                     BitMask = 1 << (TheItem.Index & 0x07);
                     if(TheItem is ECG)
                         ByteOffset += 2;
-                    ByteArray[ByteOffset] |= (byte)BitMask;
+                    MemberBytes[ByteOffset] |= (byte)BitMask;
                 }
             }
-            return(ByteArray);
+            return(MemberBytes);
         }
 
         public void SetMembers(byte[] TheMembers, int TheIndex) {
