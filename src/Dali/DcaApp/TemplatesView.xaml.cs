@@ -1100,7 +1100,7 @@ namespace Dali.DcaApp
                 cmd.setFadeTime((ValueFadeIn)box.SelectedValue);
             }
 
-            DataGridCell cell = WpfUtils.FindAncestor<DataGridCell>(sender as ComboBox);
+            DataGridCell cell = WpfUtils.FindAncestor<DataGridCell>(box);
             if (cell != null)
             {
                 cell.IsEditing = false;
