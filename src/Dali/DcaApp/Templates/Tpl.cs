@@ -25,7 +25,7 @@ namespace Dali.DcaApp.Templates {
             Members.CollectionChanged += new NotifyCollectionChangedEventHandler(Notify_CollectionChanged);
 
             mMode = TplMode.Disabled;
-            Mode = Templates.TplMode.Enabled;
+            Mode = TplMode.Enabled;
             mEtsParamMode = null;
             mIsOverwritable = false;
             mIsDirty = false;
@@ -131,13 +131,13 @@ namespace Dali.DcaApp.Templates {
             }
         }
 
-        public bool? this[int theIndex, int theBulk] {
+        public bool? this[int theIndex, int theKind] {
             get {
-                return((theBulk == 0) ? Members.Contains(mDevice.Groups[theIndex]) : Members.Contains(mDevice.ECGs[theIndex]));
+                return((theKind == 0) ? Members.Contains(mDevice.Groups[theIndex]) : Members.Contains(mDevice.ECGs[theIndex]));
             }
             set {
                 if(value != null) {
-                    ControllerItem Item = (theBulk == 0) ? mDevice.Groups[theIndex] : (ControllerItem)mDevice.ECGs[theIndex];
+                    ControllerItem Item = (theKind == 0) ? mDevice.Groups[theIndex] : (ControllerItem)mDevice.ECGs[theIndex];
                     if(value == true) {
                         if(!Members.Contains(Item))
                             Members.Add(Item);
@@ -195,22 +195,21 @@ namespace Dali.DcaApp.Templates {
         }
         public byte[] GetMemberBytes() {
             // Build Byte array
-            byte[] ByteArray = new byte[DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign)];
-            Array.Clear(ByteArray, 0, ByteArray.Length);
+            byte[] MemberBytes = new byte[DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign)];
+            Array.Clear(MemberBytes, 0, MemberBytes.Length);
             if(Members.Count > 0) {
                 foreach(var TheItem in Members) {
                     int BitMask, ByteOffset;
 
                     // Set the corresponding Groups or ECGs bit in the Array
-                    int Index = TheItem.Index;
-                    ByteOffset = Index >> 3;
-                    BitMask = 1 << (Index & 0x07);
+                    ByteOffset = TheItem.Index >> 3;
+                    BitMask = 1 << (TheItem.Index & 0x07);
                     if(TheItem is ECG)
                         ByteOffset += 2;
-                    ByteArray[ByteOffset] |= (byte)BitMask;
+                    MemberBytes[ByteOffset] |= (byte)BitMask;
                 }
             }
-            return(ByteArray);
+            return(MemberBytes);
         }
 
         public void SetMembers(byte[] TheMembers, int TheIndex) {
@@ -341,17 +340,16 @@ namespace Dali.DcaApp.Templates {
         public virtual void InitWithXml(DeviceWrapper theDevice, XmlElement element) {
             try {
                 // At this point the number of TemplateCommands must be subtracted due to later ADDING correct number of commands
-                int cmdCount = Commands.Count;
-                theDevice.UpdateTplCmdCount(-cmdCount, false);
+                theDevice.UpdateTplCmdCount(-Commands.Count, false);
 
-                XmlAttribute xmlMode = element.Attributes["mode"];
+                XmlAttribute attr = element.Attributes["mode"];
                 TplMode mode;
-                if (xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value) && Enum.TryParse(xmlMode.Value, true, out mode)) {
+                if (attr != null && !String.IsNullOrEmpty(attr.Value) && Enum.TryParse(attr.Value, true, out mode)) {
                     Mode = mode;
                 }
-                xmlMode = element.Attributes["description"];
-                if(xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value)) {
-                    Description = xmlMode.Value;
+                attr = element.Attributes["description"];
+                if(attr != null && !String.IsNullOrEmpty(attr.Value)) {
+                    Description = attr.Value;
                 } else {
                     Description = String.Empty;
                 }
@@ -398,17 +396,17 @@ namespace Dali.DcaApp.Templates {
                         }
                     }
                 });
-                xmlMode = element.Attributes["isDirty"];
+                attr = element.Attributes["isDirty"];
                 bool XmlIsDirty;
-                if (Commands.Count > 0 && xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value) && bool.TryParse(xmlMode.Value, out XmlIsDirty)) {
+                if (Commands.Count > 0 && attr != null && !String.IsNullOrEmpty(attr.Value) && bool.TryParse(attr.Value, out XmlIsDirty)) {
                     IsDirty = XmlIsDirty;
                 } else {
                     IsDirty = false;
                 }
 
-                xmlMode = element.Attributes["isOverwritable"];
+                attr = element.Attributes["isOverwritable"];
                 bool XmlIsOverwritable;
-                if (xmlMode != null && !String.IsNullOrEmpty(xmlMode.Value) && bool.TryParse(xmlMode.Value, out XmlIsOverwritable)) {
+                if (attr != null && !String.IsNullOrEmpty(attr.Value) && bool.TryParse(attr.Value, out XmlIsOverwritable)) {
                     IsOverwritable = XmlIsOverwritable;
                 } else {
                     IsOverwritable = false;
@@ -439,7 +437,7 @@ namespace Dali.DcaApp.Templates {
                 } else {
                     _line.Append(command.CmdValue.ScaleVal).Append(";0;0;0;");
                 }
-                if((byte)command.CmdFunc < 4 || command.CmdFunc == TplFunc.SetMaxOnValue) {
+                if(command.CmdFunc < TplFunc.ColourTemp || command.CmdFunc == TplFunc.SetMaxOnValue) {
                     _line.Append((int)command.CmdFadeTime.VFadeTime).Append(';');
                 } else {
                     _line.Append((int)command.CmdFadeTime.CFadeTime).Append(';');
@@ -457,8 +455,8 @@ namespace Dali.DcaApp.Templates {
                 if (_data.Length >= 10) {
                     if (int.TryParse(_data[1], out iCmdFunc)) {
                         if (iCmdFunc > 0) {
-                            if (iCmdFunc <= 6 || iCmdFunc == 16 ) {
-                                var cmdFunc = (TplFunc)((byte)iCmdFunc);
+                            if (iCmdFunc <= (int)TplFunc.ColourRGBW || iCmdFunc == (int)TplFunc.SetMaxOnValue) {
+                                var cmdFunc = (TplFunc)iCmdFunc;
                                 var tplCmd = new TplCmd(this, cmdFunc);
                                 tplCmd.InitWithCsv(_data);
                                 Commands.Add(tplCmd);

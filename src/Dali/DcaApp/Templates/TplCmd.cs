@@ -36,7 +36,7 @@ namespace Dali.DcaApp.Templates
 			{
 				if (mFunc != value && value != TplFunc.None)
 				{
-					bool OldFuncUsedFadeTime = (mFunc >= TplFunc.ColourTemp && mFunc < TplFunc.SetMaxOnValue);
+					bool OldFuncUsedColourFade = (mFunc >= TplFunc.ColourTemp && mFunc < TplFunc.SetMaxOnValue);
 					mFunc = value;
 					switch (value)
 					{
@@ -45,7 +45,7 @@ namespace Dali.DcaApp.Templates
 						case TplFunc.SetMaxValue:
 						case TplFunc.SetMaxOnValue:
 							mValue.CurrentType = ColorValueType.NoColor;
-							if (OldFuncUsedFadeTime)
+							if (OldFuncUsedColourFade)
 								mFadeIn.VFadeTime = TplUtils.Index2VEnum(TplUtils.CEnum2Index(mFadeIn.CFadeTime));
 
 							if (value == TplFunc.SetMaxOnValue)
@@ -54,35 +54,35 @@ namespace Dali.DcaApp.Templates
 
 						case TplFunc.ColourTemp:
 							mValue.CurrentType = ColorValueType.ColorTemperature;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 						case TplFunc.ColourXY:
 							mValue.CurrentType = ColorValueType.ColorXY;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 
 						case TplFunc.ColourRGBW:
 							mValue.CurrentType = ColorValueType.ColorRGBW;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 						case TplFunc.ColourRGB:
 							mValue.CurrentType = ColorValueType.ColorRGB;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 
 						case TplFunc.ColourHSV:
 							mValue.CurrentType = ColorValueType.ColorHSV;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 
 						case TplFunc.ColourHSVW:
 							mValue.CurrentType = ColorValueType.ColorHSVW;
-							if (!OldFuncUsedFadeTime)
+							if (!OldFuncUsedColourFade)
 								mFadeIn.CFadeTime = TplUtils.Index2CEnum(TplUtils.VEnum2Index(mFadeIn.VFadeTime));
 							break;
 						case TplFunc.CallScene:
@@ -141,7 +141,7 @@ namespace Dali.DcaApp.Templates
 				{
 					if (value != mValue.ScaleVal + 1)
 					{
-						if (value > 16) value = 16;
+						if (value > DeviceWrapper.MAX_SCENES) value = (byte)DeviceWrapper.MAX_SCENES;
 						else if (value < 1) value = 1;
 						mValue.ScaleVal = (byte)(value - 1);
 						NotifyPropertyChanged();
@@ -165,8 +165,7 @@ namespace Dali.DcaApp.Templates
 		{
 			get
 			{
-				TplFunc f = mFunc;
-				if (f == TplFunc.SetMinValue || f == TplFunc.SetMaxValue || f == TplFunc.CallScene)
+				if (mFunc == TplFunc.SetMinValue || mFunc == TplFunc.SetMaxValue || mFunc == TplFunc.CallScene)
 					return false;
 				return true;
 			}
@@ -248,7 +247,7 @@ namespace Dali.DcaApp.Templates
 
 		public string getWeekdaysString()
 		{
-			return Convert.ToString((byte)(byte)mDaysOfWeek & 0x7F, 2).PadLeft(7, '0');
+			return Convert.ToString((byte)mDaysOfWeek & 0x7F, 2).PadLeft(7, '0');
 		}
 
 		public TplCmd notifyChanges()
@@ -278,7 +277,7 @@ namespace Dali.DcaApp.Templates
 			}
 			else if (mFunc == TplFunc.CallScene)
 			{
-				if (TheValues[0] >= 0 && TheValues[0] < 16)
+				if (TheValues[0] >= 0 && TheValues[0] < DeviceWrapper.MAX_SCENES)
 					mValue.ScaleVal = TheValues[0];
 				else
 					mValue.ScaleVal = 0;
@@ -299,8 +298,8 @@ namespace Dali.DcaApp.Templates
 			else if (mFunc == TplFunc.ColourTemp)
 			{
 				UInt16 temp = (UInt16)(TheValues[1] << 8 | TheValues[0]);
-				if (temp < 1000) temp = 1000;
-				else if (temp > 60000) temp = 60000;
+				if (temp < ColorValue.MIN_TEMPERATURE) temp = ColorValue.MIN_TEMPERATURE;
+				else if (temp > ColorValue.VMAX_TEMPERATURE) temp = ColorValue.VMAX_TEMPERATURE;
 				mValue.Temperature = temp;
 				mValue.CurrentType = ColorValueType.ColorTemperature;
 			}
@@ -595,8 +594,7 @@ namespace Dali.DcaApp.Templates
 			attr = element.Attributes["time"];
 			if (attr != null && !string.IsNullOrEmpty(attr.Value))
 			{
-				String sTime = attr.Value;
-				String[] sTimes = sTime.Split(':');
+				String[] sTimes = attr.Value.Split(':');
 				if (sTimes.Length == 2)
 				{
 					Byte.TryParse(sTimes[0], out mHour);
