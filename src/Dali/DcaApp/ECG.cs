@@ -83,7 +83,7 @@ namespace Dali.DcaApp
             get
             {
                 ParameterInstanceRef lParameter = ETSParameter[ETSParameters.NORM_PARAM_CCT];
-                if (lParameter != null && lParameter.IsActive && Type == 8)
+                if (lParameter != null && lParameter.IsActive && Type == (int)DevECG.LampType.Coloured)
                 {
                     switch (Convert.ToUInt32(lParameter.Value))
                     {
@@ -358,7 +358,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                return ((Type & 0x0F) == 1);
+                return ((Type & 0x0F) == (int)DevECG.LampType.Emergency);
             }
         }
 
@@ -374,7 +374,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                return (Type == 8);
+                return (Type == (int)DevECG.LampType.Coloured);
             }
         }
 
@@ -396,7 +396,7 @@ namespace Dali.DcaApp
                     lResKey &= 0x0F; //don't need other data
                     if (IsEmergencyLamp)
                     {
-                        if(Type == 0x81)
+                        if(Type == (int)DevECG.LampType.NotSwitchableEmergency)
                         {
                             lResKey = 81; // exception  0x51 = 81
                         }
@@ -583,7 +583,7 @@ namespace Dali.DcaApp
         /// <returns>true is ECG and DevECG matching</returns>
         public bool MatchType(DevECG theDeviceEcg)
         {
-            return ((Type == -1) || (theDeviceEcg.Type == 1 && IsEmergencyLamp) || (theDeviceEcg.Type != 1 && !IsEmergencyLamp));
+            return ((Type == -1) || (theDeviceEcg.Type == (int)DevECG.LampType.Emergency && IsEmergencyLamp) || (theDeviceEcg.Type != (int)DevECG.LampType.Emergency && !IsEmergencyLamp));
         }
 
         /// <summary>
