@@ -622,12 +622,11 @@ namespace Dali.DcaApp
         /// <returns></returns>
         public ETSParameters.CommissionSync ToSyncProperty()
         {
-            ETSParameters.CommissionSync ret = new ETSParameters.CommissionSync()
+            return new ETSParameters.CommissionSync()
             {
                 ShortAdr = (byte)ShortAddress,
                 GroupIdx = (byte)((GroupIndex == Group.GROUP_MISSING) ? (IsAssigned ? Group.GROUP_SINGLE : Group.GROUP_MISSING) : GroupIndex)
             };
-            return ret;
         }
 
         //- - - - - - - - - - - - - - - - - - - - - - - - - - - - i x m l
