@@ -660,7 +660,7 @@ namespace Dali.DcaApp
 					byte convType;
 					if (byte.TryParse(attr.Value, out convType) && convType == 1)
 					{
-						SubType = 0x80; // non switchable
+						SubType = (byte)SubTypeFlags.NonSwitchable;
 					}
 				}
 			}
