@@ -666,19 +666,19 @@ namespace Dali.DcaApp
 			}
 			if ((attr = theElement.Attributes["exttype"]) != null && !string.IsNullOrEmpty(attr.Value))
 			{
-				byte t;
-				if (byte.TryParse(attr.Value, out t) && (t & 0x0f) == (int)LampType.Coloured)
+				byte extType;
+				if (byte.TryParse(attr.Value, out extType) && (extType & 0x0f) == (int)LampType.Coloured)
 				{
 					Type = (int)LampType.Coloured;
-					SubType = (byte)(t >> 4);
+					SubType = (byte)(extType >> 4);
 				}
 			}
 			if ((attr = theElement.Attributes["groupindex"]) != null && !string.IsNullOrEmpty(attr.Value))
 			{
-				byte n2;
-				if (byte.TryParse(attr.Value, out n2) && Group.IsValid(n2))
+				byte groupIndex;
+				if (byte.TryParse(attr.Value, out groupIndex) && Group.IsValid(groupIndex))
 				{
-					GroupIndex = n2;
+					GroupIndex = groupIndex;
 				}
 			}
 			if ((attr = theElement.Attributes["address"]) != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out n))
@@ -687,10 +687,10 @@ namespace Dali.DcaApp
 			}
 			if ((attr = theElement.Attributes["minValue"]) != null && !string.IsNullOrEmpty(attr.Value))
 			{
-				byte n3;
-				if (byte.TryParse(attr.Value, out n3))
+				byte minValue;
+				if (byte.TryParse(attr.Value, out minValue))
 				{
-					MinValue = n3;
+					MinValue = minValue;
 				}
 			}
 			if (IsColorLed)
@@ -699,18 +699,18 @@ namespace Dali.DcaApp
 				{
 					if ((attr = theElement.Attributes["minColorTemp"]) != null && !string.IsNullOrEmpty(attr.Value))
 					{
-						ushort n4;
-						if (ushort.TryParse(attr.Value, out n4))
+						ushort minColorTemp;
+						if (ushort.TryParse(attr.Value, out minColorTemp))
 						{
-							MinColorTemp = n4;
+							MinColorTemp = minColorTemp;
 						}
 					}
 					if ((attr = theElement.Attributes["maxColorTemp"]) != null && !string.IsNullOrEmpty(attr.Value))
 					{
-						ushort n5;
-						if (ushort.TryParse(attr.Value, out n5))
+						ushort maxColorTemp;
+						if (ushort.TryParse(attr.Value, out maxColorTemp))
 						{
-							MaxColorTemp = n5;
+							MaxColorTemp = maxColorTemp;
 						}
 					}
 				}
