@@ -195,11 +195,11 @@ namespace Dali.DcaApp
                 }
                 switch (Convert.ToUInt32(p.Value))
                 {
-                    case 1:
+                    case (uint)ETSParameters.EtsGroupColorType.ColorTemperature:
                         {
                             return ColorValueType.ColorTemperature;
                         }
-                    case 2:
+                    case (uint)ETSParameters.EtsGroupColorType.ColorRGB:
                         {
                             p = ETSParameter[ETSParameters.NORM_PARAM_RGBINTYP];
                             if (p != null && Convert.ToUInt32(p.Value) == 2)
@@ -211,7 +211,7 @@ namespace Dali.DcaApp
                                 return ColorValueType.ColorRGB;
                             }
                         }
-                    case 3:
+                    case (uint)ETSParameters.EtsGroupColorType.ColorRGBW:
                         {
                             p = ETSParameter[ETSParameters.NORM_PARAM_RGBWINTYP];
                             if (p != null && Convert.ToUInt32(p.Value) == 2)
@@ -223,7 +223,7 @@ namespace Dali.DcaApp
                                 return ColorValueType.ColorRGBW;
                             }
                         }
-                    case 4:
+                    case (uint)ETSParameters.EtsGroupColorType.ColorXY:
                         {
                             return ColorValueType.ColorXY;
                         }
