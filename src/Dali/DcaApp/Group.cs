@@ -180,7 +180,7 @@ namespace Dali.DcaApp
                 {
                     imageName = "ltyp-8";
                 }
-                return String.Format("../Images/png/{0}.png", imageName);
+                return String.Format(IMAGE_RESOURCE_PATH + "/png/{0}.png", imageName);
             }
         }
 
