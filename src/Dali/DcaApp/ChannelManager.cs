@@ -68,7 +68,7 @@ namespace Dali.DcaApp
             DaliChannels.Add(new DeviceWrapper(this, 0));
             mActiveChannelIdx = 0;
 
-            NumOfEcgs = 64;
+            NumOfEcgs = DevECG.MAX_ECG_COUNT;
             var param = mEtsDevice.ParameterInstanceRefs[0];
             var paramName = param.ParameterRef.Name;
             if (paramName.StartsWith(ETSParameters.ETS_DEV_PREFIX)
@@ -110,13 +110,13 @@ namespace Dali.DcaApp
                 }
 
                 int idx;
-                if (int.TryParse(num, out idx) && 0 < idx && idx <= 16)
+                if (int.TryParse(num, out idx) && 0 < idx && idx <= MAX_TEMPLATES)
                 {
                     if (nam.Substring(ETSParameters.ETS_PROP_PREFIX.Length).StartsWith("TEMPLATE_MODE"))
                     {
                         dciTemplateCounter++;
 
-                        if (nchannel == 0 && dciTemplateCounter > 16 && DaliChannels.Count > 1)
+                        if (nchannel == 0 && dciTemplateCounter > MAX_TEMPLATES && DaliChannels.Count > 1)
                         {
                             nchannel = 1;
                         }
