@@ -83,9 +83,9 @@ namespace Dali.DcaApp
             {
                 if (string.IsNullOrEmpty(mName))
                 {
-                    var offset = this is DevECG ? Index : Number;
+                    var number = this is DevECG ? Index : Number;
                     mName = string.Format("{0}{1:d2}",
-                        XmlLangDictionary.Get(GetType().Name.ToUpper(), GetType().Name), offset);
+                        XmlLangDictionary.Get(GetType().Name.ToUpper(), GetType().Name), number);
                 }
                 return mName;
             }
