@@ -112,7 +112,7 @@ namespace Dali.DcaApp
                 }
                 else
                 {
-                    return System.Text.Encoding.UTF8.GetString(Project.AddinData[ProjectNotesId].Data);
+                    return System.Text.Encoding.UTF8.GetString(addinData);
                 }
             }
             set
