@@ -118,8 +118,8 @@ namespace Zallanex.Dali.DcaApp
             result.InsertBefore(xmldecl, root);
 
             // Add the new node to the appId.
-            System.Xml.XmlElement root2 = result.CreateElement(string.Empty, AppId, string.Empty);
-            result.AppendChild(root2);
+            System.Xml.XmlElement appElement = result.CreateElement(string.Empty, AppId, string.Empty);
+            result.AppendChild(appElement);
 
             return result;
         }
@@ -259,10 +259,10 @@ namespace Zallanex.Dali.DcaApp
                     {
                         if (mDcaContext.View != null)
                         {
-                            DaliDcaVM vmTmp = mDcaContext.View.DataContext as DaliDcaVM;
-                            if (vmTmp != null)
+                            DaliDcaVM oldViewModel = mDcaContext.View.DataContext as DaliDcaVM;
+                            if (oldViewModel != null)
                             {
-                                vmTmp.Dispose();
+                                oldViewModel.Dispose();
                             }
                             mDcaContext.View.Dispose();
                             mDcaContext.View = null;
@@ -304,8 +304,8 @@ namespace Zallanex.Dali.DcaApp
                     {
                         UIAction.DoInvoke(() =>
                         {
-                            DaliDcaVM tmpViewModel = mDcaContext.View.DataContext as DaliDcaVM;
-                            tmpViewModel.ActiveDevice.PersistData();
+                            DaliDcaVM viewModel = mDcaContext.View.DataContext as DaliDcaVM;
+                            viewModel.ActiveDevice.PersistData();
                             
                         });
                     }
