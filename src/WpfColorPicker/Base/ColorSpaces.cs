@@ -97,8 +97,8 @@ namespace WpfColorPicker.Base
 		public static Color ContrastColor(System.Windows.Media.Color color)
 		{
 			int d = 0;
-			double luminance = 1.0 - (0.299 * color.R + 0.587 * color.G + 0.114 * color.B) / 255;
-			if (luminance < 0.5)
+			double darkness = 1.0 - (0.299 * color.R + 0.587 * color.G + 0.114 * color.B) / 255;
+			if (darkness < 0.5)
 				d = 5;
 			else
 				d = 250;
@@ -335,8 +335,8 @@ namespace WpfColorPicker.Base
 			float lastTemp = 0;
 			float temp = 0;
 			float epsilon = 0.4f;
-			float ll = 1000;
-			float hl = 10000;
+			float lower = 1000;
+			float upper = 10000;
 
 			// A zero red channel is treated as 1 so the ratio never divides by zero; the rendered
 			// colour gets the same treatment.
@@ -345,9 +345,9 @@ namespace WpfColorPicker.Base
 			// The interval halves each step, from 9000 down to at most 0.4, which takes 15 steps.
 			// The lastTemp check ends the loop early if float precision stops the midpoint from
 			// moving.
-			while ((hl - ll) > epsilon)
+			while ((upper - lower) > epsilon)
 			{
-				temp = (hl + ll) / 2;
+				temp = (upper + lower) / 2;
 				if (lastTemp == temp)
 					break;
 
@@ -358,17 +358,17 @@ namespace WpfColorPicker.Base
 
 				if (((float)t.B / rr) >= ((float)theColor.B / r))
 				{
-					if (temp >= ll)
-						hl = temp;
+					if (temp >= lower)
+						upper = temp;
 					else
-						ll = temp;
+						lower = temp;
 				}
 				else
 				{
-					if (temp <= hl)
-						ll = temp;
+					if (temp <= upper)
+						lower = temp;
 					else
-						hl = temp;
+						upper = temp;
 				}
 				lastTemp = temp;
 			}
@@ -452,9 +452,9 @@ namespace WpfColorPicker.Base
 			/// Passes x, y and the luminance Y1 as the brightness into the overload that builds XYZ
 			/// with InitWithGamut.
 			/// </summary>
-			internal static System.Windows.Media.Color ToColor(ColorSpaces.YXY theXY)
+			internal static System.Windows.Media.Color ToColor(ColorSpaces.YXY theYXY)
 			{
-				return XyzConverter.ToColor(theXY.X, theXY.Y2, theXY.Y1);
+				return XyzConverter.ToColor(theYXY.X, theYXY.Y2, theYXY.Y1);
 			}
 
 			/// <summary>
@@ -1026,12 +1026,12 @@ namespace WpfColorPicker.Base
 			/// <summary>
 			/// Fills Yxy: Y1 takes the luminance, and X and Y2 take the chromaticity.
 			/// </summary>
-			public void ToYXY(ref ColorSpaces.YXY theXY)
+			public void ToYXY(ref ColorSpaces.YXY theYXY)
 			{
 				float sum = this.Sum();
-				theXY.Y1 = this.Y;
-				theXY.X = this.IsNull() ? 0.0f : this.X / sum;
-				theXY.Y2 = this.IsNull() ? 0.0f : this.Y / sum;
+				theYXY.Y1 = this.Y;
+				theYXY.X = this.IsNull() ? 0.0f : this.X / sum;
+				theYXY.Y2 = this.IsNull() ? 0.0f : this.Y / sum;
 			}
 
 			public override bool Equals(object obj)
