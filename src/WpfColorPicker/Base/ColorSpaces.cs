@@ -257,10 +257,10 @@ namespace WpfColorPicker.Base
 		/// </summary>
 		public static System.Windows.Media.Color Temperature_ToColor(int theTemperature)
 		{
-			if (theTemperature < 1000)
-				theTemperature = 1000;
-			else if (theTemperature > 60000)
-				theTemperature = 60000;
+			if (theTemperature < ColorValue.MIN_TEMPERATURE)
+				theTemperature = ColorValue.MIN_TEMPERATURE;
+			else if (theTemperature > ColorValue.VMAX_TEMPERATURE)
+				theTemperature = ColorValue.VMAX_TEMPERATURE;
 
 			double tmpKelvin = theTemperature / 100.0;
 
@@ -335,8 +335,8 @@ namespace WpfColorPicker.Base
 			float lastTemp = 0;
 			float temp = 0;
 			float epsilon = 0.4f;
-			float lower = 1000;
-			float upper = 10000;
+			float lower = ColorValue.MIN_TEMPERATURE;
+			float upper = ColorValue.MAX_TEMPERATURE;
 
 			// A zero red channel is treated as 1 so the ratio never divides by zero; the rendered
 			// colour gets the same treatment.

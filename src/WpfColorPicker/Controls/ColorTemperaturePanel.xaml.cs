@@ -30,7 +30,7 @@ namespace WpfColorPicker.Controls
 
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            Handle_EditLostFocus(sender as TextBox, e, (int)valueSlider.Minimum, 60000);
+            Handle_EditLostFocus(sender as TextBox, e, (int)valueSlider.Minimum, ColorValue.VMAX_TEMPERATURE);
         }
 
         private void ColorTemperaturePanel_Loaded(object sender, RoutedEventArgs e)
@@ -53,7 +53,7 @@ namespace WpfColorPicker.Controls
 
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            Handle_NumberKey(sender as TextBox, e, (int)valueSlider.Minimum, 60000);
+            Handle_NumberKey(sender as TextBox, e, (int)valueSlider.Minimum, ColorValue.VMAX_TEMPERATURE);
         }
 
         private void Handle_NumberKey(TextBox theBox, KeyEventArgs theEvent, int theMinValue, int theMaxValue)
@@ -134,8 +134,8 @@ namespace WpfColorPicker.Controls
                 {
                     if (value > valueSlider.Maximum)
                     {
-                        if (value > 60000)
-                            value = 60000;
+                        if (value > ColorValue.VMAX_TEMPERATURE)
+                            value = ColorValue.VMAX_TEMPERATURE;
                         valueSlider.Value = valueSlider.Maximum;
                     }
                     else if (value < valueSlider.Minimum)
@@ -186,7 +186,7 @@ namespace WpfColorPicker.Controls
         private void valueSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             ushort tempValue = (ushort)valueSlider.Value;
-            if (tempValue == 10000 && mActualValue > 10000)
+            if (tempValue == ColorValue.MAX_TEMPERATURE && mActualValue > ColorValue.MAX_TEMPERATURE)
                 return;
 
             Temperature = tempValue;
