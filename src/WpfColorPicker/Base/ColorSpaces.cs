@@ -197,7 +197,7 @@ namespace WpfColorPicker.Base
 			hsl.H = theItem.H;
 			hsl.S = 0;
 			hsl.L = 0.5f * theItem.B * (2f - theItem.S);
-			hsl.S = (double)hsl.L == 0.0 || (double)hsl.L == 1.0 ? 0.0f : theItem.B * theItem.S / (1f - Math.Abs(2f * hsl.L - 1f));
+			hsl.S = hsl.L == 0.0 || hsl.L == 1.0 ? 0.0f : theItem.B * theItem.S / (1f - Math.Abs(2f * hsl.L - 1f));
 			return hsl;
 		}
 
@@ -211,7 +211,7 @@ namespace WpfColorPicker.Base
 			hsb.H = theItem.H;
 			hsb.S = 0.0f;
 			hsb.B = theItem.L + 0.5f * theItem.S * (1f - Math.Abs(2f * theItem.L - 1f));
-			hsb.S = (double)hsb.B == 0.0 ? 0.0f : 2f * (1f - theItem.L / hsb.B);
+			hsb.S = hsb.B == 0.0 ? 0.0f : 2f * (1f - theItem.L / hsb.B);
 			return hsb;
 		}
 
@@ -423,9 +423,9 @@ namespace WpfColorPicker.Base
 			/// </summary>
 			internal static void ToColorSpace(System.Windows.Media.Color color, ref ColorSpaces.XYZ item)
 			{
-				float r = XyzConverter.PivotRgb((float)color.R / 255f);
-				float g = XyzConverter.PivotRgb((float)color.G / 255f);
-				float b = XyzConverter.PivotRgb((float)color.B / 255f);
+				float r = XyzConverter.PivotRgb(color.R / 255f);
+				float g = XyzConverter.PivotRgb(color.G / 255f);
+				float b = XyzConverter.PivotRgb(color.B / 255f);
 				item.X = r * 0.4124f + g * 0.3576f + b * 0.1805f;
 				item.Y = r * 0.2126f + g * 0.7152f + b * 0.0722f;
 				item.Z = r * 0.0193f + g * 0.1192f + b * 0.9505f;
@@ -486,9 +486,9 @@ namespace WpfColorPicker.Base
 				float r = x * 3.2406f + y * -1.5372f + z * -0.4986f;
 				float g = x * -0.9689f + y * 1.8758f + z * 0.0415f;
 				float b = x * 0.0557f + y * -0.204f + z * 1.057f;
-				float red = r < 0f ? 0f : (r > 0.0031308f ? 1.055f * (float)Math.Pow((double)r, 0.4166666567325592) - 0.055f : 12.92f * r);
-				float green = g < 0f ? 0f : (g > 0.0031308f ? 1.055f * (float)Math.Pow((double)g, 0.4166666567325592) - 0.055f : 12.92f * g);
-				float blue = b < 0f ? 0f : (b > 0.0031308f ? 1.055f * (float)Math.Pow((double)b, 0.4166666567325592) - 0.055f : 12.92f * b);
+				float red = r < 0f ? 0f : (r > 0.0031308f ? 1.055f * (float)Math.Pow(r, 0.4166666567325592) - 0.055f : 12.92f * r);
+				float green = g < 0f ? 0f : (g > 0.0031308f ? 1.055f * (float)Math.Pow(g, 0.4166666567325592) - 0.055f : 12.92f * g);
+				float blue = b < 0f ? 0f : (b > 0.0031308f ? 1.055f * (float)Math.Pow(b, 0.4166666567325592) - 0.055f : 12.92f * b);
 				return System.Windows.Media.Color.FromArgb(byte.MaxValue, (byte)XyzConverter.ToRgbRange(red), (byte)XyzConverter.ToRgbRange(green), (byte)XyzConverter.ToRgbRange(blue));
 			}
 
@@ -498,10 +498,10 @@ namespace WpfColorPicker.Base
 			/// </summary>
 			private static int ToRgbRange(float n)
 			{
-				double d = (double)byte.MaxValue * (double)n;
+				double d = byte.MaxValue * (double)n;
 				if (double.IsNaN(d) || d < 0.0)
 					return 0;
-				else if (d > (double)byte.MaxValue)
+				else if (d > byte.MaxValue)
 					return (int)byte.MaxValue;
 				return (int)d;
 			}
@@ -512,7 +512,7 @@ namespace WpfColorPicker.Base
 			/// </summary>
 			private static float PivotRgb(float n)
 			{
-				return n > 0.04045f ? (float)Math.Pow((double)((n + 0.055f) / 1.055f), 2.4000000953674316) : n / 12.92f;
+				return n > 0.04045f ? (float)Math.Pow((n + 0.055f) / 1.055f, 2.4000000953674316) : n / 12.92f;
 			}
 		}
 
@@ -569,12 +569,12 @@ namespace WpfColorPicker.Base
 				float min = ColorSpaces.Min(ColorSpaces.Min(red, green), blue);
 				float delta = max - min;
 				theItem.H = 0.0f;
-				if ((double)delta != 0.0)
+				if (delta != 0.0)
 				{
 					theItem.L = (float)(((double)max + (double)min) / 2.0);
-					theItem.S = (double)theItem.L > 0.5 ? delta / (2f - max - min) : delta / (max + min);
+					theItem.S = theItem.L > 0.5 ? delta / (2f - max - min) : delta / (max + min);
 					float hue;
-					if ((double)red == (double)max)
+					if (red == max)
 						hue = (float)(((double)green - (double)blue) / (double)delta + ((double)green < (double)blue ? 6.0 : 0.0));
 					else
 						hue = (double)green != (double)max ? 4f + (float)(((double)red - (double)green) / (double)delta) : 2f + (float)(((double)blue - (double)red) / (double)delta);
@@ -600,7 +600,7 @@ namespace WpfColorPicker.Base
 					red = green = blue = theItem.L;
 				else
 				{
-					float q = (double)theItem.L < 0.5 ? theItem.L * (1f + theItem.S) : theItem.L + theItem.S - theItem.L * theItem.S;
+					float q = theItem.L < 0.5 ? theItem.L * (1f + theItem.S) : theItem.L + theItem.S - theItem.L * theItem.S;
 					float p = 2f * theItem.L - q;
 					red = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H + 0.333333343f);
 					green = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H);
@@ -618,11 +618,11 @@ namespace WpfColorPicker.Base
 			/// </summary>
 			internal static float Hue2Rgb(float p, float q, float t)
 			{
-				if ((double)t < 0.0)
+				if (t < 0.0)
 					++t;
-				else if ((double)t > 1.0)
+				else if (t > 1.0)
 					--t;
-				return (double)t < 1.0 / 6.0 ? p + (q - p) * 6f * t : ((double)t < 0.5 ? q : ((double)t < 2.0 / 3.0 ? p + (q - p) * (2f / 3f - t) * 6f : p));
+				return t < 1.0 / 6.0 ? p + (q - p) * 6f * t : (t < 0.5 ? q : (t < 2.0 / 3.0 ? p + (q - p) * (2f / 3f - t) * 6f : p));
 			}
 		}
 
@@ -649,11 +649,11 @@ namespace WpfColorPicker.Base
 				float delta = max - min;
 				theItem.H = 0.0f;
 				theItem.B = max;
-				theItem.S = (double)max == 0.0 ? 0.0f : delta / max;
-				if ((double)delta != 0.0)
+				theItem.S = max == 0.0 ? 0.0f : delta / max;
+				if (delta != 0.0)
 				{
 					float hue;
-					if ((double)red == (double)max)
+					if (red == max)
 						hue = (float)(((double)green - (double)blue) / (double)delta + ((double)green < (double)blue ? 6.0 : 0.0));
 					else
 						hue = (double)green != (double)max ? 4f + (float)(((double)red - (double)green) / (double)delta) : 2f + (float)(((double)blue - (double)red) / (double)delta);
@@ -671,8 +671,8 @@ namespace WpfColorPicker.Base
 			internal static System.Windows.Media.Color ToColor(ColorSpaces.HSB theItem)
 			{
 				float sector = theItem.H * 6f;
-				int index = Convert.ToInt32(Math.Floor((double)sector)) % 6;
-				float fraction = sector - (float)Math.Floor((double)sector);
+				int index = Convert.ToInt32(Math.Floor(sector)) % 6;
+				float fraction = sector - (float)Math.Floor(sector);
 				float value = theItem.B * (float)byte.MaxValue;
 				float p = value * (1f - theItem.S);
 				float q = value * (1f - fraction * theItem.S);
@@ -713,7 +713,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mH = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mH = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -725,7 +725,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mS = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mS = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -737,7 +737,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mL = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mL = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -749,9 +749,9 @@ namespace WpfColorPicker.Base
 				if (obj == null || this.GetType() != obj.GetType())
 					return false;
 				ColorSpaces.HSL hsl = (ColorSpaces.HSL)obj;
-				return (double)this.mH == (double)hsl.mH &&
-						(double)this.mS == (double)hsl.mS &&
-						(double)this.mL == (double)hsl.mL;
+				return this.mH == hsl.mH &&
+						this.mS == hsl.mS &&
+						this.mL == hsl.mL;
 			}
 
 			public override int GetHashCode()
@@ -778,7 +778,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mH = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mH = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -790,7 +790,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mS = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mS = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -802,7 +802,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mB = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mB = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -827,9 +827,9 @@ namespace WpfColorPicker.Base
 				if (obj == null || this.GetType() != obj.GetType())
 					return false;
 				ColorSpaces.HSB hsb = (ColorSpaces.HSB)obj;
-				return (double)this.mH == (double)hsb.mH &&
-						(double)this.mS == (double)hsb.mS &&
-						(double)this.mB == (double)hsb.mB;
+				return this.mH == hsb.mH &&
+						this.mS == hsb.mS &&
+						this.mB == hsb.mB;
 			}
 
 			public override int GetHashCode()
@@ -856,7 +856,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mC = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mC = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -868,7 +868,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mM = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mM = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -880,7 +880,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mY = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mY = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -892,7 +892,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mK = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mK = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -901,10 +901,10 @@ namespace WpfColorPicker.Base
 				if (obj == null || this.GetType() != obj.GetType())
 					return false;
 				ColorSpaces.CMYK cmyk = (ColorSpaces.CMYK)obj;
-				return (double)this.mC == (double)cmyk.mC &&
-						(double)this.mM == (double)cmyk.mM &&
-						(double)this.mY == (double)cmyk.mY &&
-						(double)this.mK == (double)cmyk.mK;
+				return this.mC == cmyk.mC &&
+						this.mM == cmyk.mM &&
+						this.mY == cmyk.mY &&
+						this.mK == cmyk.mK;
 			}
 
 			public override int GetHashCode()
@@ -927,12 +927,12 @@ namespace WpfColorPicker.Base
 			/// </summary>
 			public ColorSpaces.XYZ InitWithGamut(float theX, float theY, int theBrightness)
 			{
-				return this.InitWithGamut(theX, theY, (float)theBrightness / 100f);
+				return this.InitWithGamut(theX, theY, theBrightness / 100f);
 			}
 
 			public ColorSpaces.XYZ InitWithGamut(ColorSpaces.XY theXY, int theBrightness)
 			{
-				return this.InitWithGamut(theXY, (float)theBrightness / 100f);
+				return this.InitWithGamut(theXY, theBrightness / 100f);
 			}
 
 			public ColorSpaces.XYZ InitWithGamut(ColorSpaces.XY theXY, float theBrightness)
@@ -950,8 +950,8 @@ namespace WpfColorPicker.Base
 			public ColorSpaces.XYZ InitWithGamut(float theX, float theY, float theBrightness)
 			{
 				this.Y = theBrightness;
-				this.X = (double)theY == 0.0 ? 0.0f : this.mY / theY * theX;
-				this.Z = (double)theX == 0.0 ? 0.0f : this.mX / theX - this.mX - this.mY;
+				this.X = theY == 0.0 ? 0.0f : this.mY / theY * theX;
+				this.Z = theX == 0.0 ? 0.0f : this.mX / theX - this.mX - this.mY;
 				return this;
 			}
 
@@ -963,7 +963,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mX = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mX = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -975,7 +975,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mY = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mY = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -987,7 +987,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mZ = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mZ = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -1039,9 +1039,9 @@ namespace WpfColorPicker.Base
 				if (obj == null || this.GetType() != obj.GetType())
 					return false;
 				ColorSpaces.XYZ xyz = (ColorSpaces.XYZ)obj;
-				return (double)this.mX == (double)xyz.mX &&
-						(double)this.mY == (double)xyz.mY &&
-						(double)this.mZ == (double)xyz.mZ;
+				return this.mX == xyz.mX &&
+						this.mY == xyz.mY &&
+						this.mZ == xyz.mZ;
 			}
 
 			public override int GetHashCode()
@@ -1082,7 +1082,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mX = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mX = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -1094,7 +1094,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mY1 = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mY1 = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -1106,7 +1106,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mY2 = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mY2 = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -1127,9 +1127,9 @@ namespace WpfColorPicker.Base
 			{
 				return ColorSpaces.XyzConverter.ToColor(new ColorSpaces.XYZ()
 				{
-					X = (double)item.Y2 == 0.0 ? 0.0f : item.X * (item.Y1 / item.Y2),
+					X = item.Y2 == 0.0 ? 0.0f : item.X * (item.Y1 / item.Y2),
 					Y = item.Y1,
-					Z = (double)item.Y2 == 0.0 ? 0.0f : (1f - item.X - item.Y2) * (item.Y1 / item.Y2)
+					Z = item.Y2 == 0.0 ? 0.0f : (1f - item.X - item.Y2) * (item.Y1 / item.Y2)
 				});
 			}
 
@@ -1140,17 +1140,17 @@ namespace WpfColorPicker.Base
 			{
 				return new ColorSpaces.XYZ()
 				{
-					X = (double)this.Y2 == 0.0 ? 0.0f : this.X * (this.Y1 / this.Y2),
+					X = this.Y2 == 0.0 ? 0.0f : this.X * (this.Y1 / this.Y2),
 					Y = this.Y1,
-					Z = (double)this.Y2 == 0.0 ? 0.0f : (1f - this.X - this.Y2) * (this.Y1 / this.Y2)
+					Z = this.Y2 == 0.0 ? 0.0f : (1f - this.X - this.Y2) * (this.Y1 / this.Y2)
 				};
 			}
 
 			public void ToXYZ(ref ColorSpaces.XYZ theXYZ)
 			{
-				theXYZ.X = (double)this.Y2 == 0.0 ? 0.0f : this.X * (this.Y1 / this.Y2);
+				theXYZ.X = this.Y2 == 0.0 ? 0.0f : this.X * (this.Y1 / this.Y2);
 				theXYZ.Y = this.Y1;
-				theXYZ.Z = (double)this.Y2 == 0.0 ? 0.0f : (1f - this.X - this.Y2) * (this.Y1 / this.Y2);
+				theXYZ.Z = this.Y2 == 0.0 ? 0.0f : (1f - this.X - this.Y2) * (this.Y1 / this.Y2);
 			}
 
 			public override bool Equals(object obj)
@@ -1158,9 +1158,9 @@ namespace WpfColorPicker.Base
 				if (obj == null || this.GetType() != obj.GetType())
 					return false;
 				ColorSpaces.YXY yxy = (ColorSpaces.YXY)obj;
-				return (double)this.mX == (double)yxy.mX &&
-						(double)this.mY1 == (double)yxy.mY1 &&
-						(double)this.mY2 == (double)yxy.mY2;
+				return this.mX == yxy.mX &&
+						this.mY1 == yxy.mY1 &&
+						this.mY2 == yxy.mY2;
 			}
 
 			public override int GetHashCode()
@@ -1194,10 +1194,10 @@ namespace WpfColorPicker.Base
 				if (obj == null || this.GetType() != obj.GetType())
 					return false;
 				ColorSpaces.RGBW rgbw = (ColorSpaces.RGBW)obj;
-				return (int)this.R == (int)rgbw.R &&
-						(int)this.G == (int)rgbw.G &&
-						(int)this.B == (int)rgbw.B &&
-						(int)this.W == (int)rgbw.W;
+				return this.R == rgbw.R &&
+						this.G == rgbw.G &&
+						this.B == rgbw.B &&
+						this.W == rgbw.W;
 			}
 
 			public override int GetHashCode()
@@ -1232,7 +1232,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mX = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mX = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -1244,7 +1244,7 @@ namespace WpfColorPicker.Base
 				}
 				set
 				{
-					this.mY = (double)value > 1.0 ? 1f : ((double)value < 0.0 ? 0.0f : value);
+					this.mY = value > 1.0 ? 1f : (value < 0.0 ? 0.0f : value);
 				}
 			}
 
@@ -1271,8 +1271,8 @@ namespace WpfColorPicker.Base
 			public void ToXYZ(ref ColorSpaces.XYZ theXYZ)
 			{
 				theXYZ.Y = 1f;
-				theXYZ.X = (double)this.mY == 0.0 ? ((double)this.mX == 0.0 ? 0.0f : 1f) : this.mX / this.mY;
-				theXYZ.Z = (double)this.mX == 0.0 ? 0.0f : theXYZ.X / this.mX - theXYZ.X - theXYZ.Y;
+				theXYZ.X = this.mY == 0.0 ? (this.mX == 0.0 ? 0.0f : 1f) : this.mX / this.mY;
+				theXYZ.Z = this.mX == 0.0 ? 0.0f : theXYZ.X / this.mX - theXYZ.X - theXYZ.Y;
 			}
 
 			public override bool Equals(object obj)
@@ -1280,8 +1280,8 @@ namespace WpfColorPicker.Base
 				if (obj == null || this.GetType() != obj.GetType())
 					return false;
 				ColorSpaces.XY xy = (ColorSpaces.XY)obj;
-				return (double)this.X == (double)xy.X &&
-						(double)this.Y == (double)xy.Y;
+				return this.X == xy.X &&
+						this.Y == xy.Y;
 			}
 
 			public override int GetHashCode()
