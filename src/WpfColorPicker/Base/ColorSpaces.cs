@@ -414,7 +414,7 @@ namespace WpfColorPicker.Base
 			/// </summary>
 			internal static float CubicRoot(float n)
 			{
-				return (float)Math.Pow(n, 0.3333333432674408);
+				return (float)Math.Pow(n, 1f / 3f);
 			}
 
 			/// <summary>
@@ -486,9 +486,9 @@ namespace WpfColorPicker.Base
 				float r = x * 3.2406f + y * -1.5372f + z * -0.4986f;
 				float g = x * -0.9689f + y * 1.8758f + z * 0.0415f;
 				float b = x * 0.0557f + y * -0.204f + z * 1.057f;
-				float red = r < 0f ? 0f : (r > 0.0031308f ? 1.055f * (float)Math.Pow(r, 0.4166666567325592) - 0.055f : 12.92f * r);
-				float green = g < 0f ? 0f : (g > 0.0031308f ? 1.055f * (float)Math.Pow(g, 0.4166666567325592) - 0.055f : 12.92f * g);
-				float blue = b < 0f ? 0f : (b > 0.0031308f ? 1.055f * (float)Math.Pow(b, 0.4166666567325592) - 0.055f : 12.92f * b);
+				float red = r < 0f ? 0f : (r > 0.0031308f ? 1.055f * (float)Math.Pow(r, 1f / 2.4f) - 0.055f : 12.92f * r);
+				float green = g < 0f ? 0f : (g > 0.0031308f ? 1.055f * (float)Math.Pow(g, 1f / 2.4f) - 0.055f : 12.92f * g);
+				float blue = b < 0f ? 0f : (b > 0.0031308f ? 1.055f * (float)Math.Pow(b, 1f / 2.4f) - 0.055f : 12.92f * b);
 				return System.Windows.Media.Color.FromArgb(byte.MaxValue, (byte)XyzConverter.ToRgbRange(red), (byte)XyzConverter.ToRgbRange(green), (byte)XyzConverter.ToRgbRange(blue));
 			}
 
@@ -512,7 +512,7 @@ namespace WpfColorPicker.Base
 			/// </summary>
 			private static float PivotRgb(float n)
 			{
-				return n > 0.04045f ? (float)Math.Pow((n + 0.055f) / 1.055f, 2.4000000953674316) : n / 12.92f;
+				return n > 0.04045f ? (float)Math.Pow((n + 0.055f) / 1.055f, 2.4f) : n / 12.92f;
 			}
 		}
 
@@ -602,9 +602,9 @@ namespace WpfColorPicker.Base
 				{
 					float q = theItem.L < 0.5 ? theItem.L * (1f + theItem.S) : theItem.L + theItem.S - theItem.L * theItem.S;
 					float p = 2f * theItem.L - q;
-					red = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H + 0.333333343f);
+					red = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H + 1f / 3f);
 					green = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H);
-					blue = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H - 0.333333343f);
+					blue = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H - 1f / 3f);
 				}
 				return System.Windows.Media.Color.FromArgb(byte.MaxValue, (byte)FloatExtension.Round(red * (float)byte.MaxValue), (byte)FloatExtension.Round(green * (float)byte.MaxValue), (byte)FloatExtension.Round(blue * (float)byte.MaxValue));
 			}
