@@ -206,9 +206,9 @@ namespace WpfColorPicker.Controls
         }
         #endregion
 
-        private void SetMarkColor(int thePosition)
+        private void SetMarkColor(int theHue)
         {
-            colorMark.Stroke = new SolidColorBrush(ColorSpaces.ContrastColor(thePosition));
+            colorMark.Stroke = new SolidColorBrush(ColorSpaces.ContrastColor(theHue));
         }
 
         private unsafe void DrawHorizontalHueBar()

@@ -68,7 +68,7 @@ namespace WpfColorPicker.Controls
                     var bindingExpression = theBox.GetBindingExpression(TextBox.TextProperty);
                     if (bindingExpression == null)
                     {
-                        if (ushort.TryParse(theBox.Text, out mActualValue))
+                        if (ushort.TryParse(theBox.Text, out mTemperature))
                             UpdateView();
                     }
                     else
@@ -96,7 +96,7 @@ namespace WpfColorPicker.Controls
                 var bindingExpression = theBox.GetBindingExpression(TextBox.TextProperty);
                 if (bindingExpression == null)
                 {
-                    if (ushort.TryParse(theBox.Text, out mActualValue))
+                    if (ushort.TryParse(theBox.Text, out mTemperature))
                         UpdateView();
                 }
                 else
@@ -127,10 +127,10 @@ namespace WpfColorPicker.Controls
         #region Public Properties
         public ushort Temperature
         {
-            get { return mActualValue; }
+            get { return mTemperature; }
             set
             {
-                if (value != mActualValue)
+                if (value != mTemperature)
                 {
                     if (value > valueSlider.Maximum)
                     {
@@ -143,7 +143,7 @@ namespace WpfColorPicker.Controls
                         valueSlider.Value = valueSlider.Minimum;
                         value = (ushort)valueSlider.Minimum;
                     }
-                    mActualValue = value;
+                    mTemperature = value;
                 }
                 UpdateView();
             }
@@ -165,7 +165,7 @@ namespace WpfColorPicker.Controls
         {
             get
             {
-                return ColorSpaces.Temperature_ToColor(mActualValue);
+                return ColorSpaces.Temperature_ToColor(mTemperature);
             }
             set
             {
@@ -186,7 +186,7 @@ namespace WpfColorPicker.Controls
         private void valueSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             ushort tempValue = (ushort)valueSlider.Value;
-            if (tempValue == ColorValue.MAX_TEMPERATURE && mActualValue > ColorValue.MAX_TEMPERATURE)
+            if (tempValue == ColorValue.MAX_TEMPERATURE && mTemperature > ColorValue.MAX_TEMPERATURE)
                 return;
 
             Temperature = tempValue;
@@ -198,9 +198,9 @@ namespace WpfColorPicker.Controls
             if (!mIgnoreEvents)
             {
                 mIgnoreEvents = true;
-                textBox.Text = mActualValue.ToString();
-                if (mActualValue != (ushort)valueSlider.Value)
-                    valueSlider.Value = mActualValue;
+                textBox.Text = mTemperature.ToString();
+                if (mTemperature != (ushort)valueSlider.Value)
+                    valueSlider.Value = mTemperature;
                 ValueChanged?.Invoke(this, RGB);
                 mIgnoreEvents = false;
             }
@@ -208,7 +208,7 @@ namespace WpfColorPicker.Controls
 
         #region Private Data
         private bool mIgnoreEvents;
-        private ushort mActualValue;
+        private ushort mTemperature;
         #endregion
     }
 }
