@@ -24,7 +24,7 @@ namespace WpfColorPicker
         public SelectColorDialog()
         {
             InitializeComponent();
-            this.Loaded += SelectColor_Loaded;
+            this.Loaded += SelectColorDialog_Loaded;
             this.Unloaded += SelectColorDialog_Unloaded;
         }
 
@@ -43,14 +43,14 @@ namespace WpfColorPicker
 
         #region Event bei geladenen Fenster
 
-        private void SelectColor_Loaded(object sender, RoutedEventArgs e)
+        private void SelectColorDialog_Loaded(object sender, RoutedEventArgs e)
         {
             this.panelSelector.Visibility = Visibility.Collapsed;
         }
 
         private void SelectColorDialog_Unloaded(object sender, RoutedEventArgs e)
         {
-            this.Loaded -= SelectColor_Loaded;
+            this.Loaded -= SelectColorDialog_Loaded;
             this.Unloaded -= SelectColorDialog_Unloaded;
             mEditorPanels = null;
             mActivePanel = null;
@@ -170,15 +170,15 @@ namespace WpfColorPicker
                     switch (value)
                     {
                         case Base.Panel.ColorTemperaturePanel:
-                            this.ColorPanel = mEditorPanels[0] ?? new ColorTemperaturePanel();
+                            this.ColorPanel = mEditorPanels[(int)Base.Panel.ColorTemperaturePanel] ?? new ColorTemperaturePanel();
                             this.selectedColor.Visibility = Visibility.Hidden;
                             break;
                         case Base.Panel.ColorRGBWPanel:
-                            this.ColorPanel = mEditorPanels[1] ?? new ColorRGBWPanel();
+                            this.ColorPanel = mEditorPanels[(int)Base.Panel.ColorRGBWPanel] ?? new ColorRGBWPanel();
                             this.selectedColor.Visibility = Visibility.Visible;
                             break;
                         case Base.Panel.ColorXYPanel:
-                            this.ColorPanel = mEditorPanels[2] ?? new ColorXYPanel();
+                            this.ColorPanel = mEditorPanels[(int)Base.Panel.ColorXYPanel] ?? new ColorXYPanel();
                             this.selectedColor.Visibility = Visibility.Hidden;
                             break;
                     }

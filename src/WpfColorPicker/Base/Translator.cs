@@ -5,9 +5,9 @@ namespace WpfColorPicker.Base
 {
     public static class Translator
     {
-        public static string DoTranslate(string theItem, string theDefault)
+        public static string DoTranslate(string theKey, string theDefault)
         {
-            return Dali.Localization.XmlLangDictionary.Get(theItem, theDefault);
+            return Dali.Localization.XmlLangDictionary.Get(theKey, theDefault);
         }
     }
 }
