@@ -221,8 +221,7 @@ namespace WpfColorPicker.Base
               mYXY = (ColorSpaces.YXY) value;
             else if (value.GetType() == typeof (ColorSpaces.XYZ))
             {
-              var _xyz = (ColorSpaces.XYZ) value;
-                _xyz.ToYXY(ref mYXY);
+              ((ColorSpaces.XYZ) value).ToYXY(ref mYXY);
             }
 
             break;
@@ -246,8 +245,7 @@ namespace WpfColorPicker.Base
             }
             else if (value.GetType() == typeof (ColorSpaces.YXY))
             {
-              var _yxy = (ColorSpaces.YXY) value;
-                _yxy.ToXYZ(ref mXYZ);
+              ((ColorSpaces.YXY) value).ToXYZ(ref mXYZ);
             }
 
             break;
