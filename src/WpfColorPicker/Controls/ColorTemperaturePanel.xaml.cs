@@ -79,8 +79,8 @@ namespace WpfColorPicker.Controls
                 }
                 else if (theEvent.Key != Key.Delete && theEvent.Key != Key.Back && theEvent.Key != Key.Left && theEvent.Key != Key.Right)
                 {
-                    theEvent.Handled = ((int)theEvent.Key < (int)Key.D0 || (int)theEvent.Key > (int)Key.D9) &&
-                                       ((int)theEvent.Key < (int)Key.NumPad0 || (int)theEvent.Key > (int)Key.NumPad9) &&
+                    theEvent.Handled = (theEvent.Key < Key.D0 || theEvent.Key > Key.D9) &&
+                                       (theEvent.Key < Key.NumPad0 || theEvent.Key > Key.NumPad9) &&
                                        (theEvent.Key != Key.OemPeriod);
                 }
                 theBox.CaretBrush = null;

@@ -30,31 +30,31 @@ namespace WpfColorPicker.Controls
       mYXY.Y2 = 0.33f;
 
       this.InitializeComponent();
-      this.Loaded += new RoutedEventHandler(ColorXYPanel_Loaded);
-      this.Unloaded += new RoutedEventHandler(ColorXYPanel_Unloaded);
-      this.SizeChanged += new SizeChangedEventHandler(ColorXYPanel_SizeChanged);
+      this.Loaded += ColorXYPanel_Loaded;
+      this.Unloaded += ColorXYPanel_Unloaded;
+      this.SizeChanged += ColorXYPanel_SizeChanged;
     }
 
     private void ColorXYPanel_Loaded(object sender, RoutedEventArgs e)
     {
       mIgnoreEvents = true;
       textInfo.Text = Translator.DoTranslate("CPICK_XY_PANELTEXT", "The RGB colour calculated by X,Y values is an estimation and does not reflect the real lighting.");
-      valX.PreviewKeyDown += new KeyEventHandler(val_PreviewKeyDown);
-      valY.PreviewKeyDown += new KeyEventHandler(val_PreviewKeyDown);
+      valX.PreviewKeyDown += val_PreviewKeyDown;
+      valY.PreviewKeyDown += val_PreviewKeyDown;
 
-      valX.LostFocus += new RoutedEventHandler(Val_LostFocus);
-      valY.LostFocus += new RoutedEventHandler(Val_LostFocus);
+      valX.LostFocus += Val_LostFocus;
+      valY.LostFocus += Val_LostFocus;
       mIgnoreEvents = false;
     }
     private void ColorXYPanel_Unloaded(object sender, RoutedEventArgs e)
     {
-      valX.PreviewKeyDown -= new KeyEventHandler(val_PreviewKeyDown);
-      valY.PreviewKeyDown -= new KeyEventHandler(val_PreviewKeyDown);
-      valX.LostFocus -= new RoutedEventHandler(Val_LostFocus);
-      valY.LostFocus -= new RoutedEventHandler(Val_LostFocus);
-      this.SizeChanged -= new SizeChangedEventHandler(ColorXYPanel_SizeChanged);
-      this.Unloaded -= new RoutedEventHandler(ColorXYPanel_Unloaded);
-      this.Loaded -= new RoutedEventHandler(ColorXYPanel_Loaded);
+      valX.PreviewKeyDown -= val_PreviewKeyDown;
+      valY.PreviewKeyDown -= val_PreviewKeyDown;
+      valX.LostFocus -= Val_LostFocus;
+      valY.LostFocus -= Val_LostFocus;
+      this.SizeChanged -= ColorXYPanel_SizeChanged;
+      this.Unloaded -= ColorXYPanel_Unloaded;
+      this.Loaded -= ColorXYPanel_Loaded;
     }
     #endregion
 
