@@ -30,7 +30,7 @@ namespace WpfColorPicker.Controls
 
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            Handle_EditLostFocus(sender as TextBox, e, (int)valueSlider.Minimum, 60000);
+            Handle_EditLostFocus(sender as TextBox, e, (int)valueSlider.Minimum, ColorValue.VMAX_TEMPERATURE);
         }
 
         private void ColorTemperaturePanel_Loaded(object sender, RoutedEventArgs e)
@@ -53,7 +53,7 @@ namespace WpfColorPicker.Controls
 
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            Handle_NumberKey(sender as TextBox, e, (int)valueSlider.Minimum, 60000);
+            Handle_NumberKey(sender as TextBox, e, (int)valueSlider.Minimum, ColorValue.VMAX_TEMPERATURE);
         }
 
         private void Handle_NumberKey(TextBox theBox, KeyEventArgs theEvent, int theMinValue, int theMaxValue)
@@ -68,7 +68,7 @@ namespace WpfColorPicker.Controls
                     var bindingExpression = theBox.GetBindingExpression(TextBox.TextProperty);
                     if (bindingExpression == null)
                     {
-                        if (ushort.TryParse(theBox.Text, out mActualValue))
+                        if (ushort.TryParse(theBox.Text, out mTemperature))
                             UpdateView();
                     }
                     else
@@ -79,8 +79,8 @@ namespace WpfColorPicker.Controls
                 }
                 else if (theEvent.Key != Key.Delete && theEvent.Key != Key.Back && theEvent.Key != Key.Left && theEvent.Key != Key.Right)
                 {
-                    theEvent.Handled = ((int)theEvent.Key < (int)Key.D0 || (int)theEvent.Key > (int)Key.D9) &&
-                                       ((int)theEvent.Key < (int)Key.NumPad0 || (int)theEvent.Key > (int)Key.NumPad9) &&
+                    theEvent.Handled = (theEvent.Key < Key.D0 || theEvent.Key > Key.D9) &&
+                                       (theEvent.Key < Key.NumPad0 || theEvent.Key > Key.NumPad9) &&
                                        (theEvent.Key != Key.OemPeriod);
                 }
                 theBox.CaretBrush = null;
@@ -96,7 +96,7 @@ namespace WpfColorPicker.Controls
                 var bindingExpression = theBox.GetBindingExpression(TextBox.TextProperty);
                 if (bindingExpression == null)
                 {
-                    if (ushort.TryParse(theBox.Text, out mActualValue))
+                    if (ushort.TryParse(theBox.Text, out mTemperature))
                         UpdateView();
                 }
                 else
@@ -127,15 +127,15 @@ namespace WpfColorPicker.Controls
         #region Public Properties
         public ushort Temperature
         {
-            get { return mActualValue; }
+            get { return mTemperature; }
             set
             {
-                if (value != mActualValue)
+                if (value != mTemperature)
                 {
                     if (value > valueSlider.Maximum)
                     {
-                        if (value > 60000)
-                            value = 60000;
+                        if (value > ColorValue.VMAX_TEMPERATURE)
+                            value = ColorValue.VMAX_TEMPERATURE;
                         valueSlider.Value = valueSlider.Maximum;
                     }
                     else if (value < valueSlider.Minimum)
@@ -143,7 +143,7 @@ namespace WpfColorPicker.Controls
                         valueSlider.Value = valueSlider.Minimum;
                         value = (ushort)valueSlider.Minimum;
                     }
-                    mActualValue = value;
+                    mTemperature = value;
                 }
                 UpdateView();
             }
@@ -165,7 +165,7 @@ namespace WpfColorPicker.Controls
         {
             get
             {
-                return ColorSpaces.Temperature_ToColor(mActualValue);
+                return ColorSpaces.Temperature_ToColor(mTemperature);
             }
             set
             {
@@ -186,7 +186,7 @@ namespace WpfColorPicker.Controls
         private void valueSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             ushort tempValue = (ushort)valueSlider.Value;
-            if (tempValue == 10000 && mActualValue > 10000)
+            if (tempValue == ColorValue.MAX_TEMPERATURE && mTemperature > ColorValue.MAX_TEMPERATURE)
                 return;
 
             Temperature = tempValue;
@@ -198,9 +198,9 @@ namespace WpfColorPicker.Controls
             if (!mIgnoreEvents)
             {
                 mIgnoreEvents = true;
-                textBox.Text = mActualValue.ToString();
-                if (mActualValue != (ushort)valueSlider.Value)
-                    valueSlider.Value = mActualValue;
+                textBox.Text = mTemperature.ToString();
+                if (mTemperature != (ushort)valueSlider.Value)
+                    valueSlider.Value = mTemperature;
                 ValueChanged?.Invoke(this, RGB);
                 mIgnoreEvents = false;
             }
@@ -208,7 +208,7 @@ namespace WpfColorPicker.Controls
 
         #region Private Data
         private bool mIgnoreEvents;
-        private ushort mActualValue;
+        private ushort mTemperature;
         #endregion
     }
 }
