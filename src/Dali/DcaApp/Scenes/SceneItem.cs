@@ -280,7 +280,7 @@ namespace Dali.DcaApp.Scenes
                     if (ItemType == typeof(Group))
                         return mItem.Index; // 0 .. 15 Group
                     else
-                        return mItem.Index + 0x10; // 16 .. 79 ECG
+                        return mItem.Index + Group.MAX_GROUP_COUNT; // 16 .. 79 ECG
                 }
                 return DevECG.UNASSIGNED_ADDR;
             }
@@ -368,10 +368,9 @@ namespace Dali.DcaApp.Scenes
 
         public virtual ETSParameters.SceneItemValue ToProperty()
         {
-            int index = 0;
             return new ETSParameters.SceneItemValue()
             {
-                Index = (byte)index,
+                Index = 0,
                 ItemIndex = (byte)ItemTypeIndex,
                 InitialVal = Value,
                 ColorVal = Utils.ColorToProperty(ColorValue, false),
@@ -450,9 +449,9 @@ namespace Dali.DcaApp.Scenes
 
             if (itemIndex >= 0 && itemType != null)
             {
-                if (itemType == typeof(Group) && itemIndex < 16)
+                if (itemType == typeof(Group) && itemIndex < Group.MAX_GROUP_COUNT)
                     Item = theDevice.Groups[itemIndex];
-                else if (itemType == typeof(ECG) && itemIndex < 64)
+                else if (itemType == typeof(ECG) && itemIndex < DevECG.MAX_ECG_COUNT)
                     Item = theDevice.ECGs[itemIndex];
             }
 
