@@ -443,9 +443,9 @@ namespace Dali.DcaApp.Scenes
             if (attr != null && !string.IsNullOrEmpty(attr.Value))
                 itemType = Type.GetType(attr.Value);
             attr = element.Attributes["itemindex"];
-            int temp;
-            if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out temp))
-                itemIndex = temp;
+            int number;
+            if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out number))
+                itemIndex = number;
 
             if (itemIndex >= 0 && itemType != null)
             {
@@ -458,16 +458,16 @@ namespace Dali.DcaApp.Scenes
             if (mItem != null)
             {
                 attr = element.Attributes["value"];
-                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out temp))
-                    ItemValue = (ItemValueEnum)(byte)temp;
+                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out number))
+                    ItemValue = (ItemValueEnum)(byte)number;
                 attr = element.Attributes["setting"];
-                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out temp))
-                    SettingFlag = (SettingFlags)temp;
+                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out number))
+                    SettingFlag = (SettingFlags)number;
                 attr = element.Attributes["color-type"];
                 if (attr != null && !string.IsNullOrEmpty(attr.Value) &&
-                    int.TryParse(attr.Value, out temp))
+                    int.TryParse(attr.Value, out number))
                 {
-                    mColoredValue.CurrentType = (ColorValueType)(temp);
+                    mColoredValue.CurrentType = (ColorValueType)number;
                     attr = element.Attributes["color"];
                     if (attr != null && !string.IsNullOrEmpty(attr.Value))
                         mColoredValue.FromStrings(attr.Value.Split(new char[] { ';' }));
@@ -502,18 +502,18 @@ namespace Dali.DcaApp.Scenes
                                  e.PropertyName == "InitColor")
                         {
                             IColorItem colorItem = mItem as IColorItem;
-                            ColorValueType newType = mColoredValue.CurrentType;
+                            ColorValueType oldType = mColoredValue.CurrentType;
                             mColoredValue.CurrentType = colorItem.DefaultColorType;
                             if (mColoredValue.CurrentType == ColorValueType.NoColor)
                             {
                                 mColoredValue.CurrentType = ColorValueType.None;
-                                if (newType >= ColorValueType.ColorXY && newType != ColorValueType.None)
+                                if (oldType >= ColorValueType.ColorXY && oldType != ColorValueType.None)
                                 {
                                     SettingFlag = SettingFlags.None;
                                     NotifyPropertyChanged("IsColorItem");
                                 }
                             }
-                            if (newType == ColorValueType.NoColor || newType == ColorValueType.None)
+                            if (oldType == ColorValueType.NoColor || oldType == ColorValueType.None)
                             {
                                 if (colorItem.DefaultColorType >= ColorValueType.ColorXY && colorItem.DefaultColorType != ColorValueType.None)
                                 {
