@@ -136,7 +136,7 @@ namespace Dali.DcaApp.Scenes
 
 		public bool IsActive
 		{
-			get => (((mDevice != null) && ((object)this == (object)mDevice.ActiveScene)));
+			get => (((mDevice != null) && (this == mDevice.ActiveScene)));
 			set
 			{
 				NotifyPropertyChanged(nameof(IsActive));
@@ -200,7 +200,7 @@ namespace Dali.DcaApp.Scenes
 		/// </summary>
 		public bool CanExecute
 		{
-			get => (((object)mDevice.ActiveScene == (object)this)
+			get => ((mDevice.ActiveScene == this)
 					&& (Items.Count > 0)
 					&& !IsDirty
 				);
