@@ -275,9 +275,9 @@ namespace Dali.DcaApp
       {
         ECG ecg = theItem.Item as ECG;
         // Same test as RebuildSelectableItems: an ECG returns to the tree only when its GroupIndex
-        // is at least Group.MAX_GROUP_COUNT and its Type is not 0x81; an ECG that fails the test
-        // is then in neither the scene nor the tree.
-        if ((ecg.GroupIndex >= Group.MAX_GROUP_COUNT) && (ecg.Type != 0x81))
+        // is at least Group.MAX_GROUP_COUNT and its Type is not NotSwitchableEmergency; an ECG that
+        // fails the test is then in neither the scene nor the tree.
+        if ((ecg.GroupIndex >= Group.MAX_GROUP_COUNT) && (ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency))
         {
           Utils.SortedInsert(mSelectableEcgs, theItem.Item);
           OnPropertyChanged("SelectableEcgs");
@@ -350,11 +350,11 @@ namespace Dali.DcaApp
         }
 
         // An ECG from FxECGs is offered only when GroupIndex >= Group.MAX_GROUP_COUNT, Type !=
-        // 0x81 and it is not already in the scene; OnSceneItemRemoved repeats this test.
+        // NotSwitchableEmergency and it is not already in the scene; OnSceneItemRemoved repeats this test.
         foreach (ECG curEcg in (DataContext as ChannelManager).ActiveChannel.FxECGs)
         {
           // for each group, check if already part of scene, add otherwise
-          if ((curEcg.GroupIndex >= Group.MAX_GROUP_COUNT) && (curEcg.Type != 0x81) && (!theScene.ContainsItem(curEcg)))
+          if ((curEcg.GroupIndex >= Group.MAX_GROUP_COUNT) && (curEcg.Type != (int)DevECG.LampType.NotSwitchableEmergency) && (!theScene.ContainsItem(curEcg)))
           {
             mSelectableEcgs.Add(curEcg);
           }
@@ -737,8 +737,8 @@ namespace Dali.DcaApp
       }
 
       // Colour editing needs a SceneItem whose SettingFlag is not KeepColor and whose
-      // ColorValue.CurrentType is not None and is numerically at least 1.
-      e.CanExecute = item != null && item.SettingFlag != SettingFlags.KeepColor && item.ColorValue.CurrentType != ColorValueType.None && (int)item.ColorValue.CurrentType >= 1;
+      // ColorValue.CurrentType is not None and is at least ColorXY.
+      e.CanExecute = item != null && item.SettingFlag != SettingFlags.KeepColor && item.ColorValue.CurrentType != ColorValueType.None && item.ColorValue.CurrentType >= ColorValueType.ColorXY;
       e.Handled = true;
     }
     #endregion
@@ -1252,8 +1252,8 @@ namespace Dali.DcaApp
             }
 
             // Colour is sent only for colour items not set to KeepColor whose colour type is not
-            // None and is above 0.
-            if (theItem.SettingFlag != SettingFlags.KeepColor && theItem.IsColorItem && theItem.ColorValue.CurrentType != ColorValueType.None && (int)theItem.ColorValue.CurrentType > 0)
+            // None and is above NoColor.
+            if (theItem.SettingFlag != SettingFlags.KeepColor && theItem.IsColorItem && theItem.ColorValue.CurrentType != ColorValueType.None && theItem.ColorValue.CurrentType > ColorValueType.NoColor)
             {
               ETSParameters.CommandExtProp cmdColor = new ETSParameters.CommandExtProp();
               // The extended command's function comes from the colour type; Target is 0x02 for a
@@ -1446,11 +1446,11 @@ namespace Dali.DcaApp
         }
 
         // ECGs are filtered with Group.GROUP_SINGLE as the GroupIndex threshold, together with
-        // Type != 0x81 and not already being in the scene.
+        // Type != NotSwitchableEmergency and not already being in the scene.
         foreach (ECG curEcg in theManager.ActiveChannel.FxECGs)
         {
           // for each group, check if already part of scene, add otherwise
-          if ((curEcg.GroupIndex >= Group.GROUP_SINGLE) && (curEcg.Type != 0x81) && (!theScene.ContainsItem(curEcg)))
+          if ((curEcg.GroupIndex >= Group.GROUP_SINGLE) && (curEcg.Type != (int)DevECG.LampType.NotSwitchableEmergency) && (!theScene.ContainsItem(curEcg)))
           {
             mSelectableEcgs.Add(curEcg);
           }
