@@ -534,7 +534,7 @@ namespace Dali.DcaApp
         dgScenes.SelectedIndex = mDraggedRowIndex;
 
         // get dragged item
-        SceneItem theItem = ((DataGrid)dgScenes).Items[mDraggedRowIndex] as SceneItem;
+        SceneItem theItem = dgScenes.Items[mDraggedRowIndex] as SceneItem;
         // Rows whose item is not a SceneItem are not draggable.
         if (theItem == null)
           return;
@@ -705,7 +705,7 @@ namespace Dali.DcaApp
       }
       else
       {
-        item = (e.OriginalSource as FrameworkElement).DataContext as SceneItem;
+        item = fe.DataContext as SceneItem;
       }
 
       if (item != null)
@@ -733,7 +733,7 @@ namespace Dali.DcaApp
       }
       else
       {
-        item = (e.OriginalSource as FrameworkElement).DataContext as SceneItem;
+        item = fe.DataContext as SceneItem;
       }
 
       // Colour editing needs a SceneItem whose SettingFlag is not KeepColor and whose
@@ -1274,7 +1274,7 @@ namespace Dali.DcaApp
           // surfacing as a worker error.
           if (sender is IProgressIndicator)
           {
-            ((IMessageDisplay)(sender as IProgressIndicator)).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            ((IMessageDisplay)sender).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
           }
         }
       }
@@ -1309,7 +1309,7 @@ namespace Dali.DcaApp
           // Same error reporting as ApplySceneSettings.
           if (worker is IProgressIndicator)
           {
-            ((IMessageDisplay)(worker as IProgressIndicator)).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            ((IMessageDisplay)worker).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
           }
         }
       }
