@@ -3,7 +3,7 @@
  * groups and ECGs that are not yet in that scene, plus toolbar and context-menu commands. Dragging
  * a tree node onto the grid wraps it in a new SceneItem and adds it to the scene; dragging a grid
  * row onto the tree removes it, and the scene's OnItemAdded and OnItemRemoved events keep the two
- * selectable lists in step. Those events are subscribed for the scene chosen in comboSceneItems
+ * selectable lists in step. Those events are subscribed for the scene chosen in comboScenes
  * and unsubscribed from the previous one. Device work (test, download, apply settings) and export
  * run on ProgressTask workers that get the ChannelManager as argument, with the toolbar or the
  * whole control disabled until completion.
@@ -759,10 +759,10 @@ namespace Dali.DcaApp
         // IProgressIndicator.
         ProgressTask task = new ProgressTask((IProgressIndicator)manager.Context.View.DataContext);
         task.DoWork += ExecuteSceneTest;
-        task.RunWorkerCompleted += TransmitSceneData_Completed;
+        task.RunWorkerCompleted += DeviceWork_Completed;
         // ExecuteSceneTest receives the ChannelManager through DoWorkEventArgs.Argument.
         task.RunWorkerAsync(DataContext);
-        // The toolbar stays disabled until TransmitSceneData_Completed runs, so the toolbar cannot
+        // The toolbar stays disabled until DeviceWork_Completed runs, so the toolbar cannot
         // start a second device task meanwhile.
         toolBar.IsEnabled = false;
       }
@@ -802,7 +802,7 @@ namespace Dali.DcaApp
       {
         ProgressTask task = new ProgressTask((IProgressIndicator)manager.Context.View.DataContext);
         task.DoWork += TransmitSceneData;
-        task.RunWorkerCompleted += TransmitSceneData_Completed;
+        task.RunWorkerCompleted += DeviceWork_Completed;
         task.RunWorkerAsync(DataContext);
         toolBar.IsEnabled = false;
       }
@@ -862,7 +862,7 @@ namespace Dali.DcaApp
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="e"></param>
-    private void TransmitSceneData_Completed(object sender, RunWorkerCompletedEventArgs e)
+    private void DeviceWork_Completed(object sender, RunWorkerCompletedEventArgs e)
     {
       // Shared completion handler for the test, download and apply-settings workers; it re-enables
       // the toolbar whether the work succeeded or threw.
@@ -932,8 +932,8 @@ namespace Dali.DcaApp
     /// 
     /// </summary>
     /// <param name="sender"></param>
-    /// <param name="rev"></param>
-    private void CmdApplySettings_Execute(object sender, ExecutedRoutedEventArgs rev)
+    /// <param name="e"></param>
+    private void CmdApplySettings_Execute(object sender, ExecutedRoutedEventArgs e)
     {
       ChannelManager theManager = DataContext as ChannelManager;
       // Runs only when a device connection is available; otherwise nothing happens and the event
@@ -942,13 +942,13 @@ namespace Dali.DcaApp
       {
         ProgressTask backgroundWork = new ProgressTask((IProgressIndicator)theManager.Context.View.DataContext);
         backgroundWork.DoWork += ApplySceneSettings;
-        backgroundWork.RunWorkerCompleted += TransmitSceneData_Completed;
+        backgroundWork.RunWorkerCompleted += DeviceWork_Completed;
 
         // Two-element argument read by ApplySceneSettings: index 0 is the ChannelManager, index 1
         // the selected SceneItem.
         backgroundWork.RunWorkerAsync(new object[] { DataContext, dgScenes.SelectedItem });
         toolBar.IsEnabled = false;
-        rev.Handled = true;
+        e.Handled = true;
       }
     }
 
@@ -978,7 +978,7 @@ namespace Dali.DcaApp
         // ChannelManager as argument.
         ProgressTask task = new ProgressTask((IProgressIndicator)theManager.Context.View.DataContext);
         task.DoWork += ExecuteSceneTest;
-        task.RunWorkerCompleted += TransmitSceneData_Completed;
+        task.RunWorkerCompleted += DeviceWork_Completed;
         task.RunWorkerAsync(DataContext);
         toolBar.IsEnabled = false;
       }
