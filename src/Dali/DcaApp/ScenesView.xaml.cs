@@ -3,7 +3,7 @@
  * groups and ECGs that are not yet in that scene, plus toolbar and context-menu commands. Dragging
  * a tree node onto the grid wraps it in a new SceneItem and adds it to the scene; dragging a grid
  * row onto the tree removes it, and the scene's OnItemAdded and OnItemRemoved events keep the two
- * selectable lists in step. Those events are subscribed for the scene chosen in comboSceneItems
+ * selectable lists in step. Those events are subscribed for the scene chosen in comboScenes
  * and unsubscribed from the previous one. Device work (test, download, apply settings) and export
  * run on ProgressTask workers that get the ChannelManager as argument, with the toolbar or the
  * whole control disabled until completion.
@@ -275,9 +275,9 @@ namespace Dali.DcaApp
       {
         ECG ecg = theItem.Item as ECG;
         // Same test as RebuildSelectableItems: an ECG returns to the tree only when its GroupIndex
-        // is at least Group.MAX_GROUP_COUNT and its Type is not 0x81; an ECG that fails the test
-        // is then in neither the scene nor the tree.
-        if ((ecg.GroupIndex >= Group.MAX_GROUP_COUNT) && (ecg.Type != 0x81))
+        // is at least Group.MAX_GROUP_COUNT and its Type is not NotSwitchableEmergency; an ECG that
+        // fails the test is then in neither the scene nor the tree.
+        if ((ecg.GroupIndex >= Group.MAX_GROUP_COUNT) && (ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency))
         {
           Utils.SortedInsert(mSelectableEcgs, theItem.Item);
           OnPropertyChanged("SelectableEcgs");
@@ -350,11 +350,11 @@ namespace Dali.DcaApp
         }
 
         // An ECG from FxECGs is offered only when GroupIndex >= Group.MAX_GROUP_COUNT, Type !=
-        // 0x81 and it is not already in the scene; OnSceneItemRemoved repeats this test.
+        // NotSwitchableEmergency and it is not already in the scene; OnSceneItemRemoved repeats this test.
         foreach (ECG curEcg in (DataContext as ChannelManager).ActiveChannel.FxECGs)
         {
           // for each group, check if already part of scene, add otherwise
-          if ((curEcg.GroupIndex >= Group.MAX_GROUP_COUNT) && (curEcg.Type != 0x81) && (!theScene.ContainsItem(curEcg)))
+          if ((curEcg.GroupIndex >= Group.MAX_GROUP_COUNT) && (curEcg.Type != (int)DevECG.LampType.NotSwitchableEmergency) && (!theScene.ContainsItem(curEcg)))
           {
             mSelectableEcgs.Add(curEcg);
           }
@@ -534,7 +534,7 @@ namespace Dali.DcaApp
         dgScenes.SelectedIndex = mDraggedRowIndex;
 
         // get dragged item
-        SceneItem theItem = ((DataGrid)dgScenes).Items[mDraggedRowIndex] as SceneItem;
+        SceneItem theItem = dgScenes.Items[mDraggedRowIndex] as SceneItem;
         // Rows whose item is not a SceneItem are not draggable.
         if (theItem == null)
           return;
@@ -705,7 +705,7 @@ namespace Dali.DcaApp
       }
       else
       {
-        item = (e.OriginalSource as FrameworkElement).DataContext as SceneItem;
+        item = fe.DataContext as SceneItem;
       }
 
       if (item != null)
@@ -733,12 +733,12 @@ namespace Dali.DcaApp
       }
       else
       {
-        item = (e.OriginalSource as FrameworkElement).DataContext as SceneItem;
+        item = fe.DataContext as SceneItem;
       }
 
       // Colour editing needs a SceneItem whose SettingFlag is not KeepColor and whose
-      // ColorValue.CurrentType is not None and is numerically at least 1.
-      e.CanExecute = item != null && item.SettingFlag != SettingFlags.KeepColor && item.ColorValue.CurrentType != ColorValueType.None && (int)item.ColorValue.CurrentType >= 1;
+      // ColorValue.CurrentType is not None and is at least ColorXY.
+      e.CanExecute = item != null && item.SettingFlag != SettingFlags.KeepColor && item.ColorValue.CurrentType != ColorValueType.None && item.ColorValue.CurrentType >= ColorValueType.ColorXY;
       e.Handled = true;
     }
     #endregion
@@ -759,10 +759,10 @@ namespace Dali.DcaApp
         // IProgressIndicator.
         ProgressTask task = new ProgressTask((IProgressIndicator)manager.Context.View.DataContext);
         task.DoWork += ExecuteSceneTest;
-        task.RunWorkerCompleted += TransmitSceneData_Completed;
+        task.RunWorkerCompleted += DeviceWork_Completed;
         // ExecuteSceneTest receives the ChannelManager through DoWorkEventArgs.Argument.
         task.RunWorkerAsync(DataContext);
-        // The toolbar stays disabled until TransmitSceneData_Completed runs, so the toolbar cannot
+        // The toolbar stays disabled until DeviceWork_Completed runs, so the toolbar cannot
         // start a second device task meanwhile.
         toolBar.IsEnabled = false;
       }
@@ -802,7 +802,7 @@ namespace Dali.DcaApp
       {
         ProgressTask task = new ProgressTask((IProgressIndicator)manager.Context.View.DataContext);
         task.DoWork += TransmitSceneData;
-        task.RunWorkerCompleted += TransmitSceneData_Completed;
+        task.RunWorkerCompleted += DeviceWork_Completed;
         task.RunWorkerAsync(DataContext);
         toolBar.IsEnabled = false;
       }
@@ -862,7 +862,7 @@ namespace Dali.DcaApp
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="e"></param>
-    private void TransmitSceneData_Completed(object sender, RunWorkerCompletedEventArgs e)
+    private void DeviceWork_Completed(object sender, RunWorkerCompletedEventArgs e)
     {
       // Shared completion handler for the test, download and apply-settings workers; it re-enables
       // the toolbar whether the work succeeded or threw.
@@ -932,8 +932,8 @@ namespace Dali.DcaApp
     /// 
     /// </summary>
     /// <param name="sender"></param>
-    /// <param name="rev"></param>
-    private void CmdApplySettings_Execute(object sender, ExecutedRoutedEventArgs rev)
+    /// <param name="e"></param>
+    private void CmdApplySettings_Execute(object sender, ExecutedRoutedEventArgs e)
     {
       ChannelManager theManager = DataContext as ChannelManager;
       // Runs only when a device connection is available; otherwise nothing happens and the event
@@ -942,13 +942,13 @@ namespace Dali.DcaApp
       {
         ProgressTask backgroundWork = new ProgressTask((IProgressIndicator)theManager.Context.View.DataContext);
         backgroundWork.DoWork += ApplySceneSettings;
-        backgroundWork.RunWorkerCompleted += TransmitSceneData_Completed;
+        backgroundWork.RunWorkerCompleted += DeviceWork_Completed;
 
         // Two-element argument read by ApplySceneSettings: index 0 is the ChannelManager, index 1
         // the selected SceneItem.
         backgroundWork.RunWorkerAsync(new object[] { DataContext, dgScenes.SelectedItem });
         toolBar.IsEnabled = false;
-        rev.Handled = true;
+        e.Handled = true;
       }
     }
 
@@ -978,7 +978,7 @@ namespace Dali.DcaApp
         // ChannelManager as argument.
         ProgressTask task = new ProgressTask((IProgressIndicator)theManager.Context.View.DataContext);
         task.DoWork += ExecuteSceneTest;
-        task.RunWorkerCompleted += TransmitSceneData_Completed;
+        task.RunWorkerCompleted += DeviceWork_Completed;
         task.RunWorkerAsync(DataContext);
         toolBar.IsEnabled = false;
       }
@@ -1252,8 +1252,8 @@ namespace Dali.DcaApp
             }
 
             // Colour is sent only for colour items not set to KeepColor whose colour type is not
-            // None and is above 0.
-            if (theItem.SettingFlag != SettingFlags.KeepColor && theItem.IsColorItem && theItem.ColorValue.CurrentType != ColorValueType.None && (int)theItem.ColorValue.CurrentType > 0)
+            // None and is above NoColor.
+            if (theItem.SettingFlag != SettingFlags.KeepColor && theItem.IsColorItem && theItem.ColorValue.CurrentType != ColorValueType.None && theItem.ColorValue.CurrentType > ColorValueType.NoColor)
             {
               ETSParameters.CommandExtProp cmdColor = new ETSParameters.CommandExtProp();
               // The extended command's function comes from the colour type; Target is 0x02 for a
@@ -1274,7 +1274,7 @@ namespace Dali.DcaApp
           // surfacing as a worker error.
           if (sender is IProgressIndicator)
           {
-            ((IMessageDisplay)(sender as IProgressIndicator)).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            ((IMessageDisplay)sender).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
           }
         }
       }
@@ -1309,7 +1309,7 @@ namespace Dali.DcaApp
           // Same error reporting as ApplySceneSettings.
           if (worker is IProgressIndicator)
           {
-            ((IMessageDisplay)(worker as IProgressIndicator)).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            ((IMessageDisplay)worker).ShowMessageBox(ex.Message, XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
           }
         }
       }
@@ -1446,11 +1446,11 @@ namespace Dali.DcaApp
         }
 
         // ECGs are filtered with Group.GROUP_SINGLE as the GroupIndex threshold, together with
-        // Type != 0x81 and not already being in the scene.
+        // Type != NotSwitchableEmergency and not already being in the scene.
         foreach (ECG curEcg in theManager.ActiveChannel.FxECGs)
         {
           // for each group, check if already part of scene, add otherwise
-          if ((curEcg.GroupIndex >= Group.GROUP_SINGLE) && (curEcg.Type != 0x81) && (!theScene.ContainsItem(curEcg)))
+          if ((curEcg.GroupIndex >= Group.GROUP_SINGLE) && (curEcg.Type != (int)DevECG.LampType.NotSwitchableEmergency) && (!theScene.ContainsItem(curEcg)))
           {
             mSelectableEcgs.Add(curEcg);
           }

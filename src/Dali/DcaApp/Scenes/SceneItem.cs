@@ -280,7 +280,7 @@ namespace Dali.DcaApp.Scenes
                     if (ItemType == typeof(Group))
                         return mItem.Index; // 0 .. 15 Group
                     else
-                        return mItem.Index + 0x10; // 16 .. 79 ECG
+                        return mItem.Index + Group.MAX_GROUP_COUNT; // 16 .. 79 ECG
                 }
                 return DevECG.UNASSIGNED_ADDR;
             }
@@ -368,10 +368,9 @@ namespace Dali.DcaApp.Scenes
 
         public virtual ETSParameters.SceneItemValue ToProperty()
         {
-            int index = 0;
             return new ETSParameters.SceneItemValue()
             {
-                Index = (byte)index,
+                Index = 0,
                 ItemIndex = (byte)ItemTypeIndex,
                 InitialVal = Value,
                 ColorVal = Utils.ColorToProperty(ColorValue, false),
@@ -444,31 +443,31 @@ namespace Dali.DcaApp.Scenes
             if (attr != null && !string.IsNullOrEmpty(attr.Value))
                 itemType = Type.GetType(attr.Value);
             attr = element.Attributes["itemindex"];
-            int temp;
-            if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out temp))
-                itemIndex = temp;
+            int number;
+            if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out number))
+                itemIndex = number;
 
             if (itemIndex >= 0 && itemType != null)
             {
-                if (itemType == typeof(Group) && itemIndex < 16)
+                if (itemType == typeof(Group) && itemIndex < Group.MAX_GROUP_COUNT)
                     Item = theDevice.Groups[itemIndex];
-                else if (itemType == typeof(ECG) && itemIndex < 64)
+                else if (itemType == typeof(ECG) && itemIndex < DevECG.MAX_ECG_COUNT)
                     Item = theDevice.ECGs[itemIndex];
             }
 
             if (mItem != null)
             {
                 attr = element.Attributes["value"];
-                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out temp))
-                    ItemValue = (ItemValueEnum)(byte)temp;
+                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out number))
+                    ItemValue = (ItemValueEnum)(byte)number;
                 attr = element.Attributes["setting"];
-                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out temp))
-                    SettingFlag = (SettingFlags)temp;
+                if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out number))
+                    SettingFlag = (SettingFlags)number;
                 attr = element.Attributes["color-type"];
                 if (attr != null && !string.IsNullOrEmpty(attr.Value) &&
-                    int.TryParse(attr.Value, out temp))
+                    int.TryParse(attr.Value, out number))
                 {
-                    mColoredValue.CurrentType = (ColorValueType)(temp);
+                    mColoredValue.CurrentType = (ColorValueType)number;
                     attr = element.Attributes["color"];
                     if (attr != null && !string.IsNullOrEmpty(attr.Value))
                         mColoredValue.FromStrings(attr.Value.Split(new char[] { ';' }));
@@ -503,18 +502,18 @@ namespace Dali.DcaApp.Scenes
                                  e.PropertyName == "InitColor")
                         {
                             IColorItem colorItem = mItem as IColorItem;
-                            ColorValueType newType = mColoredValue.CurrentType;
+                            ColorValueType oldType = mColoredValue.CurrentType;
                             mColoredValue.CurrentType = colorItem.DefaultColorType;
                             if (mColoredValue.CurrentType == ColorValueType.NoColor)
                             {
                                 mColoredValue.CurrentType = ColorValueType.None;
-                                if (newType >= ColorValueType.ColorXY && newType != ColorValueType.None)
+                                if (oldType >= ColorValueType.ColorXY && oldType != ColorValueType.None)
                                 {
                                     SettingFlag = SettingFlags.None;
                                     NotifyPropertyChanged("IsColorItem");
                                 }
                             }
-                            if (newType == ColorValueType.NoColor || newType == ColorValueType.None)
+                            if (oldType == ColorValueType.NoColor || oldType == ColorValueType.None)
                             {
                                 if (colorItem.DefaultColorType >= ColorValueType.ColorXY && colorItem.DefaultColorType != ColorValueType.None)
                                 {
