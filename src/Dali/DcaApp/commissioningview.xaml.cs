@@ -772,12 +772,12 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                byte opt = 0;
+                byte defaultGroup = 0;
                 int result;
                 if (mgr.GetFirmware(null).HasGroupPreAssign)
                 {
 
-                    result = Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_NEWINSTALLATION", "New Installation"), out opt, XmlLangDictionary.Get("MSGBOX_TEXT_NEWINSTALLATION", "Do you really want to start a new installation?"),
+                    result = Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_NEWINSTALLATION", "New Installation"), out defaultGroup, XmlLangDictionary.Get("MSGBOX_TEXT_NEWINSTALLATION", "Do you really want to start a new installation?"),
                         false, false, true, false); // Ask for committed groups only if supported
                 }
                 else
@@ -794,7 +794,7 @@ namespace Dali.DcaApp
                 if (result >= 0)
                 {
                     var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    object[] param = new object[] { mgr, result, opt };
+                    object[] param = new object[] { mgr, result, defaultGroup };
                     oObj.DoWork += new DoWorkEventHandler(StartNewInstall); ;
                     oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
                     oObj.RunWorkerAsync(param);
@@ -824,14 +824,14 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                byte opt = 0;
+                byte defaultGroup = 0;
                 int result;
                 if (mgr.GetFirmware(null).HasSceneKnxMap)
                 {
                     result = mgr.GetFirmware(null).HasGroupPreAssign
-                        ? Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out opt, null,
+                        ? Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out defaultGroup, null,
                             true, true, true, false) // Ask for different settings
-                        : Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out opt, null,
+                        : Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out defaultGroup, null,
                             true, true, false, false); // Ask for different settings
                 }
                 else
@@ -841,7 +841,7 @@ namespace Dali.DcaApp
                 if (result >= 0)
                 {
                     var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    object[] param = new object[] { mgr, result, opt };
+                    object[] param = new object[] { mgr, result, defaultGroup };
                     oObj.DoWork += StartPostInstall;
                     oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
                     oObj.RunWorkerAsync(param);
@@ -1121,19 +1121,19 @@ namespace Dali.DcaApp
             ChannelManager mgr = param[0] as ChannelManager;
             if (mgr != null)
             {
-                byte newInstallOption = Convert.ToByte(param[2]);
+                byte defaultGroup = Convert.ToByte(param[2]);
                 try
                 {
                     using (var cnx = mgr.GetConnection(true))
                     {
                         (sender as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_NEWINSTALL", "Executing new install action"));
-                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.NewInstallation, Param1 = 0, Param2 = newInstallOption }, cnx))
+                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.NewInstallation, Param1 = 0, Param2 = defaultGroup }, cnx))
                         {
                             mgr.ActiveChannel.InitSync();
                             if (mgr.ActiveChannel.WaitForAnswer(cnx, 300, sender as IProgressIndicator,
                                 XmlLangDictionary.Get("PROGRESS_FOUNDECG", "Found ECGs...({0})")))
                             {
-                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, newInstallOption, false, false);
+                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, defaultGroup, false, false);
                             }
                         }
                     }
@@ -1151,19 +1151,19 @@ namespace Dali.DcaApp
             ChannelManager mgr = param[0] as ChannelManager;
             if (mgr != null)
             {
-                byte resultGrpAddr = Convert.ToByte(param[1]);
-                byte option = Convert.ToByte(param[2]);
+                byte confirmFlags = Convert.ToByte(param[1]);
+                byte defaultGroup = Convert.ToByte(param[2]);
                 try
                 {
                     using (var cnx = mgr.GetConnection(true))
                     {
                         (sender as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_POSTINSTALL", "Executing new post-install action"));
-                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.PostInstallation, Param1 = resultGrpAddr, Param2 = option }, cnx))
+                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.PostInstallation, Param1 = confirmFlags, Param2 = defaultGroup }, cnx))
                         {
                             if (mgr.ActiveChannel.WaitForAnswer(cnx, 300, sender as IProgressIndicator,
                                 XmlLangDictionary.Get("PROGRESS_FOUNDECGPOST", "Found ECGs...({1})/Removed ECGs...({0})")))
                             {
-                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, option, false, false);
+                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, defaultGroup, false, false);
                             }
                         }
                     }
