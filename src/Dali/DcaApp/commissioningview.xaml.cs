@@ -657,14 +657,14 @@ namespace Dali.DcaApp
             {
                 if (MessageBox.Show(Window.GetWindow(mgr.Context.View), XmlLangDictionary.Get("MSGBOX_RESTORE_CONFIRM", "All device data will be overwritten! \nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    task.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
                         (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_RESTORE", "Restoring device data"));
                         mgr.ActiveChannel.Restore(worker as IProgressIndicator);
                     };
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(this.DataContext);
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(this.DataContext);
                     this.IsEnabled = false;
                 }
             }
@@ -678,14 +678,14 @@ namespace Dali.DcaApp
             {
                 if (MessageBox.Show(Window.GetWindow(mgr.Context.View), XmlLangDictionary.Get("MSGBOX_REPLACE_CONFIRM", "Easy Replace will search for replaceable DALI devices! \nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    task.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
                         (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_REPLACE", "Replacing device data"));
                         mgr.ActiveChannel.EasyReplace(worker as IProgressIndicator);
                     };
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(this.DataContext);
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(this.DataContext);
                     this.IsEnabled = false;
                 }
             }
@@ -707,16 +707,16 @@ namespace Dali.DcaApp
                     if (result.HasValue && result.Value && !string.IsNullOrEmpty(openDialog.FileName))
                     {
 
-                        var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                        oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                        var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                        task.DoWork += delegate (object worker, DoWorkEventArgs param)
                         {
                             XmlDocument xmlDoc = new XmlDocument();
                             xmlDoc.XmlResolver = null;
                             xmlDoc.Load(openDialog.FileName);
                             mgr.ActiveChannel.Initialize(xmlDoc.DocumentElement, worker as IProgressIndicator);
                         };
-                        oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                        oObj.RunWorkerAsync(this.DataContext);
+                        task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                        task.RunWorkerAsync(this.DataContext);
                         this.IsEnabled = false;
                     }
                 }
@@ -738,13 +738,13 @@ namespace Dali.DcaApp
                     var result = saveDialog.ShowDialog();
                     if (result.HasValue && result.Value && !string.IsNullOrEmpty(saveDialog.FileName))
                     {
-                        var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                        oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                        var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                        task.DoWork += delegate (object worker, DoWorkEventArgs param)
                         {
                             mgr.ActiveChannel.Serialize().Save(saveDialog.FileName);
                         };
-                        oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                        oObj.RunWorkerAsync(this.DataContext);
+                        task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                        task.RunWorkerAsync(this.DataContext);
                         this.IsEnabled = false;
                     }
                 }
@@ -758,10 +758,10 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                oObj.DoWork += new DoWorkEventHandler(StartCommissioning);
-                oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                oObj.RunWorkerAsync(this.DataContext);
+                var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                task.DoWork += new DoWorkEventHandler(StartCommissioning);
+                task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                task.RunWorkerAsync(this.DataContext);
                 this.IsEnabled = false;
             }
             e.Handled = true;
@@ -793,11 +793,11 @@ namespace Dali.DcaApp
                 }
                 if (result >= 0)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
                     object[] param = new object[] { mgr, result, defaultGroup };
-                    oObj.DoWork += new DoWorkEventHandler(StartNewInstall); ;
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(param);
+                    task.DoWork += new DoWorkEventHandler(StartNewInstall); ;
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(param);
                     this.IsEnabled = false;
                 }
             }
@@ -840,11 +840,11 @@ namespace Dali.DcaApp
                 }
                 if (result >= 0)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
                     object[] param = new object[] { mgr, result, defaultGroup };
-                    oObj.DoWork += StartPostInstall;
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(param);
+                    task.DoWork += StartPostInstall;
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(param);
                     this.IsEnabled = false;
                 }
             }
@@ -870,10 +870,10 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                oObj.DoWork += new DoWorkEventHandler(StartSynchronizing);
-                oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                oObj.RunWorkerAsync(this.DataContext);
+                var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                task.DoWork += new DoWorkEventHandler(StartSynchronizing);
+                task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                task.RunWorkerAsync(this.DataContext);
                 this.IsEnabled = false;
             }
         }
@@ -898,10 +898,10 @@ namespace Dali.DcaApp
             var mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                oObj.DoWork += GetDeviceStatus;
-                oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                oObj.RunWorkerAsync(mgr);
+                var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                task.DoWork += GetDeviceStatus;
+                task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                task.RunWorkerAsync(mgr);
                 this.IsEnabled = false;
             }
         }
