@@ -75,8 +75,8 @@ namespace Dali.DcaApp
             // Treeview ECG Groups
             this.treeViewGroups.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
             this.treeViewGroups.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            this.treeViewGroups.PreviewMouseRightButtonDown -= TreeViewDeviceItems_PreviewMouseRightButtonDown;
-            this.treeViewGroups.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
+            this.treeViewGroups.PreviewMouseRightButtonDown -= TreeView_PreviewMouseRightButtonDown;
+            this.treeViewGroups.PreviewMouseRightButtonDown += TreeView_PreviewMouseRightButtonDown;
             this.treeViewGroups.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             this.treeViewGroups.PreviewMouseMove += Ctrl_PreviewMouseMove;
             this.treeViewGroups.DragEnter -= TreeViewGroups_DragEnter;
@@ -89,8 +89,8 @@ namespace Dali.DcaApp
             // Treeview Unassigned ECGs
             this.treeViewDeviceItems.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
             this.treeViewDeviceItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            this.treeViewDeviceItems.PreviewMouseRightButtonDown -= TreeViewDeviceItems_PreviewMouseRightButtonDown;
-            this.treeViewDeviceItems.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
+            this.treeViewDeviceItems.PreviewMouseRightButtonDown -= TreeView_PreviewMouseRightButtonDown;
+            this.treeViewDeviceItems.PreviewMouseRightButtonDown += TreeView_PreviewMouseRightButtonDown;
             this.treeViewDeviceItems.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             this.treeViewDeviceItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
             this.treeViewDeviceItems.DragEnter -= TreeViewDeviceItems_DragEnter;
@@ -111,7 +111,7 @@ namespace Dali.DcaApp
         }
 
         // Show the context menu even if the items aren't selected
-        private void TreeViewDeviceItems_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+        private void TreeView_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             TreeViewItem treeViewItem = WpfUtils.FindAncestor<TreeViewItem>(e.OriginalSource as
                 DependencyObject);
@@ -239,12 +239,12 @@ namespace Dali.DcaApp
                                                     {
                                                         curIndex -= 2;
                                                     }
-                                                    var goto_item = this.treeViewDeviceItems.Items[curIndex];
+                                                    var nextItem = this.treeViewDeviceItems.Items[curIndex];
 
 
-                                                    if (this.treeViewDeviceItems.ItemContainerGenerator.ContainerFromItem(goto_item) is TreeViewItem toSel)
+                                                    if (this.treeViewDeviceItems.ItemContainerGenerator.ContainerFromItem(nextItem) is TreeViewItem nextContainer)
                                                     {
-                                                        toSel.IsSelected = true;
+                                                        nextContainer.IsSelected = true;
                                                     }
                                                 }
                                             }
@@ -319,11 +319,11 @@ namespace Dali.DcaApp
         {
             if (e.OriginalSource is DataGridCell)
             {
-                var cell = WpfUtils.GetFirstVisualChild<Control>(e.OriginalSource as DataGridCell);
-                if (cell != null)
+                var control = WpfUtils.GetFirstVisualChild<Control>(e.OriginalSource as DataGridCell);
+                if (control != null)
                 {
                     (sender as DataGrid).BeginEdit(e);
-                    cell.Focus();
+                    control.Focus();
                 }
             }
         }
