@@ -452,7 +452,6 @@ namespace Dali.DcaApp
         }
         private bool abortGroupAssign()
         {
-            bool abort = false;
             ChannelManager mgr = this.DataContext as ChannelManager;
             if ((mgr == null || mgr.ActiveChannel.AllowNotification) && !MsgBox.showDialog(mgr.ActiveChannel, XmlLangDictionary.Get("DIALOG_CAPTION_WARN", "Warning"),
                 XmlLangDictionary.Get("MSGBOX_TEXT_DELETEGROUPADDRESS", "This modification may unlink group addresses!\nDo you really want to continue?")))
@@ -460,7 +459,7 @@ namespace Dali.DcaApp
                 return true;
             }
 
-            return abort;
+            return false;
         }
 
         private void TreeViewGroups_Drop(object sender, DragEventArgs e)
