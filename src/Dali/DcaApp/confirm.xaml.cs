@@ -176,9 +176,9 @@ namespace Dali.DcaApp
             return Confirm.confirmAction(theCaption, out tmpGroupNumber, theText, showKeepUnknown, showDelShortAdr, false);
         }
 
-        public static int confirmAction(string theCaption, out byte theGroupAddr, string theText = null, bool showKeepUnknown = true, bool showDelShortAdr = true, bool showGroupAssign = true)
+        public static int confirmAction(string theCaption, out byte theGroupNumber, string theText = null, bool showKeepUnknown = true, bool showDelShortAdr = true, bool showGroupAssign = true)
         {
-            return Confirm.confirmActionEx(null, theCaption, out theGroupAddr, theText, showKeepUnknown, showDelShortAdr, showGroupAssign);
+            return Confirm.confirmActionEx(null, theCaption, out theGroupNumber, theText, showKeepUnknown, showDelShortAdr, showGroupAssign);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Dali.DcaApp
         /// (1 or 0) when take-over is shown. Otherwise it returns a bit set, 1 for keep unknown and
         /// 2 for delete short addresses, so both checked gives 3.
         /// </summary>
-        public static int confirmActionEx(object theContext, string theCaption, out byte theGroupAddr, string theText = null, bool showKeepUnknown = true, bool showDelShortAdr = true, bool showGroupAssign = true, bool showTakeOver = false)
+        public static int confirmActionEx(object theContext, string theCaption, out byte theGroupNumber, string theText = null, bool showKeepUnknown = true, bool showDelShortAdr = true, bool showGroupAssign = true, bool showTakeOver = false)
         {
             Confirm msgBox = new Confirm(theContext);
             if (!string.IsNullOrEmpty(theCaption))
@@ -219,7 +219,7 @@ namespace Dali.DcaApp
 
             // Set before the result check so the out value is 0 on cancel and whenever no group is
             // chosen.
-            theGroupAddr = 0x00;
+            theGroupNumber = 0x00;
             // Removes the handlers added in Confirm_Loaded once the dialog has closed.
             if (msgBox.checkTakeOver.Visibility == Visibility.Visible)
             {
@@ -244,7 +244,7 @@ namespace Dali.DcaApp
                 // Only callers that asked for group assignment get a group number back.
                 if (showGroupAssign)
                 {
-                    theGroupAddr = (byte)msgBox.GroupAssignNumber;
+                    theGroupNumber = (byte)msgBox.GroupAssignNumber;
                 }
                 return retVal;
             }
