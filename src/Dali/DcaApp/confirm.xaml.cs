@@ -110,8 +110,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                bool has = checkKeepUnknown.IsChecked.HasValue;
-                return (!has) ? false : checkKeepUnknown.IsChecked.Value;
+                return checkKeepUnknown.IsChecked.HasValue && checkKeepUnknown.IsChecked.Value;
             }
         }
 
@@ -119,8 +118,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                bool has = checkDeleteShortAdr.IsChecked.HasValue;
-                return (!has) ? false : checkDeleteShortAdr.IsChecked.Value;
+                return checkDeleteShortAdr.IsChecked.HasValue && checkDeleteShortAdr.IsChecked.Value;
             }
         }
 
@@ -132,8 +130,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                bool has = checkGroupAssign.IsChecked.HasValue && (comboGroupSelector.SelectedItem != null);
-                return (!has) ? false : checkGroupAssign.IsChecked.Value;
+                return checkGroupAssign.IsChecked.HasValue && (comboGroupSelector.SelectedItem != null) && checkGroupAssign.IsChecked.Value;
             }
         }
 
@@ -162,8 +159,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                bool has = this.checkTakeOver.IsChecked.HasValue;
-                return (!has) ? false : this.checkTakeOver.IsChecked.Value;
+                return this.checkTakeOver.IsChecked.HasValue && this.checkTakeOver.IsChecked.Value;
             }
         }
 

@@ -49,8 +49,7 @@ namespace Dali.DcaApp
         {
             get
             {
-                bool has = checkNotify.IsChecked.HasValue;
-                return (!has) ? false : checkNotify.IsChecked.Value;
+                return checkNotify.IsChecked.HasValue && checkNotify.IsChecked.Value;
             }
         }
 
