@@ -11,23 +11,23 @@ namespace Dali.DcaApp
         public About()
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(AboutDALI_cs_Loaded);
+            this.Loaded += new RoutedEventHandler(About_Loaded);
             
         }
 
-        void AboutDALI_cs_Loaded(object sender, RoutedEventArgs e)
+        void About_Loaded(object sender, RoutedEventArgs e)
         {
             Assembly asm = Assembly.GetExecutingAssembly();
             textVersion.Text = "Version: " + asm.GetName().Version.ToString();
             
-            object[] oCompany = asm.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
-            if ((oCompany != null) && (oCompany.Length > 0)) textCompany.Text = (oCompany[0] as AssemblyCompanyAttribute).Company;
-            oCompany = asm.GetCustomAttributes(typeof(AssemblyProductAttribute), true);
-            if ((oCompany != null) && (oCompany.Length > 0)) textName.Text = (oCompany[0] as AssemblyProductAttribute).Product;
-            oCompany = asm.GetCustomAttributes(typeof(AssemblyTitleAttribute), true);
-            if ((oCompany != null) && (oCompany.Length > 0)) this.Title = (oCompany[0] as AssemblyTitleAttribute).Title;
-            oCompany = asm.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true);
-            if ((oCompany != null) && (oCompany.Length > 0)) textCopyright.Text = "Copyright: " + (oCompany[0] as AssemblyCopyrightAttribute).Copyright;
+            object[] oAttributes = asm.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
+            if ((oAttributes != null) && (oAttributes.Length > 0)) textCompany.Text = (oAttributes[0] as AssemblyCompanyAttribute).Company;
+            oAttributes = asm.GetCustomAttributes(typeof(AssemblyProductAttribute), true);
+            if ((oAttributes != null) && (oAttributes.Length > 0)) textName.Text = (oAttributes[0] as AssemblyProductAttribute).Product;
+            oAttributes = asm.GetCustomAttributes(typeof(AssemblyTitleAttribute), true);
+            if ((oAttributes != null) && (oAttributes.Length > 0)) this.Title = (oAttributes[0] as AssemblyTitleAttribute).Title;
+            oAttributes = asm.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true);
+            if ((oAttributes != null) && (oAttributes.Length > 0)) textCopyright.Text = "Copyright: " + (oAttributes[0] as AssemblyCopyrightAttribute).Copyright;
         }
 
         private void ButtonOK_Click(object sender, RoutedEventArgs e)
