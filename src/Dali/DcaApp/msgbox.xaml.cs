@@ -23,12 +23,12 @@ namespace Dali.DcaApp
             this.Message = theMessage;
             this.Title = theCaption;
 
-            this.Loaded += new RoutedEventHandler(Confirm_Loaded);
+            this.Loaded += new RoutedEventHandler(MsgBox_Loaded);
         }
 
         public string Message { get; private set; }
 
-        private void Confirm_Loaded(object sender, RoutedEventArgs e)
+        private void MsgBox_Loaded(object sender, RoutedEventArgs e)
         {
             
         }
