@@ -184,63 +184,63 @@ namespace Dali.DcaApp
         /// </summary>
         public static int confirmActionEx(object theContext, string theCaption, out byte theGroupNumber, string theText = null, bool showKeepUnknown = true, bool showDelShortAdr = true, bool showGroupAssign = true, bool showTakeOver = false)
         {
-            Confirm msgBox = new Confirm(theContext);
+            Confirm dialog = new Confirm(theContext);
             if (!string.IsNullOrEmpty(theCaption))
             {
-                msgBox.Title = theCaption;
+                dialog.Title = theCaption;
             }
             if (!string.IsNullOrEmpty(theText))
             {
-                msgBox.textMessage.Text = theText;
+                dialog.textMessage.Text = theText;
             }
             if (!showKeepUnknown)
             {
-                msgBox.checkKeepUnknown.Visibility = Visibility.Collapsed;
+                dialog.checkKeepUnknown.Visibility = Visibility.Collapsed;
             }
             if (!showDelShortAdr)
             {
-                msgBox.checkDeleteShortAdr.Visibility = Visibility.Collapsed;
+                dialog.checkDeleteShortAdr.Visibility = Visibility.Collapsed;
             }
 
-            msgBox.checkTakeOver.Visibility = (showTakeOver) ? Visibility.Visible : Visibility.Collapsed;
+            dialog.checkTakeOver.Visibility = (showTakeOver) ? Visibility.Visible : Visibility.Collapsed;
 
             // Hides the whole row, check box and selector together; unchecking first keeps
             // HasGroupAssignNumber false.
             if (!showGroupAssign)
             {
-                msgBox.checkGroupAssign.IsChecked = false;
-                (msgBox.checkGroupAssign.Parent as System.Windows.Controls.DockPanel).Visibility = Visibility.Collapsed;
+                dialog.checkGroupAssign.IsChecked = false;
+                (dialog.checkGroupAssign.Parent as System.Windows.Controls.DockPanel).Visibility = Visibility.Collapsed;
             }
-            msgBox.ShowDialog();
+            dialog.ShowDialog();
 
             // Set before the result check so the out value is 0 on cancel and whenever no group is
             // chosen.
             theGroupNumber = 0x00;
             // Removes the handlers added in Confirm_Loaded once the dialog has closed.
-            if (msgBox.checkTakeOver.Visibility == Visibility.Visible)
+            if (dialog.checkTakeOver.Visibility == Visibility.Visible)
             {
-                msgBox.checkTakeOver.Checked -= new RoutedEventHandler(msgBox.Validate_Checked);
-                msgBox.checkGroupAssign.Checked -= new RoutedEventHandler(msgBox.Validate_Checked);
+                dialog.checkTakeOver.Checked -= new RoutedEventHandler(dialog.Validate_Checked);
+                dialog.checkGroupAssign.Checked -= new RoutedEventHandler(dialog.Validate_Checked);
             }
 
-            if (msgBox.DialogResult.HasValue && msgBox.DialogResult.Value)
+            if (dialog.DialogResult.HasValue && dialog.DialogResult.Value)
             {
                 int retVal = 0;
                 // When take-over is shown it replaces the other two flags in the result, and keep
                 // unknown and delete short addresses are ignored.
-                if (msgBox.checkTakeOver.Visibility == Visibility.Visible)
+                if (dialog.checkTakeOver.Visibility == Visibility.Visible)
                 {
-                    retVal = (msgBox.TakeOver) ? 1 : 0;
+                    retVal = (dialog.TakeOver) ? 1 : 0;
                 }
                 else
                 {
-                    retVal = (msgBox.KeepUnknown) ? 1 : 0;
-                    retVal |= (msgBox.DeleteShortAdr) ? 2 : 0;
+                    retVal = (dialog.KeepUnknown) ? 1 : 0;
+                    retVal |= (dialog.DeleteShortAdr) ? 2 : 0;
                 }
                 // Only callers that asked for group assignment get a group number back.
                 if (showGroupAssign)
                 {
-                    theGroupNumber = (byte)msgBox.GroupAssignNumber;
+                    theGroupNumber = (byte)dialog.GroupAssignNumber;
                 }
                 return retVal;
             }
@@ -282,14 +282,14 @@ namespace Dali.DcaApp
         /// </summary>
         public static int confirmAction(string theCaption)
         {
-            ConfirmOld msgBox = new ConfirmOld();
+            ConfirmOld dialog = new ConfirmOld();
             if (!string.IsNullOrEmpty(theCaption))
             {
-                msgBox.Title = theCaption;
+                dialog.Title = theCaption;
             }
 
-            msgBox.ShowDialog();
-            if (msgBox.DialogResult.HasValue && msgBox.DialogResult.Value)
+            dialog.ShowDialog();
+            if (dialog.DialogResult.HasValue && dialog.DialogResult.Value)
             {
                 return 0;
             }
