@@ -225,8 +225,7 @@ namespace Dali.DcaApp
         private void CmdDescEmpty_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             ChannelManager chnMgr = (this.DataContext as ChannelManager);
-            bool isCmdEnabled = (chnMgr != null) && (!chnMgr.IsBusy);
-            e.CanExecute = isCmdEnabled;
+            e.CanExecute = (chnMgr != null) && (!chnMgr.IsBusy);
             e.Handled = true;
         }
         #endregion
@@ -332,34 +331,34 @@ namespace Dali.DcaApp
                             xml.Load(openDialog.FileName);
                             // Only a file with exactly one element named after the shown list is
                             // used; any other file leaves the descriptions unchanged.
-                            XmlNodeList groupList = xml.GetElementsByTagName(Utils.GetEnumDescription(VisibleDescription));
-                            if (groupList.Count == 1)
+                            XmlNodeList nodeList = xml.GetElementsByTagName(Utils.GetEnumDescription(VisibleDescription));
+                            if (nodeList.Count == 1)
                             {
-                                groupList = (groupList.Item(0) as XmlElement).GetElementsByTagName("text");
-                                foreach (XmlElement item in groupList)
+                                nodeList = (nodeList.Item(0) as XmlElement).GetElementsByTagName("text");
+                                foreach (XmlElement item in nodeList)
                                 {
                                     int idx;
-                                    string tmp = item.GetAttribute("index");
+                                    string attrValue = item.GetAttribute("index");
                                     // Indexes are 1-based positions in the shown list, and
                                     // non-numeric, zero, negative or too-large values are skipped.
                                     // A missing description attribute clears the item, and longer
                                     // texts are cut to 30 characters. For example, index 3 with 40
                                     // characters sets the third item to the first 30.
-                                    if (Int32.TryParse(tmp, out idx) && (idx > 0) && (idx <= mEditableItems.Count))
+                                    if (Int32.TryParse(attrValue, out idx) && (idx > 0) && (idx <= mEditableItems.Count))
                                     {
-                                        tmp = item.GetAttribute("description");
-                                        if (String.IsNullOrEmpty(tmp))
+                                        attrValue = item.GetAttribute("description");
+                                        if (String.IsNullOrEmpty(attrValue))
                                         {
-                                            tmp = String.Empty;
+                                            attrValue = String.Empty;
                                         }
                                         else
                                         {
-                                            if (tmp.Length > 30)
+                                            if (attrValue.Length > 30)
                                             {
-                                                tmp = tmp.Substring(0, 30);
+                                                attrValue = attrValue.Substring(0, 30);
                                             }
                                         }
-                                        list[idx - 1].Description = tmp;
+                                        list[idx - 1].Description = attrValue;
                                     }
                                 }
                                 NotifyPropertyChanged("EditableItems");
