@@ -24,7 +24,7 @@ namespace Dali.DcaApp
     private readonly Func<string> mGetTitle;
     private readonly IEnumerable<ChannelManager> mDevices;
 
-    private int mLoadProgress;
+    private int mWorkProgress;
     private string mStatusMessage;
 
     public DaliDcaVM(IEnumerable<Device> theDevices, ContextItem theContext, Func<string> theTitleFunc)
@@ -52,12 +52,12 @@ namespace Dali.DcaApp
 
     public int WorkProgress
     {
-      get { return this.mLoadProgress; }
+      get { return this.mWorkProgress; }
       set
       {
-        if (value >= 0 && value != this.mLoadProgress)
+        if (value >= 0 && value != this.mWorkProgress)
         {
-          this.mLoadProgress = value;
+          this.mWorkProgress = value;
           this.NotifyPropertyChanged();
         }
       }
