@@ -332,7 +332,7 @@ namespace Dali.DcaApp
     }
 
     /// <summary>
-    /// BackgroundWorker_DoWorkDone.
+    /// BackgroundWorker_LoadDataCompleted event handler.
     /// </summary>
     /// <param name="theWorker">The background worker instance.</param>
     /// <param name="theArguments">The event arguments.</param>
@@ -417,7 +417,7 @@ namespace Dali.DcaApp
                 if ((lType == null) || (lType.Value != "gc16"))
                 {
                   // Wrong type, import aborted.
-                  ((IMessageDisplay)(IProgressIndicator)worker).ShowMessageBox(
+                  ((IProgressIndicator)worker).ShowMessageBox(
                     XmlLangDictionary.Get("MSGBOX_TEXT_INVALIDDEVICE", "The input file does not belong to the device type you are working with. Aborting import..."),
                     XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"),
                     MessageBoxButton.OK, MessageBoxImage.Error);
@@ -521,7 +521,7 @@ namespace Dali.DcaApp
     }
 
     /// <summary>
-    /// BackgroundWorker_DoWorkDone.
+    /// BackgroundWork_Completed event handler.
     /// </summary>
     /// <param name="theWorker">The background worker instance.</param>
     /// <param name="theArguments">The event arguments.</param>
