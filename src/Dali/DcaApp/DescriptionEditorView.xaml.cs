@@ -128,7 +128,7 @@ namespace Dali.DcaApp
 
             Command.RegisterBindings(this);
             FillEditableItems(DescriptionType.GroupDescription);
-            dataGrid1.ItemsSource = mEditableItems;
+            dataGridDescriptions.ItemsSource = mEditableItems;
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace Dali.DcaApp
                 task.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(BackgroundWork_Completed);
                 // The view stays disabled until BackgroundWork_Completed, which blocks further
                 // edits and commands while the file is written.
-                task.RunWorkerAsync(dataGrid1.ItemsSource);
+                task.RunWorkerAsync(dataGridDescriptions.ItemsSource);
                 this.IsEnabled = false;
             }
             e.Handled = true;
@@ -395,7 +395,7 @@ namespace Dali.DcaApp
                         }
                     };
                     task.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    task.RunWorkerAsync(dataGrid1.ItemsSource);
+                    task.RunWorkerAsync(dataGridDescriptions.ItemsSource);
                     this.IsEnabled = false;
                 }
             }

@@ -61,16 +61,16 @@ namespace Dali.DcaApp
             // Each handler is removed before it is added, so a repeated Loaded event (the view is
             // shown again) leaves exactly one subscription and a drop is not handled twice.
             // ECG dragging/dropping
-            this.dataGrid1.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
-            this.dataGrid1.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            this.dataGrid1.PreviewMouseMove -= Ctrl_PreviewMouseMove;
-            this.dataGrid1.PreviewMouseMove += Ctrl_PreviewMouseMove;
-            this.dataGrid1.DragOver -= DataGrid_DragOver;
-            this.dataGrid1.DragOver += DataGrid_DragOver;
-            this.dataGrid1.Drop -= DataGrid_Drop;
-            this.dataGrid1.Drop += DataGrid_Drop;
-            this.dataGrid1.ContextMenuOpening -= DataGrid1_ContextMenuOpening;
-            this.dataGrid1.ContextMenuOpening += DataGrid1_ContextMenuOpening;
+            this.dataGridEcgs.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
+            this.dataGridEcgs.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            this.dataGridEcgs.PreviewMouseMove -= Ctrl_PreviewMouseMove;
+            this.dataGridEcgs.PreviewMouseMove += Ctrl_PreviewMouseMove;
+            this.dataGridEcgs.DragOver -= DataGrid_DragOver;
+            this.dataGridEcgs.DragOver += DataGrid_DragOver;
+            this.dataGridEcgs.Drop -= DataGrid_Drop;
+            this.dataGridEcgs.Drop += DataGrid_Drop;
+            this.dataGridEcgs.ContextMenuOpening -= DataGridEcgs_ContextMenuOpening;
+            this.dataGridEcgs.ContextMenuOpening += DataGridEcgs_ContextMenuOpening;
 
             // Treeview ECG Groups
             this.treeViewGroups.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
@@ -215,7 +215,7 @@ namespace Dali.DcaApp
                             {
                                 ECG ecgTarget = dropTarget as ECG;
                                 // ECGs from other tree views can be assigned directly if type is matching
-                                if ((dragInfo.Src != dataGrid1) || (ecgTarget == dragInfo.DraggedItem))
+                                if ((dragInfo.Src != dataGridEcgs) || (ecgTarget == dragInfo.DraggedItem))
                                 {
                                     DevECG ecg = dragInfo.DraggedItem as DevECG;
                                     if (ecg != null)
@@ -261,7 +261,7 @@ namespace Dali.DcaApp
                                         }
                                     }
                                 }
-                                this.dataGrid1.SelectedItem = ecgTarget;
+                                this.dataGridEcgs.SelectedItem = ecgTarget;
                             }
                         }
                     }
@@ -270,12 +270,12 @@ namespace Dali.DcaApp
             }
         }
 
-        private void DataGrid1_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        private void DataGridEcgs_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
             // Check for empty data grid rows
-            if (dataGrid1.SelectedItem != null)
+            if (dataGridEcgs.SelectedItem != null)
             {
-                ECG ecg = dataGrid1.SelectedItem as ECG;
+                ECG ecg = dataGridEcgs.SelectedItem as ECG;
 
                 // Context menu item visibility depends on assignment status
                 ContextMenu ecgCtxMenu = (ContextMenu)this.Resources["ecgContextMenu"];
@@ -290,7 +290,7 @@ namespace Dali.DcaApp
 
         private void DataGridRow_DblClicked(object sender, MouseButtonEventArgs e)
         {
-            var ecg = dataGrid1.SelectedItem as ECG;
+            var ecg = dataGridEcgs.SelectedItem as ECG;
             if (ecg != null)
             {
                 // Close opened info field first
@@ -417,7 +417,7 @@ namespace Dali.DcaApp
             {
                 DragInfo dragInfo = e.Data.GetData(typeof(DragInfo)) as DragInfo;
                 // Source of drag and target determines drag and drop handling
-                if ((dragInfo.Src == this.dataGrid1) ||
+                if ((dragInfo.Src == this.dataGridEcgs) ||
                     (dragInfo.Src == sender))
                 {
                     e.Effects = DragDropEffects.Move;
@@ -933,7 +933,7 @@ namespace Dali.DcaApp
                 var mgr = (e.OriginalSource as FrameworkElement).DataContext as ChannelManager;
                 if (mgr.IsConnectionAvailable)
                 {
-                    item = dataGrid1.SelectedItem as ControllerItem;
+                    item = dataGridEcgs.SelectedItem as ControllerItem;
                 }
             }
             else
@@ -965,9 +965,9 @@ namespace Dali.DcaApp
             bool isAcceptable = (mgr != null) && (!mgr.IsBusy);
             if (isAcceptable)
             {
-                if (e.OriginalSource == this.dataGrid1)
+                if (e.OriginalSource == this.dataGridEcgs)
                 {
-                    var ecg = dataGrid1.SelectedItem as ECG;
+                    var ecg = dataGridEcgs.SelectedItem as ECG;
                     isAcceptable = (ecg != null) && (ecg.IsAssigned);
                 }
                 else if (e.OriginalSource == this.treeViewDeviceItems)
@@ -1007,7 +1007,7 @@ namespace Dali.DcaApp
 
         private void CmdUnlinkEcg_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            ECG ecg = dataGrid1.SelectedItem as ECG;
+            ECG ecg = dataGridEcgs.SelectedItem as ECG;
             if ((ecg != null) && (ecg.HasGroup))
             {
                 ecg.UnlinkGroup();
@@ -1021,7 +1021,7 @@ namespace Dali.DcaApp
             bool isAcceptable = (mgr != null) && (!mgr.IsBusy);
             if (isAcceptable)
             {
-                var ecg = dataGrid1.SelectedItem as ECG;
+                var ecg = dataGridEcgs.SelectedItem as ECG;
                 isAcceptable = (ecg != null) && (ecg.HasGroup);
             }
             e.CanExecute = isAcceptable;
