@@ -61,22 +61,22 @@ namespace Dali.DcaApp
             // Each handler is removed before it is added, so a repeated Loaded event (the view is
             // shown again) leaves exactly one subscription and a drop is not handled twice.
             // ECG dragging/dropping
-            this.dataGrid1.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
-            this.dataGrid1.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            this.dataGrid1.PreviewMouseMove -= Ctrl_PreviewMouseMove;
-            this.dataGrid1.PreviewMouseMove += Ctrl_PreviewMouseMove;
-            this.dataGrid1.DragOver -= DataGrid_DragOver;
-            this.dataGrid1.DragOver += DataGrid_DragOver;
-            this.dataGrid1.Drop -= DataGrid_Drop;
-            this.dataGrid1.Drop += DataGrid_Drop;
-            this.dataGrid1.ContextMenuOpening -= DataGrid1_ContextMenuOpening;
-            this.dataGrid1.ContextMenuOpening += DataGrid1_ContextMenuOpening;
+            this.dataGridEcgs.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
+            this.dataGridEcgs.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            this.dataGridEcgs.PreviewMouseMove -= Ctrl_PreviewMouseMove;
+            this.dataGridEcgs.PreviewMouseMove += Ctrl_PreviewMouseMove;
+            this.dataGridEcgs.DragOver -= DataGrid_DragOver;
+            this.dataGridEcgs.DragOver += DataGrid_DragOver;
+            this.dataGridEcgs.Drop -= DataGrid_Drop;
+            this.dataGridEcgs.Drop += DataGrid_Drop;
+            this.dataGridEcgs.ContextMenuOpening -= DataGridEcgs_ContextMenuOpening;
+            this.dataGridEcgs.ContextMenuOpening += DataGridEcgs_ContextMenuOpening;
 
             // Treeview ECG Groups
             this.treeViewGroups.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
             this.treeViewGroups.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            this.treeViewGroups.PreviewMouseRightButtonDown -= TreeViewDeviceItems_PreviewMouseRightButtonDown;
-            this.treeViewGroups.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
+            this.treeViewGroups.PreviewMouseRightButtonDown -= TreeView_PreviewMouseRightButtonDown;
+            this.treeViewGroups.PreviewMouseRightButtonDown += TreeView_PreviewMouseRightButtonDown;
             this.treeViewGroups.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             this.treeViewGroups.PreviewMouseMove += Ctrl_PreviewMouseMove;
             this.treeViewGroups.DragEnter -= TreeViewGroups_DragEnter;
@@ -89,8 +89,8 @@ namespace Dali.DcaApp
             // Treeview Unassigned ECGs
             this.treeViewDeviceItems.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
             this.treeViewDeviceItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            this.treeViewDeviceItems.PreviewMouseRightButtonDown -= TreeViewDeviceItems_PreviewMouseRightButtonDown;
-            this.treeViewDeviceItems.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
+            this.treeViewDeviceItems.PreviewMouseRightButtonDown -= TreeView_PreviewMouseRightButtonDown;
+            this.treeViewDeviceItems.PreviewMouseRightButtonDown += TreeView_PreviewMouseRightButtonDown;
             this.treeViewDeviceItems.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             this.treeViewDeviceItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
             this.treeViewDeviceItems.DragEnter -= TreeViewDeviceItems_DragEnter;
@@ -111,7 +111,7 @@ namespace Dali.DcaApp
         }
 
         // Show the context menu even if the items aren't selected
-        private void TreeViewDeviceItems_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+        private void TreeView_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             TreeViewItem treeViewItem = WpfUtils.FindAncestor<TreeViewItem>(e.OriginalSource as
                 DependencyObject);
@@ -215,7 +215,7 @@ namespace Dali.DcaApp
                             {
                                 ECG ecgTarget = dropTarget as ECG;
                                 // ECGs from other tree views can be assigned directly if type is matching
-                                if ((dragInfo.Src != dataGrid1) || (ecgTarget == dragInfo.DraggedItem))
+                                if ((dragInfo.Src != dataGridEcgs) || (ecgTarget == dragInfo.DraggedItem))
                                 {
                                     DevECG ecg = dragInfo.DraggedItem as DevECG;
                                     if (ecg != null)
@@ -239,12 +239,12 @@ namespace Dali.DcaApp
                                                     {
                                                         curIndex -= 2;
                                                     }
-                                                    var goto_item = this.treeViewDeviceItems.Items[curIndex];
+                                                    var nextItem = this.treeViewDeviceItems.Items[curIndex];
 
 
-                                                    if (this.treeViewDeviceItems.ItemContainerGenerator.ContainerFromItem(goto_item) is TreeViewItem toSel)
+                                                    if (this.treeViewDeviceItems.ItemContainerGenerator.ContainerFromItem(nextItem) is TreeViewItem nextContainer)
                                                     {
-                                                        toSel.IsSelected = true;
+                                                        nextContainer.IsSelected = true;
                                                     }
                                                 }
                                             }
@@ -261,7 +261,7 @@ namespace Dali.DcaApp
                                         }
                                     }
                                 }
-                                this.dataGrid1.SelectedItem = ecgTarget;
+                                this.dataGridEcgs.SelectedItem = ecgTarget;
                             }
                         }
                     }
@@ -270,12 +270,12 @@ namespace Dali.DcaApp
             }
         }
 
-        private void DataGrid1_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        private void DataGridEcgs_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
             // Check for empty data grid rows
-            if (dataGrid1.SelectedItem != null)
+            if (dataGridEcgs.SelectedItem != null)
             {
-                ECG ecg = dataGrid1.SelectedItem as ECG;
+                ECG ecg = dataGridEcgs.SelectedItem as ECG;
 
                 // Context menu item visibility depends on assignment status
                 ContextMenu ecgCtxMenu = (ContextMenu)this.Resources["ecgContextMenu"];
@@ -290,7 +290,7 @@ namespace Dali.DcaApp
 
         private void DataGridRow_DblClicked(object sender, MouseButtonEventArgs e)
         {
-            var ecg = dataGrid1.SelectedItem as ECG;
+            var ecg = dataGridEcgs.SelectedItem as ECG;
             if (ecg != null)
             {
                 // Close opened info field first
@@ -319,11 +319,11 @@ namespace Dali.DcaApp
         {
             if (e.OriginalSource is DataGridCell)
             {
-                var cell = WpfUtils.GetFirstVisualChild<Control>(e.OriginalSource as DataGridCell);
-                if (cell != null)
+                var control = WpfUtils.GetFirstVisualChild<Control>(e.OriginalSource as DataGridCell);
+                if (control != null)
                 {
                     (sender as DataGrid).BeginEdit(e);
-                    cell.Focus();
+                    control.Focus();
                 }
             }
         }
@@ -417,7 +417,7 @@ namespace Dali.DcaApp
             {
                 DragInfo dragInfo = e.Data.GetData(typeof(DragInfo)) as DragInfo;
                 // Source of drag and target determines drag and drop handling
-                if ((dragInfo.Src == this.dataGrid1) ||
+                if ((dragInfo.Src == this.dataGridEcgs) ||
                     (dragInfo.Src == sender))
                 {
                     e.Effects = DragDropEffects.Move;
@@ -452,7 +452,6 @@ namespace Dali.DcaApp
         }
         private bool abortGroupAssign()
         {
-            bool abort = false;
             ChannelManager mgr = this.DataContext as ChannelManager;
             if ((mgr == null || mgr.ActiveChannel.AllowNotification) && !MsgBox.showDialog(mgr.ActiveChannel, XmlLangDictionary.Get("DIALOG_CAPTION_WARN", "Warning"),
                 XmlLangDictionary.Get("MSGBOX_TEXT_DELETEGROUPADDRESS", "This modification may unlink group addresses!\nDo you really want to continue?")))
@@ -460,7 +459,7 @@ namespace Dali.DcaApp
                 return true;
             }
 
-            return abort;
+            return false;
         }
 
         private void TreeViewGroups_Drop(object sender, DragEventArgs e)
@@ -657,14 +656,14 @@ namespace Dali.DcaApp
             {
                 if (MessageBox.Show(Window.GetWindow(mgr.Context.View), XmlLangDictionary.Get("MSGBOX_RESTORE_CONFIRM", "All device data will be overwritten! \nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    task.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
                         (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_RESTORE", "Restoring device data"));
                         mgr.ActiveChannel.Restore(worker as IProgressIndicator);
                     };
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(this.DataContext);
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(this.DataContext);
                     this.IsEnabled = false;
                 }
             }
@@ -678,14 +677,14 @@ namespace Dali.DcaApp
             {
                 if (MessageBox.Show(Window.GetWindow(mgr.Context.View), XmlLangDictionary.Get("MSGBOX_REPLACE_CONFIRM", "Easy Replace will search for replaceable DALI devices! \nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    task.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
                         (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_REPLACE", "Replacing device data"));
                         mgr.ActiveChannel.EasyReplace(worker as IProgressIndicator);
                     };
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(this.DataContext);
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(this.DataContext);
                     this.IsEnabled = false;
                 }
             }
@@ -707,16 +706,16 @@ namespace Dali.DcaApp
                     if (result.HasValue && result.Value && !string.IsNullOrEmpty(openDialog.FileName))
                     {
 
-                        var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                        oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                        var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                        task.DoWork += delegate (object worker, DoWorkEventArgs param)
                         {
                             XmlDocument xmlDoc = new XmlDocument();
                             xmlDoc.XmlResolver = null;
                             xmlDoc.Load(openDialog.FileName);
                             mgr.ActiveChannel.Initialize(xmlDoc.DocumentElement, worker as IProgressIndicator);
                         };
-                        oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                        oObj.RunWorkerAsync(this.DataContext);
+                        task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                        task.RunWorkerAsync(this.DataContext);
                         this.IsEnabled = false;
                     }
                 }
@@ -738,13 +737,13 @@ namespace Dali.DcaApp
                     var result = saveDialog.ShowDialog();
                     if (result.HasValue && result.Value && !string.IsNullOrEmpty(saveDialog.FileName))
                     {
-                        var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                        oObj.DoWork += delegate (object worker, DoWorkEventArgs param)
+                        var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                        task.DoWork += delegate (object worker, DoWorkEventArgs param)
                         {
                             mgr.ActiveChannel.Serialize().Save(saveDialog.FileName);
                         };
-                        oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                        oObj.RunWorkerAsync(this.DataContext);
+                        task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                        task.RunWorkerAsync(this.DataContext);
                         this.IsEnabled = false;
                     }
                 }
@@ -758,10 +757,10 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                oObj.DoWork += new DoWorkEventHandler(StartCommissioning);
-                oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                oObj.RunWorkerAsync(this.DataContext);
+                var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                task.DoWork += new DoWorkEventHandler(StartCommissioning);
+                task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                task.RunWorkerAsync(this.DataContext);
                 this.IsEnabled = false;
             }
             e.Handled = true;
@@ -772,12 +771,12 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                byte opt = 0;
+                byte defaultGroup = 0;
                 int result;
                 if (mgr.GetFirmware(null).HasGroupPreAssign)
                 {
 
-                    result = Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_NEWINSTALLATION", "New Installation"), out opt, XmlLangDictionary.Get("MSGBOX_TEXT_NEWINSTALLATION", "Do you really want to start a new installation?"),
+                    result = Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_NEWINSTALLATION", "New Installation"), out defaultGroup, XmlLangDictionary.Get("MSGBOX_TEXT_NEWINSTALLATION", "Do you really want to start a new installation?"),
                         false, false, true, false); // Ask for committed groups only if supported
                 }
                 else
@@ -793,11 +792,11 @@ namespace Dali.DcaApp
                 }
                 if (result >= 0)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    object[] param = new object[] { mgr, result, opt };
-                    oObj.DoWork += new DoWorkEventHandler(StartNewInstall); ;
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(param);
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    object[] param = new object[] { mgr, result, defaultGroup };
+                    task.DoWork += new DoWorkEventHandler(StartNewInstall); ;
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(param);
                     this.IsEnabled = false;
                 }
             }
@@ -824,14 +823,14 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                byte opt = 0;
+                byte defaultGroup = 0;
                 int result;
                 if (mgr.GetFirmware(null).HasSceneKnxMap)
                 {
                     result = mgr.GetFirmware(null).HasGroupPreAssign
-                        ? Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out opt, null,
+                        ? Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out defaultGroup, null,
                             true, true, true, false) // Ask for different settings
-                        : Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out opt, null,
+                        : Confirm.confirmActionEx(this.DataContext, XmlLangDictionary.Get("MSGBOX_TITLE_POSTINSTALLATION", "Post Installation"), out defaultGroup, null,
                             true, true, false, false); // Ask for different settings
                 }
                 else
@@ -840,11 +839,11 @@ namespace Dali.DcaApp
                 }
                 if (result >= 0)
                 {
-                    var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                    object[] param = new object[] { mgr, result, opt };
-                    oObj.DoWork += StartPostInstall;
-                    oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                    oObj.RunWorkerAsync(param);
+                    var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                    object[] param = new object[] { mgr, result, defaultGroup };
+                    task.DoWork += StartPostInstall;
+                    task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                    task.RunWorkerAsync(param);
                     this.IsEnabled = false;
                 }
             }
@@ -870,10 +869,10 @@ namespace Dali.DcaApp
             ChannelManager mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                oObj.DoWork += new DoWorkEventHandler(StartSynchronizing);
-                oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                oObj.RunWorkerAsync(this.DataContext);
+                var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                task.DoWork += new DoWorkEventHandler(StartSynchronizing);
+                task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                task.RunWorkerAsync(this.DataContext);
                 this.IsEnabled = false;
             }
         }
@@ -898,10 +897,10 @@ namespace Dali.DcaApp
             var mgr = this.DataContext as ChannelManager;
             if (mgr != null)
             {
-                var oObj = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
-                oObj.DoWork += GetDeviceStatus;
-                oObj.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
-                oObj.RunWorkerAsync(mgr);
+                var task = new ProgressTask((IProgressIndicator)mgr.Context.View.DataContext);
+                task.DoWork += GetDeviceStatus;
+                task.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWork_Completed);
+                task.RunWorkerAsync(mgr);
                 this.IsEnabled = false;
             }
         }
@@ -934,7 +933,7 @@ namespace Dali.DcaApp
                 var mgr = (e.OriginalSource as FrameworkElement).DataContext as ChannelManager;
                 if (mgr.IsConnectionAvailable)
                 {
-                    item = dataGrid1.SelectedItem as ControllerItem;
+                    item = dataGridEcgs.SelectedItem as ControllerItem;
                 }
             }
             else
@@ -966,9 +965,9 @@ namespace Dali.DcaApp
             bool isAcceptable = (mgr != null) && (!mgr.IsBusy);
             if (isAcceptable)
             {
-                if (e.OriginalSource == this.dataGrid1)
+                if (e.OriginalSource == this.dataGridEcgs)
                 {
-                    var ecg = dataGrid1.SelectedItem as ECG;
+                    var ecg = dataGridEcgs.SelectedItem as ECG;
                     isAcceptable = (ecg != null) && (ecg.IsAssigned);
                 }
                 else if (e.OriginalSource == this.treeViewDeviceItems)
@@ -1008,7 +1007,7 @@ namespace Dali.DcaApp
 
         private void CmdUnlinkEcg_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            ECG ecg = dataGrid1.SelectedItem as ECG;
+            ECG ecg = dataGridEcgs.SelectedItem as ECG;
             if ((ecg != null) && (ecg.HasGroup))
             {
                 ecg.UnlinkGroup();
@@ -1022,7 +1021,7 @@ namespace Dali.DcaApp
             bool isAcceptable = (mgr != null) && (!mgr.IsBusy);
             if (isAcceptable)
             {
-                var ecg = dataGrid1.SelectedItem as ECG;
+                var ecg = dataGridEcgs.SelectedItem as ECG;
                 isAcceptable = (ecg != null) && (ecg.HasGroup);
             }
             e.CanExecute = isAcceptable;
@@ -1121,19 +1120,19 @@ namespace Dali.DcaApp
             ChannelManager mgr = param[0] as ChannelManager;
             if (mgr != null)
             {
-                byte newInstallOption = Convert.ToByte(param[2]);
+                byte defaultGroup = Convert.ToByte(param[2]);
                 try
                 {
                     using (var cnx = mgr.GetConnection(true))
                     {
                         (sender as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_NEWINSTALL", "Executing new install action"));
-                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.NewInstallation, Param1 = 0, Param2 = newInstallOption }, cnx))
+                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.NewInstallation, Param1 = 0, Param2 = defaultGroup }, cnx))
                         {
                             mgr.ActiveChannel.InitSync();
                             if (mgr.ActiveChannel.WaitForAnswer(cnx, 300, sender as IProgressIndicator,
                                 XmlLangDictionary.Get("PROGRESS_FOUNDECG", "Found ECGs...({0})")))
                             {
-                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, newInstallOption, false, false);
+                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, defaultGroup, false, false);
                             }
                         }
                     }
@@ -1151,19 +1150,19 @@ namespace Dali.DcaApp
             ChannelManager mgr = param[0] as ChannelManager;
             if (mgr != null)
             {
-                byte resultGrpAddr = Convert.ToByte(param[1]);
-                byte option = Convert.ToByte(param[2]);
+                byte confirmFlags = Convert.ToByte(param[1]);
+                byte defaultGroup = Convert.ToByte(param[2]);
                 try
                 {
                     using (var cnx = mgr.GetConnection(true))
                     {
                         (sender as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_POSTINSTALL", "Executing new post-install action"));
-                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.PostInstallation, Param1 = resultGrpAddr, Param2 = option }, cnx))
+                        if (mgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.PostInstallation, Param1 = confirmFlags, Param2 = defaultGroup }, cnx))
                         {
                             if (mgr.ActiveChannel.WaitForAnswer(cnx, 300, sender as IProgressIndicator,
                                 XmlLangDictionary.Get("PROGRESS_FOUNDECGPOST", "Found ECGs...({1})/Removed ECGs...({0})")))
                             {
-                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, option, false, false);
+                                mgr.ActiveChannel.Synchronize(cnx, sender as IProgressIndicator, defaultGroup, false, false);
                             }
                         }
                     }
