@@ -238,26 +238,26 @@ namespace Dali.DcaApp
             }
         }
 
-        public Firmware GetFirmware(DeviceConnection TheConnection = null)
+        public Firmware GetFirmware(DeviceConnection theConnection = null)
         {
             if (!mFirmware.IsValid)
             {
-                bool doClose = (TheConnection == null);
+                bool doClose = (theConnection == null);
                 if (doClose)
                 {
-                    TheConnection = GetConnection(true);
+                    theConnection = GetConnection(true);
                 }
-                if (TheConnection != null)
+                if (theConnection != null)
                 {
                     try
                     {
-                        mFirmware.BuildFromArray(TheConnection.ReadFirmwareProperty());
+                        mFirmware.BuildFromArray(theConnection.ReadFirmwareProperty());
                     }
                     finally
                     {
                         if (doClose)
                         {
-                            TheConnection.Dispose();
+                            theConnection.Dispose();
                         }
                     }
                 }
